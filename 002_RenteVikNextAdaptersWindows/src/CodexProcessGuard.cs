@@ -1,0 +1,53 @@
+using System.Diagnostics;
+using System.Text.Json;
+using RenteVik.Next.Application;
+
+namespace RenteVik.Next.Adapters.Windows;
+
+public sealed partial class CodexProcessGuard(string? ownedRuntimeRoot = null, Func<int, bool>? ownedReadbackProcess = null) : IProcessGuard
+{
+    /// <summary>
+    /// Returns Running as soon as any listed process is found that is not excluded. Any exception,
+    /// such as access denied while reading MainModule, yields Unknown rather than a false
+    /// NotRunning.
+    /// </summary>
+    public ClientActivity Inspect(string home)
+    {
+        // The result is discarded; the call only validates home and lets it throw before any
+        // process is enumerated.
+        _ = ManagedPaths.Home(home);
+        try
+        {
+            foreach (var name in new[] { "Codex", "ChatGPT", "RenteVik.Manager", "RenteVik.Gateway", "RenteVik-Codex-Launcher" })
+            {
+                var processes = Process.GetProcessesByName(name);
+                try
+                {
+                    foreach (var process in processes)
+                    {
+                        // Processes the caller identifies as its own readback helpers are ignored,
+                        // so they never count as running.
+                        if (ownedReadbackProcess?.Invoke(process.Id) == true) continue;
+                        if (name == "RenteVik-Codex-Launcher")
+                        {
+                            var path = process.MainModule?.FileName;
+                            if (path != null && IsOwnedLocalization(path)) continue;
+                        }
+                        return ClientActivity.Running;
+                    }
+                }
+                finally
+                {
+                    // Every Process returned is disposed, including those left unvisited after an
+                    // early return.
+                    foreach (var process in processes) process.Dispose();
+                }
+            }
+            return ClientActivity.NotRunning;
+        }
+        catch
+        {
+            return ClientActivity.Unknown;
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using System.IO;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace RenteVik.Configurator.Updates;
+
+public sealed record UpdateRelease(int SchemaVersion, string Product, string Channel, string Platform, string Version, string Url, long Bytes, string Sha256, string Notes, int MinimumWindowsBuild, int UpdaterProtocol, DateTimeOffset PublishedAt);
+public sealed record SignedUpdate(UpdateRelease Release, byte[] Envelope);
+public static class UpdateTrust {
+    public const string Product="RenteVik.Codex.Configurator", DownloadHost="download.updates.example";
+    public static readonly Uri Feed=new("https://download.updates.example/codex-configurator/stable/latest.json");
+    public const int MaximumManifestBytes=128*1024;
+    public const long MaximumPackageBytes=512L*1024*1024;
+    public static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web);
+    /// <summary>
+    /// Takes only major.minor.build, so the result has the three-part form that ParseVersion
+    /// accepts.
+    /// </summary>
+    public static string CurrentVersion=>typeof(UpdateTrust).Assembly.GetName().Version!.ToString(3);
+    public static string PublicKey{get{using var stream=typeof(UpdateTrust).Assembly.GetManifestResourceStream("RenteVik.Configurator.UpdatePublicKey.pem")??throw new IOException("UPDATE_TRUST_MISSING");using var reader=new StreamReader(stream);return reader.ReadToEnd();}}
+    /// <summary>
+    /// The pattern allows exactly three dot-separated parts, each 0 or 1 to 99999 with no leading
+    /// zeros, so "1.02.3" and "1.2" are rejected and Version.Parse never sees a fourth part or an
+    /// overflow.
+    /// </summary>
+    public static Version ParseVersion(string? value){if(value is null||!Regex.IsMatch(value,"^(0|[1-9][0-9]{0,4})\\.(0|[1-9][0-9]{0,4})\\.(0|[1-9][0-9]{0,4})$"))throw new InvalidDataException("UPDATE_MANIFEST_INVALID");return Version.Parse(value);}
+    /// <summary>
+    /// Every part of the address must match: HTTPS on the default port, the exact host, no user
+    /// info, query or fragment, and a path under "/codex-configurator/".
+    /// </summary>
+    public static void RequireDownloadUri(Uri uri){if(!uri.IsAbsoluteUri||uri.Scheme!=Uri.UriSchemeHttps||uri.Host!=DownloadHost||!uri.IsDefaultPort||uri.UserInfo.Length!=0||uri.Query.Length!=0||uri.Fragment.Length!=0||!uri.AbsolutePath.StartsWith("/codex-configurator/",StringComparison.Ordinal))throw new InvalidDataException("UPDATE_URL_INVALID");}
+    /// <summary>
+    /// Both versions pass the same three-part parse, so an equal version or a malformed current
+    /// version both stop the update; the Windows check runs only after the release is known to be
+    /// newer.
+    /// </summary>
+    public static void RequireCompatible(UpdateRelease release,string currentVersion,int windowsBuild){if(ParseVersion(release.Version)<=ParseVersion(currentVersion))throw new InvalidOperationException("UPDATE_NOT_NEWER");if(windowsBuild<release.MinimumWindowsBuild)throw new InvalidOperationException("UPDATE_WINDOWS_UNSUPPORTED");}
+}
