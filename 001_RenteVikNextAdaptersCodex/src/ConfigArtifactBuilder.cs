@@ -95,9 +95,9 @@ public sealed class ConfigArtifactBuilder : IConfigArtifactBuilder
             throw new InvalidOperationException("EXISTING_VISION_ARGUMENTS_CONFLICT");
         if (plan.Vision is not null)
         {
-            // Vision is only for a text-only model on the Claude message protocol behind the
+            // Vision is only for a text-only model on the chat protocol behind the
             // adapter, and it reuses the main credential as its tool credential.
-            if (adapter is null || searchCommand is null || plan.Profile.NativeImages || plan.Route.Protocol != WireProtocol.ClaudeMessage || plan.ToolCredential?.Reference != plan.Credential.Reference || plan.ToolCredential.Revision != plan.Credential.Revision)
+            if (adapter is null || searchCommand is null || plan.Profile.NativeImages || plan.Route.Protocol != WireProtocol.ChatCompletions || plan.ToolCredential?.Reference != plan.Credential.Reference || plan.ToolCredential.Revision != plan.Credential.Revision)
                 throw new InvalidOperationException("VISION_PLAN_SCOPE_MISMATCH");
             // Passes the adapter port and local credential so image analysis goes through the same
             // adapter.

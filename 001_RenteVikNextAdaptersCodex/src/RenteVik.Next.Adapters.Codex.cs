@@ -40,7 +40,7 @@ public static class CodexConfigPlanner{
  /// and so is supported, while 0.158.0-alpha.2.1 is not.
  /// </summary>
  public static bool SupportsExplicitCompaction(string coreVersion){var head=coreVersion.Split('-')[0];return Version.TryParse(head,out var v)&&v>=new Version(0,166,0);}
- public static string ProviderDisplayName(string coreVersion,CompactionPolicy policy)=>policy==CompactionPolicy.ExplicitModelV2&&!SupportsExplicitCompaction(coreVersion)?"OpenAI":"RenteVik";
+ public static string ProviderDisplayName(string coreVersion,CompactionPolicy policy)=>policy==CompactionPolicy.Remote&&!SupportsExplicitCompaction(coreVersion)?"OpenAI":"RenteVik";
  public static ConfigArtifacts Build(string original,DeploymentPlan plan,string bundledCatalog,CatalogPolicy policy,string catalogPath,string authCommand,string[] authArgs,Uri? adapterEndpoint=null){
   // Arguments that look like sk- keys are rejected so secrets never land in the plain-text config.
   if(string.IsNullOrWhiteSpace(policy.Instructions))throw new InvalidDataException("INSTRUCTIONS_REQUIRED"); if(authArgs.Any(a=>a.StartsWith("sk-",StringComparison.OrdinalIgnoreCase)))throw new InvalidDataException("SECRET_ARGUMENT_FORBIDDEN");
@@ -61,13 +61,13 @@ public static class CodexConfigPlanner{
   Remove(doc.KeyValues,"model_context_window","model_auto_compact_token_limit");
   // A bundled summary prompt is only allowed when compaction is disabled. Both prompt keys are
   // cleared before the new one is set.
-  if(plan.Profile.SummaryPrompt is {} preset){var prompt=SummaryPromptResources.Read(preset);if(prompt is not null&&plan.Profile.Compaction!=CompactionPolicy.Disabled)throw new InvalidDataException("SUMMARY_PROMPT_REQUIRES_CLIENT");Remove(doc.KeyValues,"compact_prompt","experimental_compact_prompt_file");if(prompt is not null)Set(doc.KeyValues,"compact_prompt",prompt);} var provider="model_providers."+JsonSerializer.Serialize(plan.Profile.ProviderId);
+  if(plan.Profile.SummaryPrompt is {} preset){var prompt=SummaryPromptResources.Read(preset);if(prompt is not null&&plan.Profile.Compaction!=CompactionPolicy.ClientSummary)throw new InvalidDataException("SUMMARY_PROMPT_REQUIRES_CLIENT");Remove(doc.KeyValues,"compact_prompt","experimental_compact_prompt_file");if(prompt is not null)Set(doc.KeyValues,"compact_prompt",prompt);} var provider="model_providers."+JsonSerializer.Serialize(plan.Profile.ProviderId);
   var pt=Table(doc,provider); Remove(pt,"env_key","experimental_bearer_token","requires_openai_auth","auth");
   // An inline auth value and any [provider.auth] tables both have to go before the new auth table
   // is added, or the key would be defined twice.
   var authTable=Canonical(provider+".auth");for(var i=doc.Tables.ChildrenCount-1;i>=0;--i){var key=Key(doc.Tables.GetChild(i).Name);if(key==authTable||key.StartsWith(authTable+'\u001F',StringComparison.Ordinal))doc.Tables.RemoveChildAt(i);}
   Set(pt,"name",ProviderDisplayName(plan.CoreVersion,plan.Profile.Compaction));
-  SetCompactionCapability(doc,provider,plan.Profile.ProviderId,SupportsExplicitCompaction(plan.CoreVersion)?(plan.Profile.Compaction==CompactionPolicy.ExplicitModelV2?"v2":"unsupported"):null);
+  SetCompactionCapability(doc,provider,plan.Profile.ProviderId,SupportsExplicitCompaction(plan.CoreVersion)?(plan.Profile.Compaction==CompactionPolicy.Remote?"v2":"unsupported"):null);
   Set(pt,"base_url",route.AbsoluteUri.TrimEnd('/')); Set(pt,"wire_api","responses"); Set(pt,"supports_websockets",false);
   var auth=Table(doc,provider+".auth"); Set(auth,"command",authCommand.Replace('\\','/')); Set(auth,"args",authArgs); Set(auth,"timeout_ms",10000); Set(auth,"refresh_interval_ms",300000);
   Set(Table(doc,"desktop"),"localeOverride","zh-CN"); Set(Table(doc,"features"),"standalone_web_search",false);

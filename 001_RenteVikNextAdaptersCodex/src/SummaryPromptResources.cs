@@ -4,15 +4,15 @@ using RenteVik.Next.Domain;
 public static class SummaryPromptResources
 {
     /// <summary>
-    /// Loads an embedded prompt preset, or returns null for None.
+    /// Loads an embedded prompt preset, or returns null for Native.
     /// </summary>
     public static string? Read(SummaryPromptPreset preset)
     {
         string? resource = preset switch
         {
-            SummaryPromptPreset.None => null,
-            SummaryPromptPreset.First => "RenteVik.Summary.First.md",
-            SummaryPromptPreset.LongTask => "RenteVik.Summary.LongTask.md",
+            SummaryPromptPreset.Native => null,
+            SummaryPromptPreset.EnhancedV1 => "RenteVik.Summary.First.md",
+            SummaryPromptPreset.LongTaskV2 => "RenteVik.Summary.LongTask.md",
             _ => throw new InvalidDataException("SUMMARY_PRESET_INVALID"),
         };
         if (resource is null) return null;

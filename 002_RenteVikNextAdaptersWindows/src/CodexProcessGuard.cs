@@ -9,7 +9,7 @@ public sealed partial class CodexProcessGuard(string? ownedRuntimeRoot = null, F
     /// <summary>
     /// Returns Running as soon as any listed process is found that is not excluded. Any exception,
     /// such as access denied while reading MainModule, yields Unknown rather than a false
-    /// NotRunning.
+    /// Absent.
     /// </summary>
     public ClientActivity Inspect(string home)
     {
@@ -43,7 +43,7 @@ public sealed partial class CodexProcessGuard(string? ownedRuntimeRoot = null, F
                     foreach (var process in processes) process.Dispose();
                 }
             }
-            return ClientActivity.NotRunning;
+            return ClientActivity.Absent;
         }
         catch
         {

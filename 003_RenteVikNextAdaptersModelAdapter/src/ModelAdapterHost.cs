@@ -21,14 +21,14 @@ public sealed class ModelAdapterHost(string executable, IAdapterCredentialPort c
     public async Task<AdapterInstance?> Start(DeploymentPlan plan, int port, CancellationToken cancellation, string? existingLocalToken = null, string? diagnosticsPath = null, string? requiredBuild = null)
     {
         if (!plan.NeedsAdapterHost) return null;
-        bool responsesAdapter = plan.Route.EngineId == "responses-title-compat" && plan.Route.PolicyRevision == "title-json-r1" && plan.Route.Protocol == WireProtocol.OpenAiResponses && plan.Profile.ModelId is "deepseek-v4.1-flash" or "glm-5.3-flash";
-        bool strictChatAdapter = plan.Route.EngineId == "ccswitch-chat" && plan.Route.PolicyRevision is "strict-r2" or "strict-r3" && plan.Route.Protocol == WireProtocol.OpenAiChatCompletions;
+        bool responsesAdapter = plan.Route.EngineId == "responses-title-compat" && plan.Route.PolicyRevision == "title-json-r1" && plan.Route.Protocol == WireProtocol.Responses && plan.Profile.ModelId is "deepseek-v4.1-flash" or "glm-5.3-flash";
+        bool strictChatAdapter = plan.Route.EngineId == "ccswitch-chat" && plan.Route.PolicyRevision is "strict-r2" or "strict-r3" && plan.Route.Protocol == WireProtocol.ChatCompletions;
         // Only one engine version is accepted, with Codex owning retries, one outbound call per
         // inbound call, and no auto-continue, failover or credential fallback. The bootstrap below
         // hard-codes these same values.
         if ((!responsesAdapter && !strictChatAdapter) || plan.Route.EngineVersion != "0.1.1" || plan.Route.RetryOwner != "codex" || plan.Route.MaximumOutboundPerInbound != 1 || plan.Route.AutoContinue || plan.Route.AutoFailover || plan.AggregateCredentialsAllowed || plan.ImplicitCredentialFallbackAllowed)
             throw new InvalidOperationException("UNSUPPORTED_ADAPTER_PLAN");
-        if (plan.Profile.Compaction != CompactionPolicy.AdapterAssisted)
+        if (plan.Profile.Compaction != CompactionPolicy.ClientSummary)
             throw new InvalidOperationException("ADAPTER_REMOTE_COMPACTION_UNSUPPORTED");
         // Port 0 is allowed here and means the adapter picks the port.
         if (port is < 0 or > 65535 || plan.Route.ContractVersion != "1")
@@ -51,7 +51,7 @@ public sealed class ModelAdapterHost(string executable, IAdapterCredentialPort c
         else if (localToken.Length < 32 || credentials.Read(localRef, localRevision) != localToken) throw new InvalidOperationException("ADAPTER_LOCAL_CREDENTIAL_MISMATCH");
         var start = new ProcessStartInfo(executable) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         // Evaluation runs start the adapter in fixture mode instead of normal serving.
-        start.ArgumentList.Add(plan.Purpose == RunPurpose.Evaluation ? "serve-fixture" : "serve");
+        start.ArgumentList.Add(plan.Purpose == RunPurpose.OfflineFixture ? "serve-fixture" : "serve");
         var process = Process.Start(start) ?? throw new IOException("ADAPTER_START_FAILED");
         try
         {

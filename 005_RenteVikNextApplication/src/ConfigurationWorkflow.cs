@@ -25,7 +25,7 @@ public sealed class ConfigurationWorkflow(
         CancellationToken cancellation,
         string? effort = null,
         string? toolCredentialRef = null,
-        SummaryPromptPreset summaryPrompt = SummaryPromptPreset.Default)
+        SummaryPromptPreset summaryPrompt = SummaryPromptPreset.Native)
     {
         // Evaluated only for its side effect, so an unknown preset fails before any other work.
         _ = SummaryPresets.Name(summaryPrompt);
@@ -69,14 +69,14 @@ public sealed class ConfigurationWorkflow(
             choice.OutputReserve,
             choice.Efforts,
             choice.DefaultEffort,
-            choice.Gpt && !clientSummary ? CompactionPolicy.Responses : CompactionPolicy.ClientSummary,
+            choice.Gpt && !clientSummary ? CompactionPolicy.Remote : CompactionPolicy.ClientSummary,
             [])
         { NativeImages = choice.SupportsImages, SummaryPrompt = summaryPrompt };
         // Validation runs get their own run id while sharing the generation id of the artifacts.
         var planned = RuntimePlanFactory.Create(new(
             "run-" + Guid.NewGuid().ToString("N"), generation, home, core.Version,
             credential.Account, credential.Revision, profile, choice.Route,
-            effort ?? choice.DefaultEffort, RunPurpose.IsolatedValidation,
+            effort ?? choice.DefaultEffort, RunPurpose.LiveProbe,
             credentialReferences, toolCredential?.Reference, toolCredential?.Revision));
         // Only the first issue code is raised.
         if (!planned.Success) throw new InvalidOperationException(planned.Issues[0].Code);
@@ -103,7 +103,7 @@ public sealed class ConfigurationWorkflow(
         string route = plan.NeedsAdapterHost
             ? "独立 Chat 适配 → calnotor；需适配进程存活，关闭管理器不会停止它"
             : "直连天屿 Responses；无需模型适配进程";
-        string summary = $"{choice.Name} · {route}\n供应商 ID：OpenAI\n压缩：{(profile.Compaction == CompactionPolicy.Responses ? "GPT 远程压缩" : "Codex 客户端摘要")}\n配置窗口：{choice.ContextWindow:N0}；压缩阈值：{choice.CompactAt:N0}\n窗口依据：{choice.WindowEvidence}\n思考档位：{plan.Effort}；low 已做真实基线，其余档位仍待单独验收\n凭证：{credential.Reference} / {credential.Revision}，固定单组\n应用须完全退出 Codex；应用不下载、不自动启动。\n这是开发验收配置，尚未完成全部工具与界面验收。";
+        string summary = $"{choice.Name} · {route}\n供应商 ID：OpenAI\n压缩：{(profile.Compaction == CompactionPolicy.Remote ? "GPT 远程压缩" : "Codex 客户端摘要")}\n配置窗口：{choice.ContextWindow:N0}；压缩阈值：{choice.CompactAt:N0}\n窗口依据：{choice.WindowEvidence}\n思考档位：{plan.Effort}；low 已做真实基线，其余档位仍待单独验收\n凭证：{credential.Reference} / {credential.Revision}，固定单组\n应用须完全退出 Codex；应用不下载、不自动启动。\n这是开发验收配置，尚未完成全部工具与界面验收。";
         summary += $"\n压缩方案：{SummaryPresets.Describe(profile.Compaction, summaryPrompt)}\n应用时替换旧的客户端压缩提示词设置；原配置可通过“恢复应用前配置”恢复。两版增强提示词仍待长任务质量验收，不承诺固定长度或无损。";
         return new ConfigurationPreview(plan, change, summary, core);
     }

@@ -3,10 +3,11 @@ namespace RenteVik.Next.Application;
 public sealed record FailureDetails(
     string Code, string Component, string Stage, string ExceptionType, string HResult,
     int? HttpStatus = null, string? NativeCode = null, string? RequestId = null,
-    string? SourceId = null, string? DeploymentEventIds = null, string? DeploymentHResults = null);
+    string? SourceId = null, string? DeploymentEventIds = null, string? DeploymentHResults = null,
+    string? UpstreamFailureClassifier = null, string? RawCode = null);
 public sealed class OperationFailure(
-    string code, FailureDetails details, Exception inner)
-    : IOException(code + ".", inner)
+    FailureDetails details, Exception? inner = null)
+    : IOException(details.Code + ".", inner)
 {
     public FailureDetails Details { get; } = details;
 }

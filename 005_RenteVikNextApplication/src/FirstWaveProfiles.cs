@@ -21,7 +21,7 @@ public sealed class FirstWaveProfiles : IProfileLibrary
             Efforts = ImmutableArray.Create("low", "high", "max"),
             OutputReserve = 64_000,
             ImagesTested = true,
-            Route = new(RouteKind.ProtocolProjection,
+            Route = new(RouteKind.Adapted,
                 WireProtocol.Responses, "responses-title-compat",
                 "0.1.1", "1", "title-json-r1",
                 "codex", 1, false, false)
@@ -33,7 +33,7 @@ public sealed class FirstWaveProfiles : IProfileLibrary
             Efforts = ImmutableArray.Create("low", "high", "max"),
             OutputReserve = 64_000,
             ImagesTested = true,
-            Route = new(RouteKind.ProtocolProjection,
+            Route = new(RouteKind.Adapted,
                 WireProtocol.Responses, "responses-title-compat",
                 "0.1.1", "1", "title-json-r1",
                 "codex", 1, false, false)
@@ -53,7 +53,7 @@ public sealed class FirstWaveProfiles : IProfileLibrary
             Efforts = ImmutableArray.Create("low", "medium", "high"),
             OutputReserve = 65_536,
             ImagesTested = true,
-            Route = new(RouteKind.ProtocolProjection,
+            Route = new(RouteKind.Adapted,
                 WireProtocol.ChatCompletions, "ccswitch-chat",
                 "0.1.1", "1", "strict-r2",
                 "codex", 1, false, false)

@@ -22,12 +22,12 @@ public sealed class InstallClient(IInstalledClient inspector,
         if (installed.Found && !explicitUpdate)
         {
             progress?.Report(new OperationProgress("InstalledDetected",
-                VersionText: installed.Version?.ToString()));
+                InstalledVersion: installed.Version?.ToString()));
             return new InstallOutcome("ALREADY_INSTALLED", installed.Version, false);
         }
         // The guard is asked before any download so a running client ends the run without fetching
         // a package.
-        if (_guard.Inspect(home) != ProcessInspectionStatus.NotRunning)
+        if (_guard.Inspect(home) != ClientActivity.Absent)
             return new InstallOutcome("EXIT_REQUIRED_BEFORE_INSTALL",
                 installed.Version, false);
         progress?.Report(new OperationProgress("InstallPreflight"));
@@ -51,7 +51,7 @@ public sealed class InstallClient(IInstalledClient inspector,
                 latestInstalled.Version, true);
         // The running-process check repeats right before deployment, because the client may have
         // started during the download.
-        if (_guard.Inspect(home) != ProcessInspectionStatus.NotRunning)
+        if (_guard.Inspect(home) != ClientActivity.Absent)
             return new InstallOutcome("EXIT_REQUIRED_BEFORE_INSTALL",
                 installed.Version, true);
         progress?.Report(new OperationProgress("WindowsDeployment", null, null, false));
@@ -70,7 +70,7 @@ public sealed class InstallClient(IInstalledClient inspector,
                 ex.Message == "INSTALLED_APP_FILES_MISSING")
             { if (attempt == 2) throw; continue; }
             progress?.Report(new OperationProgress("InstallationReadback",
-                null, null, false, VersionText: verified.Version?.ToString()));
+                null, null, false, InstalledVersion: verified.Version?.ToString()));
             // Success needs a full health readback and a version at least the package's; otherwise
             // the last readback is reported as a mismatch.
             if (verified.Ready && verified.FullHealthReadback &&

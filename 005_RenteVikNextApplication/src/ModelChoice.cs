@@ -6,7 +6,7 @@ namespace RenteVik.Next.Application;
 /// <summary>
 /// Describes one selectable model with its context window, compaction point and request route.
 /// </summary>
-public sealed record ModelChoice(string Id, string Name, string CredentialRef, string Group, int ContextWindow, int CompactAt, string WindowEvidence, bool Gpt)
+public sealed record ModelChoice(string Id, string Name, string CredentialRef, string Group, int ContextWindow, int CompactAt, string WindowEvidence, bool Gpt = false)
 {
     /// <summary>
     /// Defaults to a single "low" effort level; DefaultEffort should stay one of the listed
@@ -22,7 +22,7 @@ public sealed record ModelChoice(string Id, string Name, string CredentialRef, s
     /// image-capable even if untested.
     /// </summary>
     public bool SupportsImages => ImagesTested || ImagesDeclared;
-    public AdapterRoutePlan Route { get; init; } = new(RouteKind.FullTransform, WireProtocol.OpenAiChat, "none", "none", "1", "r1", "codex", 1, false, false);
+    public AdapterRoutePlan Route { get; init; } = new(RouteKind.DirectResponses, WireProtocol.Responses, "none", "none", "1", "r1", "codex", 1, false, false);
 }
 public sealed record CredentialPointer(string Vault, string Reference, string Revision, string Account, string Group, bool GroupVerified);
 public sealed record CoreCatalog(string Executable, string Version, string Json);

@@ -4,7 +4,7 @@ namespace RenteVik.Configurator;
 
 public sealed record AdvancedOptions(
     bool ClientSummary = false,
-    SummaryPromptPreset Prompt = SummaryPromptPreset.Strict,
+    SummaryPromptPreset Prompt = SummaryPromptPreset.Native,
     string VisionModel = VisionModels.Default,
     SearchMode Search = SearchMode.NativeForGpt)
 {
@@ -15,7 +15,7 @@ public sealed record AdvancedOptions(
     {
         if (!Enum.IsDefined(Prompt)) throw new InvalidDataException("SUMMARY_PRESET_INVALID");
         // A non-strict summary prompt is only allowed when client-side summary is enabled.
-        if (!ClientSummary && Prompt != SummaryPromptPreset.Strict)
+        if (!ClientSummary && Prompt != SummaryPromptPreset.Native)
             throw new InvalidDataException("SUMMARY_PROMPT_REQUIRES_CLIENT");
         if (!VisionModels.IsSupported(VisionModel)) throw new InvalidDataException("VISION_MODEL_UNSUPPORTED");
         if (!Enum.IsDefined(Search)) throw new InvalidDataException("SEARCH_MODE_INVALID");

@@ -49,7 +49,7 @@ public sealed class AdvancedWindow:Window
         var buttons=new Grid {Margin=new Thickness(0,22,0,0)};buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition {Width=GridLength.Auto});Grid.SetRow(buttons,1);root.Children.Add(buttons);
         var reset=new Button {Content="恢复默认",Style=(Style)FindResource("Quiet"),HorizontalAlignment=System.Windows.HorizontalAlignment.Left};buttons.Children.Add(reset);
         var save=new Button {Content="保存选择",Style=(Style)FindResource("Primary")};Grid.SetColumn(save,1);buttons.Children.Add(save);
-        automatic.IsChecked=!options.ClientSummary;client.IsChecked=options.ClientSummary;native.IsChecked=options.Prompt==SummaryPromptPreset.Native;enhanced.IsChecked=options.Prompt==SummaryPromptPreset.Enhanced;longTask.IsChecked=options.Prompt==SummaryPromptPreset.LongTask;
+        automatic.IsChecked=!options.ClientSummary;client.IsChecked=options.ClientSummary;native.IsChecked=options.Prompt==SummaryPromptPreset.Native;enhanced.IsChecked=options.Prompt==SummaryPromptPreset.EnhancedV1;longTask.IsChecked=options.Prompt==SummaryPromptPreset.LongTaskV2;
         // Keeps the prompt presets consistent with the compression mode. For GPT, automatic mode
         // uses remote compression, so the presets are disabled and forced back to Native; other
         // models always allow a preset choice.
@@ -67,7 +67,7 @@ public sealed class AdvancedWindow:Window
         reset.Click+=(_,_)=>{automatic.IsChecked=true;native.IsChecked=true;vision.SelectedItem="qwen3.8-flash";nativeSearch.IsChecked=true;};
         // A prompt preset that is still unchecked falls back to Native; the vision model may be
         // null when nothing is selected.
-        save.Click+=(_,_)=>{Options=new AdvancedOptions(client.IsChecked==true,enhanced.IsChecked==true?SummaryPromptPreset.Enhanced:longTask.IsChecked==true?SummaryPromptPreset.LongTask:SummaryPromptPreset.Native,(string?)vision.SelectedItem,zaldaraSearch.IsChecked==true?SearchMode.ZaldaraOnly:SearchMode.NativeForGpt);DialogResult=true;};
+        save.Click+=(_,_)=>{Options=new AdvancedOptions(client.IsChecked==true,enhanced.IsChecked==true?SummaryPromptPreset.EnhancedV1:longTask.IsChecked==true?SummaryPromptPreset.LongTaskV2:SummaryPromptPreset.Native,(string?)vision.SelectedItem,zaldaraSearch.IsChecked==true?SearchMode.ZaldaraOnly:SearchMode.NativeForGpt);DialogResult=true;};
         // Runs once after the initial checks so the enabled state and explanation text reflect the
         // loaded options.
         Sync();

@@ -625,14 +625,14 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         var generation = "g-" + Guid.NewGuid().ToString("N");
         var provider = "rentevik";
         // Gateway-side compaction applies only to native models when the client summary is off.
-        var compact = model.Native && !options.ClientSummary ? CompactionPolicy.GatewayRemote : CompactionPolicy.ClientNeutral;
+        var compact = model.Native && !options.ClientSummary ? CompactionPolicy.Remote : CompactionPolicy.ClientSummary;
         var gptBinding = new CredentialBinding(gpt.Reference, gpt.Revision, gpt.Account, gpt.Group, true, true, false, []);
         var authBinding = new CredentialBinding(auto.Reference, auto.Revision, auto.Account, auto.Group, true, true, false, []);
         var profile = new ModelProfile(model.Id, "product-r1", model.Id, model.Name, "rentevik-v1", new Uri("https://rentevik.example/v1"), provider, CodexConfigPlanner.ProviderDisplayName(state.Core!.Version, compact),
             gpt.Reference, gpt.Group, choice.ContextWindow, choice.CompactAt, choice.OutputReserve, choice.Efforts, choice.DefaultEffort, compact, [])
         { NativeImages = choice.SupportsImages, SummaryPrompt = options.Prompt };
         var plan = new DeploymentPlan("run-" + Guid.NewGuid().ToString("N"), generation, home, state.Core!.Version, profile,
-            choice.Route, choice.DefaultEffort, RunPurpose.Dedicated, gptBinding, authBinding,
+            choice.Route, choice.DefaultEffort, RunPurpose.AcceptedRuntime, gptBinding, authBinding,
             false, false) { Vision = VisionModels.NeedsBridge(model) ? new AuxiliaryVisionPlan(options.VisionModel, "aux-vision-r1") : null, ModelPolicy = model.Online?.RuntimePolicy };
         var existing = AtomicDeploymentStore.Capture(home);
         // The effective effort considers the user's existing config, and an empty table is used

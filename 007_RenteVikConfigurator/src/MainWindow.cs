@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             // Only a confirmed Running state counts as opened. A pending or any other state goes
             // to the launch-attention view and leaves recoveryStarted false, so the user can try
             // again.
-            if(opened.Pending || opened.State != ClientLaunchState.Running)
+            if(opened.Pending || opened.State != ClientLaunchState.WindowReady)
             {
                 SetLaunchAttention(opened.State, opened.Code ?? "LAUNCH_WINDOW_TIMEOUT", opened.Notice ?? "");
                 return;
@@ -625,7 +625,7 @@ public partial class MainWindow : Window
             // A pending result is treated as Confirming, so it always takes the attention path,
             // never the opened path.
             var lifecycle=opened.Pending ? ClientLaunchState.Confirming : opened.State;
-            windowConfirmed=lifecycle is ClientLaunchState.Running;
+            windowConfirmed=lifecycle is ClientLaunchState.WindowReady;
             failed=false; launchPending=false;
             // The configuration notice and the launch notice are joined with a newline, skipping
             // blank ones. For example, ("Saved", null) gives "Saved".

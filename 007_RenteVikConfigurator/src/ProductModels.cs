@@ -132,7 +132,7 @@ public sealed class ProductModels
                 OutputReserve = r?.OutputReserve ?? 0,
                 ImagesTested = false,
                 ImagesDeclared = online?.Images ?? ModelModalityCatalog.Find(id)?.Images ?? false,
-                Route = new(RenteVik.Next.Domain.RouteKind.CcSwitch, RenteVik.Next.Domain.WireProtocol.OpenAiCompatible,
+                Route = new(RenteVik.Next.Domain.RouteKind.Adapted, RenteVik.Next.Domain.WireProtocol.ChatCompletions,
                     "ccswitch-chat", "0.1.1", "1", online is null ? "strict-r3" : "catalog-r1", "codex")
             };
             models.Add(new(id, id, family, false, false, choice) { Online = online });
