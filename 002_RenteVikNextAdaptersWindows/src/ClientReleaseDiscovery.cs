@@ -67,7 +67,7 @@ public sealed class ClientReleaseDiscovery(
             null));
         else events.Enqueue(new DiagnosticEvent(DateTimeOffset.UtcNow, "CheckUpdate",
             confirmed ? "UPDATE_VERSION_CONFIRMED" : "UPDATE_AVAILABLE_VERSION_FOUND", null, null, null, null, null, null, null, null, null, null, null,
-            null, Version: selected.Version.ToString()));
+            null, CoreVersion: selected.Version.ToString()));
         return new(selected?.Version, confirmed, selected?.Package, events.ToArray());
 
         async Task<Candidate> Attempt(string source, Func<CancellationToken, Task<Candidate>> read)

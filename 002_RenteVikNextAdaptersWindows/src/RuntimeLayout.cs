@@ -34,7 +34,7 @@ public sealed class RuntimeLayout
         {
             if (!Bundled) return null;
             var bundleLayout = Path.Combine(appDirectory, "bundle-layout.json");
-            RenteVik.Next.Paths.ManagedPaths.RejectLinks(bundleLayout);
+            ManagedPaths.RejectLinks(bundleLayout);
             // Limits the manifest to 1 MiB before parsing.
             if (new FileInfo(bundleLayout).Length > 1048576L) throw new InvalidDataException("BUNDLE_MANIFEST_LIMIT");
             using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(Path.Combine(appDirectory, "bundle-layout.json")));

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using RenteVik.Next.Application;
-using RenteVik.Next.Paths;
 
 namespace RenteVik.Next.Adapters.Windows;
 
@@ -66,3 +65,10 @@ public sealed class ThreadInspector
         return text.ToString();
     }
 }
+
+/// <summary>
+/// The history tool's answer on one thread's workspace root hints; not the thread-history
+/// ThreadInspection of the Application layer. Failure holds the code when the tool gave no usable
+/// answer.
+/// </summary>
+public sealed record ThreadInspection(bool Inspected, bool HasWorkspaceHint, string? Failure);

@@ -474,7 +474,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
             var imageSkill = await new ImageSkillSupport(Path.Combine(state.Runtime!, state.Paths!.ImageSkill), Environment.GetFolderPath(
                 Environment.SpecialFolder.UserProfile), ImageSkillSupport.DefaultCredentialPath).EnsureForConfigurator(ReadCredential(authPointer), new ForwardProgress<OperationProgress>(_ => progress.Report(new(2, "正在配置内置工具"))));
             if (imageSkill.PreservedConflict is { } conflict)
-                events.Add(new(DateTimeOffset.UtcNow, "ImageSkill", "IMAGE_SKILL_PRESERVED_CONFLICT", FailureDetails: conflict));
+                events.Add(new(DateTimeOffset.UtcNow, "ImageSkill", "IMAGE_SKILL_PRESERVED_CONFLICT", Failure: conflict));
             else if (imageSkill.BackupDirectory is not null) events.Add(new(DateTimeOffset.UtcNow, "ImageSkill", "IMAGE_SKILL_INSTALLED_WITH_BACKUP"));
             // Credential revision and build are recorded together, so a Key change or a new build
             // reruns the image skill setup.
@@ -573,7 +573,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
             {
                 providerWarning = "模型已配置；思考档位显示设置未能更新。请完全退出 Codex 后重试，或导出诊断。";
                 events.Add(new(DateTimeOffset.UtcNow, "ReasoningDisplay", "APP_EFFORT_UPDATE_PENDING",
-                    FailureDetails: Failures.Describe(error, "Configurator", "ReasoningDisplay")));
+                    Failure: Failures.Describe(error, "Configurator", "ReasoningDisplay")));
             }
         }
         try
@@ -663,7 +663,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
             var details = new FailureDetails(code, "Configurator", "MigrateTools", "None", "0x00000000", null,
                 File.Exists(previous) ? "PREVIOUS_FILE_PRESENT" : "PREVIOUS_FILE_MISSING", null,
                 Path.GetFileName(next) == "RenteVik.Next.Tools.exe" ? "threads" : "search_or_vision", null, null);
-            events.Add(new(DateTimeOffset.UtcNow, "MigrateTools", code, FailureDetails: details));
+            events.Add(new(DateTimeOffset.UtcNow, "MigrateTools", code, Failure: details));
             return recovered;
         }
         var configurationWithProvider = ProductConfiguration.Build(
@@ -826,7 +826,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
     private void RecordHistoricalAdapterFailure(Exception error)
     {
         var evidence = new DiagnosticEvent(DateTimeOffset.UtcNow, "RetainedAdapter", "HISTORICAL_ADAPTER_UNAVAILABLE",
-            FailureDetails: Failures.Describe(error, "Configurator", "RetainedAdapter"));
+            Failure: Failures.Describe(error, "Configurator", "RetainedAdapter"));
         events.Add(evidence);
         try { new OperationJournal(Path.Combine(root, "operations")).Append(evidence); }
         catch (Exception journalError) when (journalError is IOException or UnauthorizedAccessException) { }
@@ -834,7 +834,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
     public void RecordFailure(Exception error)
     {
         var failure = Failures.Describe(error, "Configurator", "Operation");
-        var evidence = new DiagnosticEvent(DateTimeOffset.UtcNow, "Configurator", failure.Code, FailureDetails: failure);
+        var evidence = new DiagnosticEvent(DateTimeOffset.UtcNow, "Configurator", failure.Code, Failure: failure);
         events.Add(evidence);
         new OperationJournal(Path.Combine(root, "operations")).Append(evidence);
     }
@@ -843,7 +843,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         if (error is not null)
         {
             var failure = Failures.Describe(error, "Configurator", "Operation");
-            events.Add(new(DateTimeOffset.UtcNow, "Configurator", failure.Code, FailureDetails: failure));
+            events.Add(new(DateTimeOffset.UtcNow, "Configurator", failure.Code, Failure: failure));
         }
         var journal = new OperationJournal(Path.Combine(root, "operations"));
         // Events are appended and then read back. Distinct drops entries that compare equal.
@@ -928,7 +928,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
     {
         var diagnostic = new DiagnosticEvent(DateTimeOffset.UtcNow, "Launch", entry.Code, ElapsedMs: entry.ElapsedMs,
             OperationId: entry.OperationId, CoreVersion: client.Version?.ToString(), AppVersion: typeof(ConfiguratorService).Assembly.GetName().Version?.ToString(3), ProcessId: entry.ProcessId, ExitCode: entry.ExitCode,
-            Elevation: DesktopUserProcess.Elevated);
+            Elevated: DesktopUserProcess.Elevated);
         events.Add(diagnostic);
         try { new OperationJournal(Path.Combine(root, "operations")).Append(diagnostic); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
