@@ -2,6 +2,11 @@ using RenteVik.Next.Domain;
 
 namespace RenteVik.Configurator;
 
+/// <summary>
+/// Web search either uses the GPT route's built-in search or always the product's own search tool.
+/// </summary>
+public enum SearchMode { NativeForGpt, ZaldaraOnly }
+
 public sealed record AdvancedOptions(
     bool ClientSummary = false,
     SummaryPromptPreset Prompt = SummaryPromptPreset.Native,

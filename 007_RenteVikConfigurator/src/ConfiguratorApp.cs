@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Threading.Channels;
 using RenteVik.Configurator.Updates;
-using RenteVik.Distribution;
 using RenteVik.Next.Adapters.Codex;
 using RenteVik.Next.Adapters.ModelAdapter;
 using RenteVik.Next.Adapters.Windows;

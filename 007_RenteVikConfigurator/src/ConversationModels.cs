@@ -7,4 +7,11 @@ public sealed record ConversationPage(IReadOnlyList<ConversationChoice> Items,st
 /// <summary>
 /// A null Effort is treated as any effort when bindings are compared.
 /// </summary>
+/// <summary>
+/// A core connection that resumes threads; Resume with an expected binding switches the thread to it.
+/// </summary>
+public interface IThreadBindingClient : IAsyncDisposable
+{
+    Task<ConversationBinding?> Resume(string id, ConversationBinding? expected, CancellationToken token);
+}
 public sealed record ConversationBinding(string Id,string Model,string Provider,string Effort);

@@ -125,6 +125,17 @@ public static class ModelCatalogTrust
         }
         return release;
     }
+    /// <summary>
+    /// The signature is checked before the catalog is read; the envelope is kept so a later
+    /// republication can be compared byte for byte.
+    /// </summary>
+    public static VerifiedModelCatalog Verify(byte[] data, string publicKeyPem, string version, DateTimeOffset now,
+        bool downloading)
+    {
+        if (data.Length is > MaximumBytes or 0) throw new InvalidDataException("MODEL_CATALOG_INVALID");
+        var payload = RenteVik.Configurator.Updates.UpdateTrust.OpenEnvelope(data, publicKeyPem, "MODEL_CATALOG_SIGNATURE_INVALID");
+        return new(Validate(payload, version, now, downloading), data);
+    }
     public static void RequireSuccessor(VerifiedModelCatalog? previous, VerifiedModelCatalog next)
     {
         if (previous is null) return;

@@ -13,9 +13,9 @@ internal static class ProductSearchPolicy
         string config, JsonArray models, DeploymentPlan plan, SearchMode mode)
     {
         if (!Enum.IsDefined(mode)) throw new InvalidDataException("SEARCH_MODE_INVALID");
-        // Native search needs all four: Native mode requested, no adapter host, the Responses
+        // Native search needs all four: NativeForGpt mode requested, no adapter host, the Responses
         // protocol and a model id starting with "gpt-".
-        bool native = mode is SearchMode.Native && !plan.NeedsAdapterHost &&
+        bool native = mode is SearchMode.NativeForGpt && !plan.NeedsAdapterHost &&
             plan.Route.Protocol == WireProtocol.Responses &&
             plan.Profile.ModelId.StartsWith("gpt-", StringComparison.Ordinal);
         foreach (JsonObject model in models.OfType<JsonObject>())

@@ -75,13 +75,13 @@ public static class ProviderAliases
                         continue;
                     }
                     const string CanonicalAuthCommand = @"C:\Program Files\RenteVik Next\RenteVik.Next.Commands.exe";
-                    if (plan?.Profile is Profile owned)
+                    if (plan?.Profile is ModelProfile owned)
                     {
                         // Checks the plan's own id, then the stable id with the canonical command,
                         // then the stable id as rewritten to ProviderIdentity.Id.
                         AddIfOwned(plan.Profile.Id, plan);
-                        AddIfOwned(ConversationGeneration.StableProviderId, plan, CanonicalAuthCommand);
-                        AddIfOwned(ConversationGeneration.StableProviderId,
+                        AddIfOwned(ProviderIdentity.Id, plan, CanonicalAuthCommand);
+                        AddIfOwned(ProviderIdentity.Id,
                             plan with { Profile = owned with { Id = ProviderIdentity.Id } },
                             CanonicalAuthCommand);
                     }

@@ -48,7 +48,7 @@ public static class ProviderBindingMigration
             foreach (string[] part in ids.Chunk(100))
             {
                 receipts.Add(await operation.Apply(part, owned,
-                    new(LocalHttpRoute.ProviderAlias, "preserve", target), token, true));
+                    new(ProviderIdentity.Id, "preserve", target, null), token, true));
             }
             return [.. receipts];
         }

@@ -8,6 +8,9 @@ using RenteVik.Next.Adapters.Windows;
 
 namespace RenteVik.Configurator.Updates;
 
+/// <summary>One captured file: Existed separates a missing file from an empty one.</summary>
+public sealed record ConfigurationFile(bool Existed, byte[] Content);
+
 /// <summary>Saved copy of the configurator state and the Codex configuration, used to restore them after an update.</summary>
 public sealed record ConfigurationCheckpoint(string ConfiguratorRoot, string CodexHome, ConfigurationFile State, ConfigurationFile Config);
 

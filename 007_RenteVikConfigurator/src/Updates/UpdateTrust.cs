@@ -34,5 +34,12 @@ public static class UpdateTrust {
     /// version both stop the update; the Windows check runs only after the release is known to be
     /// newer.
     /// </summary>
+    private sealed record Envelope(string Payload,string Signature);
+    /// <summary>
+    /// Opens a signed envelope {"payload":base64,"signature":base64}; the payload is returned only
+    /// when its ECDSA P-256 / SHA-256 signature verifies with the given public key, and every
+    /// malformed or unsigned envelope fails with the same code.
+    /// </summary>
+    internal static byte[] OpenEnvelope(byte[] envelope,string publicKeyPem,string code){byte[] payload,signature;try{var parsed=JsonSerializer.Deserialize<Envelope>(envelope,Json)??throw new InvalidDataException(code);payload=Convert.FromBase64String(parsed.Payload);signature=Convert.FromBase64String(parsed.Signature);}catch(Exception error) when(error is JsonException or FormatException or ArgumentNullException){throw new InvalidDataException(code);}using var key=System.Security.Cryptography.ECDsa.Create();key.ImportFromPem(publicKeyPem);if(!key.VerifyData(payload,signature,System.Security.Cryptography.HashAlgorithmName.SHA256))throw new InvalidDataException(code);return payload;}
     public static void RequireCompatible(UpdateRelease release,string currentVersion,int windowsBuild){if(ParseVersion(release.Version)<=ParseVersion(currentVersion))throw new InvalidOperationException("UPDATE_NOT_NEWER");if(windowsBuild<release.MinimumWindowsBuild)throw new InvalidOperationException("UPDATE_WINDOWS_UNSUPPORTED");}
 }
