@@ -206,9 +206,8 @@ public class AdaptersCodexTests
         Assert.Equal("CORE_NOT_FOUND", (await Assert.ThrowsAsync<InvalidOperationException>(() => new CoreCatalogReader(() => [], home).Read(CancellationToken.None))).Message);
     }
 
-    sealed class Workspace(string catalogs) : ICredentialReferences, IWorkspaceFiles
+    sealed class Workspace(string catalogs) : IWorkspaceFiles
     {
-        public CredentialPointer? Resolve(string reference) => reference.StartsWith("model/") ? Model with { Reference = reference } : null;
         public FileSnapshot Capture(string home) => File0("model = \"old\"\n");
         public string CatalogPath(string home, string generation) => Path.Combine(catalogs, generation, "catalog.json");
     }
@@ -218,14 +217,20 @@ public class AdaptersCodexTests
     {
         var home = Directory.CreateTempSubdirectory("preview-").FullName;
         var workspace = new Workspace(home);
-        var workflow = new ConfigurationWorkflow(new FirstWaveProfiles(), workspace, new CoreCatalogReader(() => [Core], Path.Combine(home, "inspection")),
+        var references = new RenteVik.Next.Adapters.Windows.CredentialReferences(Path.Combine(home, "credentials"));
+        var saved = references.SaveMany([new("model/gpt", "account", "group-a", "sk-preview-gpt-000000000000000", true), new("model/domestic", "account", "group-a", "sk-preview-domestic-0000000000", true)])["model/gpt"];
+        var workflow = new ConfigurationWorkflow(new FirstWaveProfiles(), references, new CoreCatalogReader(() => [Core], Path.Combine(home, "inspection")),
             workspace, Builder, null!);
         var preview = await workflow.Preview("gpt-5.6-sol", home, false, CancellationToken.None, summaryPrompt: SummaryPromptPreset.LongTaskV2);
         Assert.Equal((CoreVersion, CompactionPolicy.ClientSummary, "low"), (preview.Plan.CoreVersion, preview.Plan.Profile.Compaction, preview.Plan.Effort));
         var config = Toml.ToModel(Encoding.UTF8.GetString(preview.Change.NextConfig.AsSpan()));
         Assert.Equal(("gpt-5.6-sol", workspace.CatalogPath(home, preview.Plan.GenerationId).Replace('\\', '/')), (config["model"], config["model_catalog_json"]));
+        Assert.Equal((saved.Revision, "group-a"), (preview.Plan.Credential.Revision, preview.Plan.Credential.Group));
+        var auth = (TomlTable)((TomlTable)((TomlTable)config["model_providers"])["OpenAI"])["auth"];
+        Assert.Equal(["auth", saved.Vault, "model/gpt", saved.Revision], ((TomlArray)auth["args"]).Cast<string>());
         Assert.Equal(["catalog.json", "plan.json"], preview.Change.Files.Select(a => a.Name));
         Assert.Contains("长任务提示词", preview.Summary);
         Assert.Equal("ADAPTER_RUNTIME_REQUIRED", (await Assert.ThrowsAsync<InvalidOperationException>(() => workflow.Preview("deepseek-v4.1-flash", home, false, CancellationToken.None))).Message);
+        Assert.Equal("CREDENTIAL_REQUIRED", (await Assert.ThrowsAsync<InvalidOperationException>(() => workflow.Preview("grok-4.6", home, false, CancellationToken.None))).Message);
     }
 }
