@@ -9,10 +9,10 @@ namespace RenteVik.Next.Adapters.Windows;
 /// </summary>
 public static class ImageSkillRepair
 {
-    private static string UpdateRoot(string profile) => Path.Combine(profile, "AppData/Local/RenteVik/Codex/skill-update");
+    internal static string UpdateRoot(string profile) => Path.Combine(profile, "AppData/Local/RenteVik/Codex/skill-update");
     private static string BackupRoot(string profile, string id) => Path.Combine(profile, "AppData/Local/RenteVik/Codex/install-backups", "configurator-" + id);
     private static string PreparedRoot(string profile, string id) => Path.Combine(profile, ".tyi-" + id[..12]);
-    private static string[] Targets(string profile) => [
+    internal static string[] Targets(string profile) => [
         Path.Combine(profile, ".agents/skills/rentevik-image"),
         Path.Combine(profile, ".codex/skills/rentevik-image")];
     private static string Saved(string root, int index) => Path.Combine(root, index == 0 ? "agents-skill" : "codex-skill");
@@ -127,7 +127,7 @@ public static class ImageSkillRepair
             if (Directory.Exists(child)) RejectTreeLinks(child);
         }
     }
-    private static void AtomicWrite(string path, byte[] bytes)
+    internal static void AtomicWrite(string path, byte[] bytes)
     {
         // The temporary file sits beside the target so the final replace or move stays on the same
         // volume.
