@@ -12,13 +12,14 @@ namespace RenteVik.Tests;
 /// <summary>The stand-in gateway in stubs/image-gateway (built with the tests), started once for the class.</summary>
 public sealed class ImageGateway : IDisposable
 {
-    readonly Process process = Process.Start(new ProcessStartInfo(ImageSkillTests.Built(Path.Combine("stubs", "image-gateway"), "image-gateway")) { RedirectStandardOutput = true })!;
+    readonly Process process = Process.Start(new ProcessStartInfo(AdaptersCodexTests.Repo("stubs", "image-gateway", "bin",
+        typeof(ImageGateway).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration, "net10.0", "image-gateway")) { RedirectStandardOutput = true })!;
     public string ApiBase => apiBase ??= process.StandardOutput.ReadLine()!;
     string? apiBase;
     public void Dispose() { process.Kill(); process.Dispose(); }
 }
 
-/// <summary>Sets up the image skill from tests/data/image-skill into a profile folder made per test.</summary>
+/// <summary>Sets up the image skill from tests/RenteVik.Tests/data/image-skill into a profile folder made per test.</summary>
 public class ImageSkillTests(ImageGateway gateway) : IClassFixture<ImageGateway>
 {
     const string Key = "sk-image-skill-test-key-0000";
@@ -27,13 +28,10 @@ public class ImageSkillTests(ImageGateway gateway) : IClassFixture<ImageGateway>
     string Receipt => Path.Combine(profile, "AppData", "Local", "RenteVik", "Codex", "skill-update", "installed.json");
     string Installed(string folder) => File.ReadAllText(Path.Combine(profile, folder, "skills", "rentevik-image", "SKILL.md"));
 
-    internal static string Built(string project, string name) => AdaptersCodexTests.Repo(project, "bin",
-        typeof(ImageSkillTests).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration, "net10.0", name);
-
     /// <summary>A copy of the test skill at this version, its SKILL.md ending in the version, pointed at the stand-in gateway.</summary>
     string Skill(string version)
     {
-        var data = AdaptersCodexTests.Repo("tests", "data", "image-skill");
+        var data = AdaptersCodexTests.Repo("tests", "RenteVik.Tests", "data", "image-skill");
         var skill = Directory.CreateTempSubdirectory("image-skill-").FullName;
         foreach (var file in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
         {
@@ -48,23 +46,10 @@ public class ImageSkillTests(ImageGateway gateway) : IClassFixture<ImageGateway>
 
     ImageSkillSupport Support(string version) => new(Skill(version), profile, Credential);
 
-    static async Task<(int Code, string Output, string Error)> Command(string key, params string[] args)
-    {
-        var start = new ProcessStartInfo(Built("009_part", "RenteVik.Next.Commands")) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in args) start.ArgumentList.Add(argument);
-        using var process = Process.Start(start)!;
-        await process.StandardInput.WriteLineAsync(key);
-        process.StandardInput.Close();
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = await process.StandardError.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        return (process.ExitCode, await output, error);
-    }
-
     [Fact]
-    public async Task Command_InstallsTheSkillWithItsProtectedKeyAndRefusesARejectedKey()
+    public void Command_InstallsTheSkillWithItsProtectedKeyAndRefusesARejectedKey()
     {
-        var (code, output, _) = await Command(Key, "install-image-skill-stdin", Skill("2.0.0"), profile, Credential);
+        var (code, output, _) = CommandsTests.Run(Key + "\n", "install-image-skill-stdin", Skill("2.0.0"), profile, Credential);
         Assert.Equal((0, "{\"status\":\"ready\",\"credentialVerified\":true,\"paidRequestMade\":false}"), (code, output.Trim()));
         Assert.Equal(Installed(".agents"), Installed(".codex"));
         var receipt = JsonNode.Parse(File.ReadAllText(Receipt))!;
@@ -74,9 +59,9 @@ public class ImageSkillTests(ImageGateway gateway) : IClassFixture<ImageGateway>
         Assert.Equal(Key, Encoding.UTF8.GetString(ProtectedData.Unprotect(stored, Encoding.UTF8.GetBytes("RenteVik.ImageSkill.Credential.v1"), DataProtectionScope.CurrentUser)));
 
         var other = Directory.CreateTempSubdirectory("image-profile-").FullName;
-        (code, output, var error) = await Command("sk-short", "install-image-skill-stdin", Skill("2.0.0"), other, Path.Combine(other, "key.credential"));
+        (code, output, var error) = CommandsTests.Run("sk-short\n", "install-image-skill-stdin", Skill("2.0.0"), other, Path.Combine(other, "key.credential"));
         Assert.Equal((1, ""), (code, output));
-        Assert.Equal(("IMAGE_SKILL_SETUP_FAILED", "IMAGE_SKILL_KEY_REJECTED"), (JsonNode.Parse(error)!["code"]!.GetValue<string>(), JsonNode.Parse(error)!["technicalCode"]!.GetValue<string>()));
+        Assert.Equal(("IMAGE_SKILL_SETUP_FAILED", "IMAGE_SKILL_KEY_REJECTED"), (JsonNode.Parse(error)!["code"]!.GetValue<string>(), CommandsTests.TechnicalCode(error)));
         Assert.Empty(Directory.EnumerateFileSystemEntries(other));
     }
 
