@@ -19,7 +19,7 @@ public class CommandsTests
         "RenteVik.Next.Commands" + (OperatingSystem.IsWindows() ? ".exe" : ""));
     const string Secret = "sk-command-secret-0000000000000";
 
-    static (int Code, string Out, string Error) Run(string? input, params string[] args) => RunWith(input, [], args);
+    internal static (int Code, string Out, string Error) Run(string? input, params string[] args) => RunWith(input, [], args);
 
     static (int Code, string Out, string Error) RunWith(string? input, Dictionary<string, string> environment, params string[] args)
     {
@@ -42,7 +42,7 @@ public class CommandsTests
         return vault;
     }
 
-    static string TechnicalCode(string error) => JsonNode.Parse(error)!["technicalCode"]!.GetValue<string>();
+    internal static string TechnicalCode(string error) => JsonNode.Parse(error)!["technicalCode"]!.GetValue<string>();
 
     [Fact]
     public void Version_PrintsTheAssemblyVersion()
