@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Tomlyn;
 using Tomlyn.Model;
 using RenteVik.Next.Adapters.Windows;
 using RenteVik.Next.Application;

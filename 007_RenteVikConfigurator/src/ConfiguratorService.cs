@@ -92,7 +92,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         }
         var cacheRoot = Path.Combine(root, "cache/codex");
         var outcome = await new InstallClient(appx,
-            new PackageCache(cacheRoot, http, [], CodexMsixVerifier.VerifyOfficial, sourceLoader: loadPackageSources), appx, guard, appx.Preflight).Execute(
+            new PackageCache(cacheRoot, http, [], CodexMsixVerifier.VerifyOfficial, loadSources: loadPackageSources), appx, guard, appx.Preflight).Execute(
             home, update || checkedVersion is not null, forwardedProgress, token);
         if (outcome.Code == "EXIT_REQUIRED_BEFORE_INSTALL") throw new InvalidOperationException("CLIENT_RUNNING");
         if (outcome.Code is not "ALREADY_INSTALLED" and not "INSTALLED_VERIFIED" and not "NO_NEWER_PACKAGE")
@@ -446,7 +446,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         {
             using var http = PackageSources.CreateHttpClient(false);
             var cache = new PackageCache(Path.Combine(root, "cache/codex"), http, [], CodexMsixVerifier.VerifyOfficial,
-                sourceLoader: new PackageSources(http).Load);
+                loadSources: new PackageSources(http).Load);
             var outcome = await new InstallClient(appx, cache, appx, guard, appx.Preflight).Execute(
                 home, false, forwardedProgress, token);
             if (outcome.Code is not "ALREADY_INSTALLED" and not "INSTALLED_VERIFIED" and not "NO_NEWER_PACKAGE")
@@ -493,10 +493,10 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         var reader = new CoreCatalogReader(() => [], Path.Combine(root, "core-inspection"),
             async cancellation => (IReadOnlyList<string>)[await relocated.Prepare(installed, cancellation)], null, "core_candidate");
         var updated = state with { };
-        updated.Core = await reader.Read(token);
+        updated = updated with { Core = await reader.Read(token) };
         // Installed.Version is the package version the Core catalog was read from, and
         // NeedsCoreRead compares against it.
-        updated.CorePackageVersion = installed.Version.ToString();
+        updated = updated with { CorePackageVersion = installed.Version.ToString() };
         state = updated;
         SaveState();
     }
@@ -528,7 +528,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         {
             await verifiedCredentials.Ensure(
                 model, token,
-                requireViable: model.Online is not null || !installed.Found ||
+                setup: model.Online is not null || !installed.Found ||
                     state.ActivePlan is null);
         }
         finally { SyncGptPermissions(); }
@@ -637,8 +637,8 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         var existing = AtomicDeploymentStore.Capture(home);
         // The effective effort considers the user's existing config, and an empty table is used
         // when no config exists.
-        plan.Effort = ProductConfiguration.EffectiveEffort(existing.Exists
-                ? Tomlyn.Toml.ToModel(System.Text.Encoding.UTF8.GetString(existing.Content.AsSpan())) : [], profile);
+        plan = plan with { Effort = ProductConfiguration.EffectiveEffort(existing.Exists
+                ? Tomlyn.Toml.ToModel(System.Text.Encoding.UTF8.GetString(existing.Content.AsSpan())) : [], profile) };
         var adapter = plan.NeedsAdapterHost ? adapters.Create(plan, gpt) : null;
         var generationDirectory = ManagedPaths.Generation(home, generation);
         var currentCatalog = Path.Combine(generationDirectory, "catalog.json");
@@ -909,7 +909,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         void RecordAttemptEvent(ClientLaunchEvent entry)
         {
             RecordLaunch(entry with { OperationId = operation }, client);
-            progress?.Report(new(3, entry.Code == "LAUNCH_REQUEST_ACCEPTED" ? "已请求打开，正在确认窗口…" : "正在打开 Codex…", IsIndeterminate: true));
+            progress?.Report(new(3, entry.Code == "LAUNCH_REQUEST_ACCEPTED" ? "已请求打开，正在确认窗口…" : "正在打开 Codex…", Fraction: null));
         }
         try
         {

@@ -30,16 +30,16 @@ public sealed class DemoService : IConfiguratorService
     public AdvancedOptions ReadOptions() => options;
     public Task<ClientCheck> CheckClient(CancellationToken token) => Task.FromResult(scenario switch
     {
-        "fresh" or "failure" => new ClientCheck(false, null, "26.1004.0.0", Official: true),
-        "update" => new ClientCheck(true, "26.930.0.0", "26.1004.0.0", Official: true),
-        _ => new ClientCheck(true, "26.1004.0.0", "26.1004.0.0", Official: true)
+        "fresh" or "failure" => new ClientCheck(false, null, "26.1004.0.0", Checked: true),
+        "update" => new ClientCheck(true, "26.930.0.0", "26.1004.0.0", Checked: true),
+        _ => new ClientCheck(true, "26.1004.0.0", "26.1004.0.0", Checked: true)
     });
     public async Task PrepareClient(bool update, IProgress<ProductProgress> progress, CancellationToken token)
     {
         for (var index = 1; index <= 5; index++)
         {
             // Five steps of 180 MB each reach exactly the 900 MB total, at 20 percent per step.
-            progress.Report(new ProductProgress(0, "正在下载 Codex", index / 5d, CanCancel: true, BytesDone: 180L * 1_000_000 * index, BytesTotal: 900L * 1_000_000, BytesPerSecond: 9_000_000));
+            progress.Report(new ProductProgress(0, "正在下载 Codex", index / 5d, CanCancel: true, Bytes: 180L * 1_000_000 * index, Total: 900L * 1_000_000, BytesPerSecond: 9_000_000));
             await Task.Delay(400, token);
         }
 

@@ -47,7 +47,7 @@ public sealed class ProductCredentials
         {
             // Every key is checked before any directory is read, so one malformed key aborts the
             // call without network traffic or partial saves.
-            var issue = CredentialInput.Error("local-user", secret, allowDirectory: true);
+            var issue = CredentialInput.Error("local-user", secret, confirmed: true);
             if (issue is not null) throw new InvalidDataException(issue);
         }
         var directories = new Dictionary<string, string[]>();

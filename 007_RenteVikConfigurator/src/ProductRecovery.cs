@@ -39,7 +39,7 @@ public static partial class ProductRecovery
     private static partial Regex ProviderId();
 
     /// <summary>Finds the saved plan that matches the active configuration and its retained catalog.</summary>
-    public static (string Path, SavedPlan Plan)? FindActive(string plans, string home, TomlTable config)
+    public static (string File, SavedPlan Saved)? FindActive(string plans, string home, TomlTable config)
     {
         // Two provider forms resolve to a generation id: the literal "rentevik", whose id comes
         // from the catalog path, or "RenteVik-g-<32 hex>", whose id is embedded in the name.

@@ -158,7 +158,7 @@ internal static class Program
                     args.Contains("--configured") ? "configured" : "fresh")
                 : new ConfiguratorService();
             MainWindow window = new(service);
-            using System.Threading.RegisteredWaitHandle? launchWait =
+            System.Threading.RegisteredWaitHandle? launchWait =
                 launchRequest is null ? null : System.Threading.ThreadPool.RegisterWaitForSingleObject(
                     launchRequest, (_, _) => window.Dispatcher.BeginInvoke(
                         new Action(async () => await window.OpenFromShortcut())), null, -1, false);
