@@ -50,4 +50,27 @@ public sealed partial class CodexProcessGuard(string? ownedRuntimeRoot = null, F
             return ClientActivity.Unknown;
         }
     }
+
+    /// <summary>
+    /// True for a localization launcher of this configurator: RenteVik-Codex-Launcher.exe at the top
+    /// (bundled layout) or in the localization folder (development layout) of a completed
+    /// runtime-* folder under the owned runtime root. Any path error yields false.
+    /// </summary>
+    public bool IsOwnedLocalization(string path)
+    {
+        if (ownedRuntimeRoot is null || !Path.IsPathFullyQualified(path)) return false;
+        try
+        {
+            var root = Path.GetFullPath(ownedRuntimeRoot);
+            var full = Path.GetFullPath(path);
+            ManagedPaths.RejectLinks(full);
+            var parts = Path.GetRelativePath(root, full).Split(Path.DirectorySeparatorChar);
+            // A path outside the root starts with ".." or a drive, never with "runtime-".
+            return parts.Length is 2 or 3 && parts[0].StartsWith("runtime-", StringComparison.Ordinal)
+                && (parts.Length == 2 || parts[1].Equals("localization", StringComparison.OrdinalIgnoreCase))
+                && parts[^1].Equals("RenteVik-Codex-Launcher.exe", StringComparison.OrdinalIgnoreCase)
+                && File.Exists(full) && File.Exists(Path.Combine(root, parts[0], "complete.json"));
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException) { return false; }
+    }
 }

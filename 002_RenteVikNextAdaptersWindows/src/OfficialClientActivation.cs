@@ -96,6 +96,10 @@ public static partial class OfficialClientActivation
 
     public sealed record Target(string ApplicationId, string Executable);
 
+    /// <summary>The shell's activation manager (CLSID_ApplicationActivationManager).</summary>
+    [ComImport, Guid("45BA127D-10A8-46EA-8AB7-56EA9078943C")]
+    private class ApplicationActivationManager { }
+
     [ComImport, Guid("2E941141-7F97-4756-BA1D-9DECDE894A3D"),
      InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IApplicationActivationManager
