@@ -96,6 +96,9 @@ public class ClientManagementTests
         Assert.Equal("APPX_INSPECTION_TIMEOUT", (await Assert.ThrowsAsync<IOException>(() => silent.Inspect(default))).Message);
     }
 
+    /// <summary>The client is not running; the real guard would also see cores other tests start.</summary>
+    private sealed class Exited : IProcessGuard { public ClientActivity Inspect(string home) => ClientActivity.Absent; }
+
     [Fact]
     public async Task InstallClient_DeploysTheCachedPackageAndReadsItBack()
     {
@@ -105,7 +108,7 @@ public class ClientManagementTests
         var appx = new WindowsAppx(_ => Task.FromResult(deployed.Count == 0 ? "[]" : Query(folder)), path => { deployed.Add(path); return Task.FromResult(""); });
         using var http = new HttpClient();
         var cache = new PackageCache(Path.GetDirectoryName(package)!, http, [], CodexMsixVerifier.ReadIdentity);
-        var outcome = await new InstallClient(appx, cache, appx, new CodexProcessGuard()).Execute(Folder(), false, null, default);
+        var outcome = await new InstallClient(appx, cache, appx, new Exited()).Execute(Folder(), false, null, default);
         Assert.Equal(new InstallOutcome("INSTALLED_VERIFIED", Installed, true), outcome);
         Assert.Equal([package], deployed);
     }
