@@ -831,6 +831,24 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         try { new OperationJournal(Path.Combine(root, "operations")).Append(evidence); }
         catch (Exception journalError) when (journalError is IOException or UnauthorizedAccessException) { }
     }
+    /// <summary>
+    /// Every package inspection is kept with the other diagnostics; a journal that cannot be
+    /// written never fails the inspection itself.
+    /// </summary>
+    private void RecordInspection(DiagnosticEvent evidence)
+    {
+        events.Add(evidence);
+        try { new OperationJournal(Path.Combine(root, "operations")).Append(evidence); }
+        catch (Exception journalError) when (journalError is IOException or UnauthorizedAccessException) { }
+    }
+    /// <summary>
+    /// A direct launch needs no localization; otherwise the launcher in the given components
+    /// prepares the connection and reports its state.
+    /// </summary>
+    private async Task<LocalizationState?> PrepareLocalization(string components, bool withoutLocalization,
+        Action<OperationProgress> progress, CancellationToken token) => withoutLocalization ? null
+        : await new LocalizationSupport(components, Path.Combine(root, "localization-status"))
+            .Prepare(new ForwardProgress<OperationProgress>(progress), token);
     public void RecordFailure(Exception error)
     {
         var failure = Failures.Describe(error, "Configurator", "Operation");

@@ -1,0 +1,23 @@
+using System.Security.Principal;
+using RenteVik.Next.Adapters.Windows;
+
+namespace RenteVik.Configurator;
+
+/// <summary>
+/// The headless "--activate-client &lt;user SID&gt; &lt;PAC port or 0&gt;" form: an elevated
+/// configurator starts this copy as the desktop user, so the client is activated with that user's
+/// token, and the client's process id comes back as the exit code.
+/// </summary>
+internal static class ClientActivationBroker
+{
+    public static async Task<int> Run(string credential, int roots)
+    {
+        using var identity = WindowsIdentity.GetCurrent();
+        // Only the account the elevated copy named may activate; any other account is refused.
+        InstallerElevation.CheckAccount(credential, identity.User?.Value ?? "");
+        // The recovery form is read because recovery launches hand in packages whose health
+        // readback is incomplete.
+        var installed = await new WindowsAppx().InspectForRecovery(CancellationToken.None);
+        return OfficialClientActivation.Activate(installed, roots == 0 ? null : $"http://127.0.0.1:{roots}/proxy.pac");
+    }
+}
