@@ -29,11 +29,6 @@ public static class UpdateTrust {
     /// info, query or fragment, and a path under "/codex-configurator/".
     /// </summary>
     public static void RequireDownloadUri(Uri uri){if(!uri.IsAbsoluteUri||uri.Scheme!=Uri.UriSchemeHttps||uri.Host!=DownloadHost||!uri.IsDefaultPort||uri.UserInfo.Length!=0||uri.Query.Length!=0||uri.Fragment.Length!=0||!uri.AbsolutePath.StartsWith("/codex-configurator/",StringComparison.Ordinal))throw new InvalidDataException("UPDATE_URL_INVALID");}
-    /// <summary>
-    /// Both versions pass the same three-part parse, so an equal version or a malformed current
-    /// version both stop the update; the Windows check runs only after the release is known to be
-    /// newer.
-    /// </summary>
     private sealed record Envelope(string Payload,string Signature);
     /// <summary>
     /// Opens a signed envelope {"payload":base64,"signature":base64}; the payload is returned only
@@ -41,5 +36,10 @@ public static class UpdateTrust {
     /// malformed or unsigned envelope fails with the same code.
     /// </summary>
     internal static byte[] OpenEnvelope(byte[] envelope,string publicKeyPem,string code){byte[] payload,signature;try{var parsed=JsonSerializer.Deserialize<Envelope>(envelope,Json)??throw new InvalidDataException(code);payload=Convert.FromBase64String(parsed.Payload);signature=Convert.FromBase64String(parsed.Signature);}catch(Exception error) when(error is JsonException or FormatException or ArgumentNullException){throw new InvalidDataException(code);}using var key=System.Security.Cryptography.ECDsa.Create();key.ImportFromPem(publicKeyPem);if(!key.VerifyData(payload,signature,System.Security.Cryptography.HashAlgorithmName.SHA256))throw new InvalidDataException(code);return payload;}
+    /// <summary>
+    /// Both versions pass the same three-part parse, so an equal version or a malformed current
+    /// version both stop the update; the Windows check runs only after the release is known to be
+    /// newer.
+    /// </summary>
     public static void RequireCompatible(UpdateRelease release,string currentVersion,int windowsBuild){if(ParseVersion(release.Version)<=ParseVersion(currentVersion))throw new InvalidOperationException("UPDATE_NOT_NEWER");if(windowsBuild<release.MinimumWindowsBuild)throw new InvalidOperationException("UPDATE_WINDOWS_UNSUPPORTED");}
 }
