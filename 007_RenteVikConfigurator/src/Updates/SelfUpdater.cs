@@ -302,6 +302,16 @@ public static class UpdateFiles
 
     private static string ReadInstallValue(string marker, string key)
     {
+        // Without the Windows profile API the [Install] section is read line by line, the way that
+        // API reads it.
+        if (!OperatingSystem.IsWindows())
+        {
+            var section = false;
+            foreach (var line in File.ReadLines(marker).Select(static line => line.Trim()))
+                if (line.StartsWith('[')) section = line.Equals("[Install]", StringComparison.OrdinalIgnoreCase);
+                else if (section && line.Split('=', 2) is [var name, var value] && name.Trim().Equals(key, StringComparison.OrdinalIgnoreCase)) return value.Trim();
+            return "";
+        }
         var buffer = new System.Text.StringBuilder(16384);
         // The return value is ignored; a missing key yields an empty string, which then fails the
         // checks in ValidateMarker.

@@ -10,6 +10,8 @@ public sealed partial class UpdateWorkerWindow:Window
  /// block closing mid-update.
  /// </summary>
  private bool working=true;
+ /// <summary>Ends a finished path: the window may close again, and closes.</summary>
+ private void Clear(){ working=false;Close(); }
  public UpdateWorkerWindow(string task,bool recover,bool rollback=false)
  {
   Title="正在更新配置器 · elrinia";Width=460;Height=230;ResizeMode=ResizeMode.NoResize;WindowStartupLocation=WindowStartupLocation.CenterScreen;Background=new SolidColorBrush(Color.FromRgb(255,253,248));
