@@ -243,7 +243,8 @@ public sealed class UpdateWorker
             await WaitForParent(job);
             progress.Report("正在恢复更新前的版本…");
             var backup = UpdateFiles.Child(task, "backup");
-            UpdateTransaction.Restore(backup, UpdateFiles.Read<UpdateBackup>(UpdateFiles.Child(backup, "backup.json")));
+            // Copies run off the window's thread, so the progress text stays current.
+            await Task.Run(() => UpdateTransaction.Restore(backup, UpdateFiles.Read<UpdateBackup>(UpdateFiles.Child(backup, "backup.json"))));
             progress.Report("正在恢复更新前的设置…");
             await UpdateProviderBindings.Restore(UpdateFiles.Child(task, "configuration-before.json"),
                 UpdateConfigurationCheckpoint.ProductRoot, UpdateConfigurationCheckpoint.CodexHome, RequireClientExited);
@@ -305,7 +306,7 @@ public static class Planner
             UpdateTransaction.ValidateBackup(backup, receipt);
             UpdateWorker.WriteJob(task, job with { Phase = "installing" });
             progress.Report("正在恢复上一版…");
-            UpdateTransaction.Restore(backup, receipt);
+            await Task.Run(() => UpdateTransaction.Restore(backup, receipt));
             progress.Report("正在恢复升级前的模型设置…");
             await UpdateProviderBindings.Restore(UpdateFiles.Child(source, "configuration-before.json"),
                 UpdateConfigurationCheckpoint.ProductRoot, UpdateConfigurationCheckpoint.CodexHome, UpdateWorker.RequireClientExited);
