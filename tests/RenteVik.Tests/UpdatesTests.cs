@@ -229,17 +229,24 @@ public sealed class UpdateWorkerTests : IDisposable
         Assert.Null(UpdateWorker.RollbackTask());
     }
 
-    [Fact]
-    public async Task Rollback_RestoresThePreviousVersionAndItsConfiguration_Once()
+    /// <summary>A completed update from 0.9.0 to the running version, and the rollback job StartRollback makes for it.</summary>
+    private (string Update, string Rollback) Updated(string? capturedHome = null)
     {
         UpdatesTests.Install(installation, "0.9.0");
         Configure("before-update");
         var update = Job("completed", "0.9.0", UpdateTrust.CurrentVersion);
+        if (capturedHome is not null)
+            UpdateConfigurationCheckpoint.Capture(Path.Combine(update, "configuration-before.json"), UpdateConfigurationCheckpoint.ProductRoot, capturedHome);
         UpdatesTests.Install(installation, UpdateTrust.CurrentVersion);
         Configure("after-update");
         Assert.Equal(update, UpdateWorker.RollbackTask());
+        return (update, Job("prepared", UpdateTrust.CurrentVersion, "0.9.0", "rollback", update));
+    }
 
-        var rollback = Job("prepared", UpdateTrust.CurrentVersion, "0.9.0", "rollback", update);
+    [Fact]
+    public async Task Rollback_RestoresThePreviousVersionAndItsConfiguration_Once()
+    {
+        var (update, rollback) = Updated();
         await Planner.RollbackAsync(progress);
         Assert.Equal("0.9.0", UpdateFiles.ValidateInstallation(installation));
         Assert.Contains("\"before-update\"", File.ReadAllText(Config));
@@ -251,15 +258,8 @@ public sealed class UpdateWorkerTests : IDisposable
     [Fact]
     public async Task Rollback_ThatFailsAfterFilesChanged_PutsBackWhatRanBeforeIt()
     {
-        UpdatesTests.Install(installation, "0.9.0");
-        Configure("before-update");
-        var update = Job("completed", "0.9.0", UpdateTrust.CurrentVersion);
         // The update's configuration was captured for another CODEX_HOME, so restoring it stops.
-        UpdateConfigurationCheckpoint.Capture(Path.Combine(update, "configuration-before.json"), UpdateConfigurationCheckpoint.ProductRoot, AdaptersWindowsTests.Folder());
-        UpdatesTests.Install(installation, UpdateTrust.CurrentVersion);
-        Configure("after-update");
-
-        var rollback = Job("prepared", UpdateTrust.CurrentVersion, "0.9.0", "rollback", update);
+        var (update, rollback) = Updated(AdaptersWindowsTests.Folder());
         Assert.Equal("UPDATE_MANUAL_ROLLBACK_FAILED", (await Assert.ThrowsAsync<IOException>(() => Planner.RollbackAsync(progress))).Message);
         Assert.Equal(UpdateTrust.CurrentVersion, UpdateFiles.ValidateInstallation(installation));
         Assert.Contains("\"after-update\"", File.ReadAllText(Config));
