@@ -37,6 +37,12 @@ public static class UpdateTrust {
     /// </summary>
     internal static byte[] OpenEnvelope(byte[] envelope,string publicKeyPem,string code){byte[] payload,signature;try{var parsed=JsonSerializer.Deserialize<Envelope>(envelope,Json)??throw new InvalidDataException(code);payload=Convert.FromBase64String(parsed.Payload);signature=Convert.FromBase64String(parsed.Signature);}catch(Exception error) when(error is JsonException or FormatException or ArgumentNullException){throw new InvalidDataException(code);}using var key=System.Security.Cryptography.ECDsa.Create();key.ImportFromPem(publicKeyPem);if(!key.VerifyData(payload,signature,System.Security.Cryptography.HashAlgorithmName.SHA256))throw new InvalidDataException(code);return payload;}
     /// <summary>
+    /// Opens the signed feed envelope and accepts only a release for this product, channel, platform
+    /// and updater protocol, with a three-part version, an allowed download address, a package size
+    /// within the limit and a SHA-256 digest in hex; anything else fails as UPDATE_MANIFEST_INVALID.
+    /// </summary>
+    public static SignedUpdate Verify(byte[] envelope,string publicKeyPem){if(envelope.Length is 0 or >MaximumManifestBytes)throw new InvalidDataException("UPDATE_MANIFEST_INVALID");var payload=OpenEnvelope(envelope,publicKeyPem,"UPDATE_SIGNATURE_INVALID");UpdateRelease? release;try{release=JsonSerializer.Deserialize<UpdateRelease>(payload,Json);}catch(JsonException){throw new InvalidDataException("UPDATE_MANIFEST_INVALID");}if(release is null||release.SchemaVersion!=1||release.Product!=Product||release.Channel!="stable"||release.Platform!="windows-x64"||release.UpdaterProtocol!=1||release.Bytes is <1 or >MaximumPackageBytes||release.Sha256 is null||!Regex.IsMatch(release.Sha256,"^[0-9a-fA-F]{64}$")||release.Notes is null||release.PublishedAt==default)throw new InvalidDataException("UPDATE_MANIFEST_INVALID");ParseVersion(release.Version);RequireDownloadUri(Uri.TryCreate(release.Url,UriKind.Absolute,out var uri)?uri:throw new InvalidDataException("UPDATE_URL_INVALID"));return new(release,envelope);}
+    /// <summary>
     /// Both versions pass the same three-part parse, so an equal version or a malformed current
     /// version both stop the update; the Windows check runs only after the release is known to be
     /// newer.
