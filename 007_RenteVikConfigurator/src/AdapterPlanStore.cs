@@ -35,6 +35,24 @@ public static class TomlContract
 
     internal static T? Read<T>(TomlTable table) => Node(table).Deserialize<T>();
 
+    /// <summary>
+    /// Plan documents are the JSON the product writes; they are read into the table model a TOML
+    /// document gives, so one set of ownership rules reads them. JSON nulls have no TOML form and
+    /// are left out.
+    /// </summary>
+    public static TomlTable Document(string path) =>
+        Model(JsonNode.Parse(File.ReadAllBytes(path))) as TomlTable ?? throw new InvalidDataException("PLAN_DOCUMENT_INVALID");
+
+    private static object Model(JsonNode? node) => node switch
+    {
+        JsonObject table => table.Where(p => p.Value is not null).Aggregate(new TomlTable(), (t, p) => { t[p.Key] = Model(p.Value); return t; }),
+        JsonArray array => array.Aggregate(new TomlArray(), (a, item) => { a.Add(Model(item)); return a; }),
+        JsonValue value when value.GetValueKind() == JsonValueKind.String => value.GetValue<string>(),
+        JsonValue value when value.GetValueKind() == JsonValueKind.Number => value.TryGetValue<long>(out var whole) ? whole : value.GetValue<double>(),
+        JsonValue value when value.GetValueKind() is JsonValueKind.True or JsonValueKind.False => value.GetValue<bool>(),
+        _ => throw new InvalidDataException("PLAN_DOCUMENT_INVALID"),
+    };
+
     private static JsonNode? Node(object? value) => value switch
     {
         TomlTable table => new JsonObject(table.Select(p => KeyValuePair.Create(p.Key, Node(p.Value)))),

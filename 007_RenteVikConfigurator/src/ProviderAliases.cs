@@ -55,7 +55,7 @@ public static class ProviderAliases
                     ManagedPaths.RejectLinks(directory);
                     string document = Path.Combine(directory, "plan.json");
                     AdapterPlanStore.Verify(document);
-                    object? root = Toml.ToModel(File.ReadAllText(document));
+                    object? root = TomlContract.Document(document);
                     DeploymentPlan plan = TomlContract.DecisionPlan(envelope
                         ? ((TomlTable)root).GetValueOrDefault("plan") as TomlTable ?? throw new InvalidDataException()
                         : (TomlTable)root);

@@ -115,24 +115,12 @@ public class ConfiguratorPlanTests : IDisposable
     /// </summary>
     static void Record(string folder, DeploymentPlan plan, AdapterRuntimeBinding? binding = null, bool reference = false)
     {
-        var document = (TomlTable)TomlValue(JsonSerializer.SerializeToNode(plan)!);
-        if (binding is not null) document = new() { ["plan"] = document, ["binding"] = TomlValue(JsonSerializer.SerializeToNode(binding)!) };
+        var document = JsonSerializer.SerializeToNode(plan)!.AsObject();
+        if (binding is not null) document = new() { ["plan"] = document, ["binding"] = JsonSerializer.SerializeToNode(binding) };
         if (reference) document["$id"] = "1";
         Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "plan.json"), Toml.FromModel(document));
+        File.WriteAllText(Path.Combine(folder, "plan.json"), document.ToJsonString());
     }
-
-    static object TomlValue(JsonNode node) => node switch
-    {
-        JsonObject table => table.Where(p => p.Value is not null).Aggregate(new TomlTable(), (t, p) => { t[p.Key] = TomlValue(p.Value!); return t; }),
-        JsonArray array => array.Aggregate(new TomlArray(), (a, item) => { a.Add(TomlValue(item!)); return a; }),
-        _ => node.GetValueKind() switch
-        {
-            JsonValueKind.String => node.GetValue<string>(),
-            JsonValueKind.Number => node.GetValue<long>(),
-            _ => node.GetValue<bool>(),
-        },
-    };
 
     static string Provider(string id, string url = "http://127.0.0.1:4101/v1", string command = Commands,
         string reference = "model/local", string revision = "rev-1", string extra = "") => $"""
