@@ -31,7 +31,9 @@ try
     // code 1, not on the first call.
     credential();
     using HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(120) };
-    RemoteSearchClient remote = new(http, new Uri("https://service.example/search/mcp"), credential);
+    // RENTEVIK_SEARCH_ENDPOINT replaces the search service address, e.g. with the stand-in in
+    // stubs/search-service; unset, the service address stays.
+    RemoteSearchClient remote = new(http, new Uri(Environment.GetEnvironmentVariable("RENTEVIK_SEARCH_ENDPOINT") ?? "https://service.example/search/mcp"), credential);
     ConcurrentDictionary<string, CancellationTokenSource> pending = new();
     SemaphoreSlim writes = new(1), slots = new(2);
     async Task Send(object value) { await writes.WaitAsync(); try { Console.WriteLine(JsonSerializer.Serialize(value)); } finally { writes.Release(); } }

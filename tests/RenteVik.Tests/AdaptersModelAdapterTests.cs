@@ -10,7 +10,7 @@ namespace RenteVik.Tests;
 /// <summary>Runs the adapter host against the stand-in adapter in stubs/model-adapter (built with the tests).</summary>
 public class AdaptersModelAdapterTests
 {
-    static readonly string Adapter = AdaptersCodexTests.Repo("stubs", "model-adapter", "bin",
+    internal static readonly string Adapter = AdaptersCodexTests.Repo("stubs", "model-adapter", "bin",
         typeof(AdaptersModelAdapterTests).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration, "net10.0", "rentevik-model-adapter");
     const string Upstream = "sk-upstream-secret-for-the-tests";
     readonly string directory = Directory.CreateTempSubdirectory("adapters-").FullName;

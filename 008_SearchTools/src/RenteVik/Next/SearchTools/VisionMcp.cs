@@ -42,7 +42,7 @@ public static class VisionMcp
                     object result = request.GetProperty("method").GetString() switch
                     {
                         "initialize" => new { protocolVersion = "2024-11-05", capabilities = new { tools = new { } }, serverInfo = new { name = "rentevik-auxiliary-vision", version = "1.0.0" } },
-                        "ping" => new { }, "tools/list" => Tools(), "tools/call" => await Call(http, request.GetProperty("params"), cancellation.Token), _ => throw new IOException("VISION_UNKNOWN_METHOD")
+                        "ping" => new { }, "tools/list" => new { tools = Tools() }, "tools/call" => await Call(http, request.GetProperty("params"), cancellation.Token), _ => throw new IOException("VISION_UNKNOWN_METHOD")
                     };
                     await Write(new { jsonrpc = "2.0", id, result });
                 }
