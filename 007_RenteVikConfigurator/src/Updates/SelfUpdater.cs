@@ -8,6 +8,9 @@ using RenteVik.Next.Adapters.Windows;
 
 namespace RenteVik.Configurator.Updates;
 
+/// <summary>One captured file: Existed separates a missing file from an empty one.</summary>
+public sealed record ConfigurationFile(bool Existed, byte[] Content);
+
 /// <summary>Saved copy of the configurator state and the Codex configuration, used to restore them after an update.</summary>
 public sealed record ConfigurationCheckpoint(string ConfiguratorRoot, string CodexHome, ConfigurationFile State, ConfigurationFile Config);
 
@@ -299,6 +302,16 @@ public static class UpdateFiles
 
     private static string ReadInstallValue(string marker, string key)
     {
+        // Without the Windows profile API the [Install] section is read line by line, the way that
+        // API reads it.
+        if (!OperatingSystem.IsWindows())
+        {
+            var section = false;
+            foreach (var line in File.ReadLines(marker).Select(static line => line.Trim()))
+                if (line.StartsWith('[')) section = line.Equals("[Install]", StringComparison.OrdinalIgnoreCase);
+                else if (section && line.Split('=', 2) is [var name, var value] && name.Trim().Equals(key, StringComparison.OrdinalIgnoreCase)) return value.Trim();
+            return "";
+        }
         var buffer = new System.Text.StringBuilder(16384);
         // The return value is ignored; a missing key yields an empty string, which then fails the
         // checks in ValidateMarker.
