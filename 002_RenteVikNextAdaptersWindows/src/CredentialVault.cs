@@ -102,13 +102,7 @@ public sealed class CredentialReferences(string directory) : ICredentialReferenc
         var index = Read();
         foreach (var (reference, pointer) in saved) index[reference] = pointer;
         // Written beside the index and swapped in, so readers see the old or the new index whole.
-        var temporary = Index + ".next-" + Guid.NewGuid().ToString("N");
-        using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-        {
-            JsonSerializer.Serialize(stream, index);
-            stream.Flush(true);
-        }
-        if (File.Exists(Index)) File.Replace(temporary, Index, null); else File.Move(temporary, Index);
+        ImageSkillRepair.AtomicWrite(Index, JsonSerializer.SerializeToUtf8Bytes(index));
         return saved;
     }
 
