@@ -53,8 +53,9 @@ public sealed partial class CodexProcessGuard(string? ownedRuntimeRoot = null, F
 
     /// <summary>
     /// True for a localization launcher of this configurator: RenteVik-Codex-Launcher.exe at the top
-    /// (bundled layout) or in the localization folder (development layout) of a completed
-    /// runtime-* folder under the owned runtime root. Any path error yields false.
+    /// (bundled layout), in the localization folder (development layout) or in the components folder
+    /// (the configurator's runtime layout) of a completed runtime-* folder under the owned runtime
+    /// root. Any path error yields false.
     /// </summary>
     public bool IsOwnedLocalization(string path)
     {
@@ -67,7 +68,8 @@ public sealed partial class CodexProcessGuard(string? ownedRuntimeRoot = null, F
             var parts = Path.GetRelativePath(root, full).Split(Path.DirectorySeparatorChar);
             // A path outside the root starts with ".." or a drive, never with "runtime-".
             return parts.Length is 2 or 3 && parts[0].StartsWith("runtime-", StringComparison.Ordinal)
-                && (parts.Length == 2 || parts[1].Equals("localization", StringComparison.OrdinalIgnoreCase))
+                && (parts.Length == 2 || parts[1].Equals("localization", StringComparison.OrdinalIgnoreCase)
+                    || parts[1].Equals("components", StringComparison.OrdinalIgnoreCase))
                 && parts[^1].Equals("RenteVik-Codex-Launcher.exe", StringComparison.OrdinalIgnoreCase)
                 && File.Exists(full) && File.Exists(Path.Combine(root, parts[0], "complete.json"));
         }

@@ -7,7 +7,7 @@ namespace RenteVik.Next.Application;
 /// like Running.
 /// </summary>
 public enum ClientActivity { Absent, Running, Unknown }
-public enum ClientLaunchState { Unknown, WindowReady, Exited, ObservationUnavailable, Canceled, Confirming, Failed }
+public enum ClientLaunchState { WindowReady, Unknown, Exited, ObservationUnavailable, Canceled, Confirming, Failed }
 public enum DeploymentStage { Staged, Ready, Activated, RolledBack }
 
 public interface IHomeLease { IDisposable Acquire(string home); }

@@ -161,11 +161,11 @@ public class ClientManagementTests
         File("runtime-1", "complete.json");
         var guard = new CodexProcessGuard(root);
         Assert.True(guard.IsOwnedLocalization(File("runtime-1", "RenteVik-Codex-Launcher.exe")));
-        Assert.True(guard.IsOwnedLocalization(File("runtime-1", "localization", "RenteVik-Codex-Launcher.exe")));
+        Assert.True(guard.IsOwnedLocalization(File("runtime-1", "components", "RenteVik-Codex-Launcher.exe")));
         Assert.False(guard.IsOwnedLocalization(File("runtime-2", "RenteVik-Codex-Launcher.exe")));
         Assert.False(guard.IsOwnedLocalization(File("runtime-1", "tools", "RenteVik-Codex-Launcher.exe")));
         Assert.False(guard.IsOwnedLocalization(File("runtime-1", "Other.exe")));
-        Assert.False(guard.IsOwnedLocalization(Path.Combine(root, "runtime-1", "localization", "missing", "RenteVik-Codex-Launcher.exe")));
+        Assert.False(guard.IsOwnedLocalization(Path.Combine(root, "runtime-1", "components", "missing", "RenteVik-Codex-Launcher.exe")));
         Directory.CreateSymbolicLink(Path.Combine(root, "runtime-3"), Path.Combine(root, "runtime-1"));
         Assert.False(guard.IsOwnedLocalization(Path.Combine(root, "runtime-3", "RenteVik-Codex-Launcher.exe")));
         Assert.False(new CodexProcessGuard(root + "-old").IsOwnedLocalization(Path.Combine(root, "runtime-1", "RenteVik-Codex-Launcher.exe")));

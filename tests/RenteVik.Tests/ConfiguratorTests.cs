@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using RenteVik.Configurator;
 using RenteVik.Configurator.Updates;
 using RenteVik.Next.Adapters.Codex;
+using RenteVik.Next.Application;
 using RenteVik.Next.Domain;
 using Tomlyn;
 using Tomlyn.Model;
@@ -263,5 +264,13 @@ public class ConfiguratorTests
         Assert.Equal("VISION_MODEL_UNSUPPORTED", Code(() => (defaults with { VisionModel = "gpt-5.5" }).Validate()));
         Assert.Equal("SEARCH_MODE_INVALID", Code(() => (defaults with { Search = (SearchMode)2 }).Validate()));
         Assert.Equal("SUMMARY_PRESET_INVALID", Code(() => (defaults with { Prompt = (SummaryPromptPreset)99 }).Validate()));
+    }
+
+    [Fact]
+    public async Task DemoLaunch_CountsAsTheConfirmedWindow()
+    {
+        var opened = await new DemoService("configured").Launch(new Progress<ProductProgress>(), CancellationToken.None);
+        Assert.False(opened.Pending);
+        Assert.Equal(ClientLaunchState.WindowReady, opened.State);
     }
 }
