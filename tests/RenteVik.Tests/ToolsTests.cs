@@ -24,7 +24,8 @@ public sealed class ToolsTests : IDisposable
             Record("compacted", new { message = "摘要：修复了 parser 缓冲区", replacement_history = new[] { new { type = "compaction", encrypted_content = "opaque" } } }),
             Message("user", "再检查一次 parser"));
         Write(Path.Combine(home, "archived_sessions", $"rollout-2025-09-01T09-00-00-{Archived}.jsonl"),
-            Record("session_meta", new { id = Archived }), Message("user", "旧任务"));
+            Record("session_meta", new { id = Archived }),
+            Message("user", "<environment_context>\n  <cwd>/work/demo</cwd>\n  <shell>bash</shell>\n</environment_context>"), Message("user", "旧任务"));
     }
 
     public void Dispose() => Directory.Delete(home, true);
@@ -126,7 +127,8 @@ public sealed class ToolsTests : IDisposable
     {
         ThreadStore store = new(home);
         Assert.Equal([(Active, false)], store.List().Select(e => (e.ThreadId, e.Archived)));
-        Assert.Equal([(Active, false), (Archived, true)], store.List(archived: true).Select(e => (e.ThreadId, e.Archived)).OrderBy(e => e.Archived));
+        Assert.Equal([(Active, "请修复 parser 的缓冲区问题", false), (Archived, "旧任务", true)],
+            store.List(archived: true).Select(e => (e.ThreadId, e.Title, e.Archived)).OrderBy(e => e.Archived));
     }
 
     [Fact]

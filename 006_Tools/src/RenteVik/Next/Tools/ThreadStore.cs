@@ -52,7 +52,8 @@ public sealed partial class ThreadStore
             // Files without a parseable session id in a session_meta record are skipped rather
             // than listed.
             if (!Guid.TryParse(records.Where(i => Text(i, "type") == "session_meta").Select(i => i.GetProperty("payload")).Select(p => Text(p, "id")).FirstOrDefault(), out Guid uuid)) continue;
-            string title = records.Select(ParseMessage).FirstOrDefault(m => m?.Role == "user")?.Text ?? "本机任务";
+            // The core's environment context block is recorded as a user message; it is not a title.
+            string title = records.Select(ParseMessage).FirstOrDefault(m => m?.Role == "user" && !m.Text.StartsWith("<environment_context>", StringComparison.Ordinal))?.Text ?? "本机任务";
             title = title.Replace('\r', ' ').Replace('\n', ' ');
             // Titles are flattened to one line and cut to 100 characters.
             items.Add(new Entry(uuid.ToString(), title[..Math.Min(title.Length, 100)], inArchive, File.GetLastWriteTimeUtc(file)));
