@@ -30,7 +30,7 @@ public sealed class ConfigArtifactBuilder : IConfigArtifactBuilder
 
     /// <summary>
     /// Parses first so malformed existing TOML is rejected rather than overwritten. Native search
-    /// disables the helper search server and vice versa.
+    /// disables an existing helper search server and vice versa.
     /// </summary>
     public static string ConfigureSearch(string config, bool native)
     {
@@ -38,7 +38,10 @@ public sealed class ConfigArtifactBuilder : IConfigArtifactBuilder
         if (document.HasErrors) throw new InvalidDataException("INVALID_EXISTING_TOML");
         CodexConfigPlanner.Set(document.KeyValues, "web_search", native ? "live" : "disabled");
         CodexConfigPlanner.Set(CodexConfigPlanner.Table(document, "features"), "standalone_web_search", false);
-        CodexConfigPlanner.Set(CodexConfigPlanner.Table(document, "mcp_servers.rentevik_next_search"), "enabled", !native);
+        // Only an existing search entry is switched; a new one without its command would be refused
+        // by the next Build.
+        if (Toml.ToModel(config).TryGetValue("mcp_servers", out var servers) && servers is TomlTable table && table.ContainsKey("rentevik_next_search"))
+            CodexConfigPlanner.Set(CodexConfigPlanner.Table(document, "mcp_servers.rentevik_next_search"), "enabled", !native);
         return document.ToString();
     }
 

@@ -236,7 +236,7 @@ public class ConfiguratorTests
     {
         static (object, object) Search(DeploymentPlan plan, SearchMode mode)
         {
-            var config = Toml.ToModel(ProductSearchPolicy.Apply("model = \"x\"\n", [], plan, mode));
+            var config = Toml.ToModel(ProductSearchPolicy.Apply("model = \"x\"\n[mcp_servers.rentevik_next_search]\ncommand = \"C:/rv/search.exe\"\n", [], plan, mode));
             return (config["web_search"], ((TomlTable)((TomlTable)config["mcp_servers"])["rentevik_next_search"])["enabled"]);
         }
         var gpt = AdaptersCodexTests.Plan("gpt-5.6-sol");
@@ -246,6 +246,8 @@ public class ConfiguratorTests
         Assert.Equal(("disabled", true), Search(gpt with { Route = AdaptersCodexTests.Plan("deepseek-v4.1-flash").Route }, SearchMode.NativeForGpt));
         Assert.Equal(("disabled", true), Search(AdaptersCodexTests.Plan("grok-4.6"), SearchMode.NativeForGpt));
         Assert.Equal("SEARCH_MODE_INVALID", Code(() => Search(gpt, (SearchMode)2)));
+        // A config without the search entry gains no entry that lacks its command.
+        Assert.False(Toml.ToModel(ProductSearchPolicy.Apply("model = \"x\"\n", [], gpt, SearchMode.NativeForGpt)).ContainsKey("mcp_servers"));
         // gpt- entries leave the lite Responses mode whatever the search; other entries are untouched.
         JsonArray models = [new JsonObject { ["slug"] = "gpt-5.5" }, new JsonObject { ["slug"] = "grok-4.6" }];
         ProductSearchPolicy.Apply("", models, AdaptersCodexTests.Plan("grok-4.6"), SearchMode.ZaldaraOnly);
