@@ -96,13 +96,15 @@ public sealed class AdapterRuntime
             if (health.Active != 0 || !await client.StopIfIdle(prior, cancellation, "0.1.1")) throw new IOException("ADAPTER_HAS_ACTIVE_REQUESTS");
             bool exited = false;
             // Polls up to 20 times, 100 ms apart (about two seconds), and counts the process as
-            // gone only when a status call is refused at the socket; any other failure keeps
-            // polling.
+            // gone only when a status call is refused at the socket; any other HTTP failure or
+            // timeout keeps polling.
             for (int retry = 0; retry < 20; retry++)
             {
                 await Task.Delay(100, cancellation);
                 try { await client.Status(prior, cancellation, "0.1.1"); }
                 catch (HttpRequestException http) when (http.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionRefused }) { exited = true; break; }
+                catch (HttpRequestException) { }
+                catch (TaskCanceledException) when (!cancellation.IsCancellationRequested) { }
             }
             if (!exited) throw new IOException("ADAPTER_STOP_NOT_CONFIRMED");
         }

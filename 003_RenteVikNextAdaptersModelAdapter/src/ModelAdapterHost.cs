@@ -112,7 +112,9 @@ public sealed class ModelAdapterHost(string executable, IAdapterCredentialPort c
                     {
                         // Only 256 characters of stderr are read. They are passed on only when
                         // they form a failure code; otherwise the result is "unavailable".
-                        string? error = await ReadBounded(process.StandardError, 256, deadline.Token);
+                        string? error;
+                        try { error = await ReadBounded(process.StandardError, 256, deadline.Token); }
+                        catch (IOException) { error = null; }
                         throw new OperationFailure(new FailureDetails("ADAPTER_BOOTSTRAP_FAILED", "ModelAdapter", "Bootstrap", "AdapterExit", "unavailable", null, Failures.IsCode(error) ? error : "unavailable", null, null, null, null), null);
                     }
                     using var ready = JsonDocument.Parse(line);

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Reflection;
+using System.Text.Json;
 using RenteVik.Next.Adapters.ModelAdapter;
 using RenteVik.Next.Application;
 using RenteVik.Next.Domain;
@@ -124,6 +125,32 @@ public class AdaptersModelAdapterTests
             Assert.True(await runtime.StopIfIdle(plan, binding, Adapter, CancellationToken.None));
         }
         finally { Cleanup(); }
+    }
+
+    [Fact]
+    public async Task Runtime_ReplacesABuildOnlyOnceTheOldAdapterRefusesConnections()
+    {
+        var runtime = Runtime();
+        var plan = Plan();
+        var binding = runtime.Create(plan, Pointer(plan));
+        // An idle adapter of another build that accepts the stop, then answers its status with 500.
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{binding.Port}/");
+        listener.Start();
+        var stopped = false;
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                stopped |= context.Request.Url!.AbsolutePath == "/shutdown";
+                context.Response.StatusCode = context.Request.Url.AbsolutePath == "/shutdown" ? 202 : stopped ? 500 : 200;
+                if (context.Response.StatusCode == 200)
+                    await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(new { generationId = plan.GenerationId, contractVersion = "1", engineVersion = "0.1.1", modelId = plan.Profile.ModelId, active = 0, outbound = 0, processId = 1, engineBuild = "old" }));
+                context.Response.Close();
+            }
+        });
+        Assert.Equal("ADAPTER_STOP_NOT_CONFIRMED", (await Assert.ThrowsAsync<IOException>(() => runtime.Ensure(plan, binding, Adapter, CancellationToken.None, ModelAdapterHost.RequiredBuild))).Message);
     }
 
     [Fact]
