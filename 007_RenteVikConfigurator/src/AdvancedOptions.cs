@@ -19,7 +19,7 @@ public sealed record AdvancedOptions(
     public AdvancedOptions Validate()
     {
         if (!Enum.IsDefined(Prompt)) throw new InvalidDataException("SUMMARY_PRESET_INVALID");
-        // A non-strict summary prompt is only allowed when client-side summary is enabled.
+        // A summary prompt other than Native is only allowed when client-side summary is enabled.
         if (!ClientSummary && Prompt != SummaryPromptPreset.Native)
             throw new InvalidDataException("SUMMARY_PROMPT_REQUIRES_CLIENT");
         if (!VisionModels.IsSupported(VisionModel)) throw new InvalidDataException("VISION_MODEL_UNSUPPORTED");

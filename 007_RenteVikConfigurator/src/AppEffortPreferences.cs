@@ -76,8 +76,10 @@ public static class AppEffortPreferences
         // Recheck immediately before the sole mutation. A running application may
         // persist its own preferences; replacing a later snapshot would erase
         // unrelated user settings, so conflicting state is left untouched.
-        assertExited();
-        if(File.Exists(destination)!=existed||existed&&File.ReadAllText(destination)!=before)throw new IOException("APP_PREFERENCES_CHANGED");
+        // A refused recheck removes the temporary file, so none is left beside the state file.
+        try{assertExited();
+        if(File.Exists(destination)!=existed||existed&&File.ReadAllText(destination)!=before)throw new IOException("APP_PREFERENCES_CHANGED");}
+        catch{File.Delete(temporary);throw;}
         if(existed)File.Replace(temporary,destination,null);
         else File.Move(temporary,destination);
         // Reading back and rerunning the merge must produce no change; otherwise the write did not

@@ -349,7 +349,11 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         // Both tasks start first, then are awaited together. Either failure is recorded, never
         // thrown, because this maintenance is optional.
         try { await Task.WhenAll(refresh, repair); }
-        catch (Exception error) { RecordFailure(new IOException("OPTIONAL_MAINTENANCE_FAILED", error)); }
+        catch (Exception error)
+        {
+            try { RecordFailure(new IOException("OPTIONAL_MAINTENANCE_FAILED", error)); }
+            catch (Exception journal) when (journal is IOException or UnauthorizedAccessException) { }
+        }
     }
     public async Task SaveKeys(string gpt, string auto,
         CancellationToken cancellation = default)

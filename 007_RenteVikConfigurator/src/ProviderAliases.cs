@@ -78,12 +78,12 @@ public static class ProviderAliases
                     if (plan?.Profile is ModelProfile owned)
                     {
                         // Checks the plan's own id, then the stable id with the canonical command,
-                        // then the stable id as rewritten to ProviderIdentity.Id.
+                        // then the stable id as rewritten to ProviderIdentity.Id, whose command the
+                        // caller decides like the plan's own id.
                         AddIfOwned(plan.Profile.Id, plan);
                         AddIfOwned(ProviderIdentity.Id, plan, CanonicalAuthCommand);
                         AddIfOwned(ProviderIdentity.Id,
-                            plan with { Profile = owned with { Id = ProviderIdentity.Id } },
-                            CanonicalAuthCommand);
+                            plan with { Profile = owned with { Id = ProviderIdentity.Id } });
                     }
 
                     void AddIfOwned(string id, DeploymentPlan plan, string? authCommand = null)

@@ -56,7 +56,9 @@ public static class ProviderBindingMigration
         {
             foreach (string receipt in receipts.AsEnumerable().Reverse())
             {
-                await operation.Restore(receipt, CancellationToken.None);
+                // A failed restore does not stop the others, and the original error is rethrown.
+                try { await operation.Restore(receipt, CancellationToken.None); }
+                catch { }
             }
             throw;
         }

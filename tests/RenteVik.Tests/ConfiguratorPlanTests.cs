@@ -143,6 +143,8 @@ public class ConfiguratorPlanTests : IDisposable
         var saved = Saved(1, "gemini-3.8-flash", port: 4101);
         Record(Path.Combine(Plans, "a"), saved.Plan, saved.Adapter);
         Assert.Equal(["rentevik"], Find(Provider("rentevik")));
+        // Under the configurator's own auth command the caller decides, as for the plan's own id.
+        Assert.Equal(["rentevik"], Find(Provider("rentevik", command: "/runtime/auth"), command => command == "/runtime/auth"));
     }
 
     [Fact]
