@@ -80,13 +80,14 @@ try
     while (await Console.In.ReadLineAsync() is { } line && line.Length <= 131_072)
     {
         JsonElement request; try { using JsonDocument parsed = JsonDocument.Parse(line); request = parsed.RootElement.Clone(); } catch { continue; }
+        if (request.ValueKind != JsonValueKind.Object) continue;
         // A cancel notification has no id. It only acts on a request id still present in pending;
         // an unknown id is ignored.
-        if (!request.TryGetProperty("id", out _) && request.TryGetProperty("method", out var method) && method.GetString() == "notifications/cancelled" && request.TryGetProperty("params", out var p) && p.TryGetProperty("requestId", out var id) && pending.TryGetValue(id.GetRawText(), out var source)) source.Cancel();
+        if (!request.TryGetProperty("id", out _) && request.TryGetProperty("method", out var method) && method.ValueKind == JsonValueKind.String && method.GetString() == "notifications/cancelled" && request.TryGetProperty("params", out var p) && p.ValueKind == JsonValueKind.Object && p.TryGetProperty("requestId", out var id) && pending.TryGetValue(id.GetRawText(), out var source)) VisionMcp.Cancel(source);
         else if (request.TryGetProperty("id", out _)) { tasks.RemoveAll(static t => t.IsCompleted); if (tasks.Count >= 16) break; tasks.Add(Handle(request)); }
     }
     // After input ends, every outstanding request is cancelled before waiting for all handlers.
-    foreach (CancellationTokenSource source in pending.Values) source.Cancel();
+    foreach (CancellationTokenSource source in pending.Values) VisionMcp.Cancel(source);
     await Task.WhenAll(tasks);
     return 0;
 }

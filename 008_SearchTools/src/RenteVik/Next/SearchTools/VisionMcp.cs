@@ -64,11 +64,12 @@ public static class VisionMcp
                 JsonElement message;
                 // Lines that are not valid JSON are dropped without a reply.
                 try { using JsonDocument doc = JsonDocument.Parse(line); message = doc.RootElement.Clone(); } catch (JsonException) { continue; }
+                if (message.ValueKind != JsonValueKind.Object) continue;
                 // A message without an id is a notification. Only a cancel for a pending id has
                 // any effect.
                 if (!message.TryGetProperty("id", out _))
                 {
-                    if (message.TryGetProperty("method", out JsonElement method) && method.GetString() == "notifications/cancelled" && message.TryGetProperty("params", out JsonElement p) && p.TryGetProperty("requestId", out JsonElement requestId) && pending.TryGetValue(requestId.GetRawText(), out CancellationTokenSource? token)) token.Cancel();
+                    if (message.TryGetProperty("method", out JsonElement method) && method.ValueKind == JsonValueKind.String && method.GetString() == "notifications/cancelled" && message.TryGetProperty("params", out JsonElement p) && p.ValueKind == JsonValueKind.Object && p.TryGetProperty("requestId", out JsonElement requestId) && pending.TryGetValue(requestId.GetRawText(), out CancellationTokenSource? token)) Cancel(token);
                     continue;
                 }
                 // When a 17th request arrives while 16 are unfinished, the read loop stops and the
@@ -78,10 +79,13 @@ public static class VisionMcp
                 tasks.Add(Handle(message));
             }
             // On shutdown every pending request is cancelled and awaited before exit code 0.
-            foreach (var token in pending.Values) token.Cancel(); await Task.WhenAll(tasks); return 0;
+            foreach (var token in pending.Values) Cancel(token); await Task.WhenAll(tasks); return 0;
         }
         catch { Console.Error.WriteLine("VISION_START_FAILED"); return 1; }
     }
+    // A handler may finish and dispose its source between the lookup and the cancel; that cancel
+    // has nothing left to stop.
+    internal static void Cancel(CancellationTokenSource source) { try { source.Cancel(); } catch (ObjectDisposedException) { } }
     static async Task<string?> ReadLine()
     {
         StringBuilder line = new(); char[] one = new char[1];
