@@ -53,7 +53,7 @@ public sealed class InstallClient(IInstalledClient inspector,
         // started during the download.
         if (_guard.Inspect(home) != ClientActivity.Absent)
             return new InstallOutcome("EXIT_REQUIRED_BEFORE_INSTALL",
-                installed.Version, true);
+                latestInstalled.Version, true);
         progress?.Report(new OperationProgress("WindowsDeployment", null, null, false));
         await _installer.Deploy(package, progress);
         progress?.Report(new OperationProgress("VerifyInstalled", null, null, false));
