@@ -18,11 +18,12 @@ static async Task<int> Run(string[] args) {
     while (await Console.In.ReadLineAsync() is { } line) {
         JsonElement? id = null;
         try {
-            if (line.Length > 131_072) throw new InvalidDataException("REQUEST_TOO_LARGE");
             using var doc = JsonDocument.Parse(line);
             var root = doc.RootElement;
             if (!root.TryGetProperty("id", out var currentId)) continue;
             id = currentId.Clone();
+            // Checked once the id is known, so an oversized request still gets its error reply.
+            if (line.Length > 131_072) throw new InvalidDataException("REQUEST_TOO_LARGE");
             var method = root.GetProperty("method").GetString();
             object result = method switch {
                 "initialize" => new { protocolVersion = "2024-11-05", capabilities = new { tools = new { } }, serverInfo = new { name = "rentevik-local-threads", version = "0.2.0" } },

@@ -167,9 +167,9 @@ public sealed class ToolsTests : IDisposable
             Call("list_threads", new { pad = new string('x', 131_072) }, 4),
             Call("delete_thread", new { }, 5),
             """{"jsonrpc":"2.0","id":6,"method":"ping"}""");
-        // The oversized line gets no answer, and the server keeps serving.
-        Assert.Equal([1, 2, 3, 5, 6], answers.Select(a => a.GetProperty("id").GetInt32()));
+        // The oversized line gets its error answer, and the server keeps serving.
+        Assert.Equal([1, 2, 3, 4, 5, 6], answers.Select(a => a.GetProperty("id").GetInt32()));
         string[] messages = answers.SkipLast(1).Select(a => a.GetProperty("error").GetProperty("message").GetString()!.Split('：')[0]).ToArray();
-        Assert.Equal(["INVALID_THREAD_ARGUMENT", "THREAD_NOT_ON_THIS_COMPUTER", "HISTORY_READ_FAILED", "UNKNOWN_TOOL"], messages);
+        Assert.Equal(["INVALID_THREAD_ARGUMENT", "THREAD_NOT_ON_THIS_COMPUTER", "HISTORY_READ_FAILED", "HISTORY_READ_FAILED", "UNKNOWN_TOOL"], messages);
     }
 }
