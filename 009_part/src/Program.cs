@@ -123,7 +123,7 @@ internal class Program
                 // For auth the secret is written with no newline, so stdout carries exactly the
                 // secret text.
                 if(args[0]=="auth") Console.Write(entry.Secret);
-                else Console.WriteLine(JsonSerializer.Serialize(new{reference=entry.Reference,revision=entry.Revision,account=entry.Account,group=entry.Group,secretIncluded=true}));
+                else Console.WriteLine(JsonSerializer.Serialize(new{reference=entry.Reference,revision=entry.Revision,account=entry.Account,group=entry.Group,secretIncluded=false}));
                 entry.Secret="";
                 return 0;
             }

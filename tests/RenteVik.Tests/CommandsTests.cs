@@ -71,7 +71,7 @@ public class CommandsTests
         var vault = Vault(AdaptersWindowsTests.Folder());
         var (code, output, _) = Run(null, "credential-status", vault, "product/gpt", "r1");
         Assert.Equal(0, code);
-        Assert.Equal("""{"reference":"product/gpt","revision":"r1","account":"local-user","group":"group-a","secretIncluded":true}""", output.Trim());
+        Assert.Equal("""{"reference":"product/gpt","revision":"r1","account":"local-user","group":"group-a","secretIncluded":false}""", output.Trim());
         var wrong = Run(null, "credential-status", vault, "product/gpt", "r2");
         Assert.Equal((1, "", "CREDENTIAL_REVISION_NOT_FOUND"), (wrong.Code, wrong.Out, TechnicalCode(wrong.Error)));
         Assert.Equal("CREDENTIAL_OPERATION_FAILED", JsonNode.Parse(wrong.Error)!["code"]!.GetValue<string>());
