@@ -138,7 +138,7 @@ public sealed class AtomicDeploymentStore(IDeploymentCheckpoint? checkpoint = nu
             // Restoring keeps the displaced new file in the generation folder under a unique name;
             // when there was no original, the new file is moved aside instead of deleted.
             if (j.OriginalExists) Activate(home, j.Original, true, Path.Combine(directory, "restored-from-" + Guid.NewGuid().ToString("N") + ".toml"));
-            else File.Move(Path.Combine(home, "config.toml"), Path.Combine(directory, "removed-new-config-" + Guid.NewGuid().ToString("N") + ".toml"));
+            else { var live = Path.Combine(ManagedPaths.Home(home), "config.toml"); ManagedPaths.RejectLinks(live); File.Move(live, Path.Combine(directory, "removed-new-config-" + Guid.NewGuid().ToString("N") + ".toml")); }
             SaveJournal(directory, j with { Stage = DeploymentStage.RolledBack });
             WriteReplace(Path.Combine(ManagedPaths.State(home), "active.json"), JsonSerializer.SerializeToUtf8Bytes(new { generation = (string?)null, rolledBackFrom = generation }));
             return new(false, "ORIGINAL_CONFIG_RESTORED");

@@ -26,6 +26,7 @@ public sealed class ClientWindowObserver(string executable) : IDisposable
     {
         // Reading Handle opens the process now, so exit status stays readable after the process
         // ends; a failure leaves nothing tracked.
+        activated?.Dispose();
         try { activated = Process.GetProcessById(pid); _ = activated.Handle; }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception)
         { activated = null; }

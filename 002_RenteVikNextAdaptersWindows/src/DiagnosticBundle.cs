@@ -75,7 +75,7 @@ public static class ManagedPaths
   /// Rejects relative paths and a drive root such as "C:\"; trailing separators are trimmed first
   /// so "C:\Data\" and "C:\Data" give the same result.
   /// </summary>
-  public static string Home(string home){if(!Path.IsPathFullyQualified(home))throw new InvalidDataException("ABSOLUTE_HOME_REQUIRED");string full=Path.TrimEndingDirectorySeparator(Path.GetFullPath(home));if(full==Path.GetPathRoot(full)?.TrimEnd(Path.DirectorySeparatorChar))throw new InvalidDataException("ROOT_HOME_FORBIDDEN");RejectLinks(full);if(File.Exists(full))throw new InvalidDataException("HOME_IS_FILE");return full;}
+  public static string Home(string home){if(!Path.IsPathFullyQualified(home))throw new InvalidDataException("ABSOLUTE_HOME_REQUIRED");string full=Path.TrimEndingDirectorySeparator(Path.GetFullPath(home));if(full==Path.GetPathRoot(full))throw new InvalidDataException("ROOT_HOME_FORBIDDEN");RejectLinks(full);if(File.Exists(full))throw new InvalidDataException("HOME_IS_FILE");return full;}
   /// <summary>
   /// Links are checked before creating the state folder and its ACL is replaced afterwards, so the
   /// folder is never created or restricted through a link.

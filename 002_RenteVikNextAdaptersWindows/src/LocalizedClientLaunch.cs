@@ -46,6 +46,9 @@ public sealed class LocalizationSupport
         while(timer.Elapsed<TimeSpan.FromSeconds(210))
         {
             cancellation.ThrowIfCancellationRequested();
+            // Exit is sampled before the read, so a final status written just before exit is still
+            // read below.
+            var exited=process.HasExited;
             // The status file may be absent, oversized or still being written; any of these leaves
             // code empty, which parses as starting.
             var code="";try{if(File.Exists(path)&&new FileInfo(path).Length<=1024)code=File.ReadAllText(path).Trim();}catch(IOException){}
@@ -57,9 +60,7 @@ public sealed class LocalizationSupport
             // polling.
             if(state.Retrying||Error(state.Code))return state;
             progress?.Report(new(state.Code,default,default,true));
-            // Exit is checked after parsing so a final status written just before exit still
-            // counts.
-            if(process.HasExited)return new("LOCALIZATION_EXITED_BEFORE_READY",false,false);
+            if(exited)return new("LOCALIZATION_EXITED_BEFORE_READY",false,false);
             await Task.Delay(250,cancellation);
         }
         return new("LOCALIZATION_WAIT_TIMEOUT",false,false);

@@ -11,7 +11,7 @@ public sealed class OperationJournal
     /// <summary>
     /// Stage and Code must each be 1 to 100 ASCII letters, digits or underscores.
     /// </summary>
-    private static bool Code(string text) => text.Length is > 0 and <= 100 && text.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
+    private static bool Code(string? text) => text?.Length is > 0 and <= 100 && text.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
     public void Append(DiagnosticEvent value)
     {
         if (!Code(value.Stage) || !Code(value.Code) || value.ElapsedMs is < 0) throw new InvalidDataException("INVALID_OPERATION_RECORD");

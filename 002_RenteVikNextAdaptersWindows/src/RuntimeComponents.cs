@@ -81,7 +81,9 @@ public sealed class RuntimeComponents
         // Reserve picked a unique name, so an existing folder means something else claimed it.
         // Copying into it would mix contents.
         if (Directory.Exists(staging)) throw new IOException("RUNTIME_STAGING_ALREADY_EXISTS");
-        Directory.CreateDirectory(staging);
+        // The reservation is dropped while copying, so a failed copy leaves the next Ensure a new
+        // name instead of its own partial folder.
+        Directory.CreateDirectory(staging); ready = null;
         foreach (var entry in entries)
         {
             var mirror = Path.Combine(staging, entry.Path); Directory.CreateDirectory(Path.GetDirectoryName(mirror)!);
@@ -96,7 +98,7 @@ public sealed class RuntimeComponents
         var manifestBytes = JsonSerializer.SerializeToUtf8Bytes(new Manifest(1, entries));
         using var manifest = new FileStream(Path.Combine(staging, "complete.json"), FileMode.CreateNew, FileAccess.Write, FileShare.None);
         manifest.Write(manifestBytes); manifest.Flush(true);
-        provisioned = true; return staging;
+        provisioned = true; return ready = staging;
     }
 
     /// <summary>

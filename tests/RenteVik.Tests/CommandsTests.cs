@@ -159,6 +159,8 @@ public class CommandsTests
         Assert.DoesNotContain("sk-", text);
         var refused = Run(null, "diagnose", "relative-home", Path.Combine(folder, "out"));
         Assert.Equal((1, "DIAGNOSTIC_EXPORT_FAILED"), (refused.Code, JsonNode.Parse(refused.Error)!["code"]!.GetValue<string>()));
+        // The drive root is no client home either.
+        Assert.Equal(1, Run(null, "diagnose", Path.GetPathRoot(folder)!, Path.Combine(folder, "out")).Code);
     }
 
     [Fact]
