@@ -143,8 +143,9 @@ public class AdaptersModelAdapterTests
             while (listener.IsListening)
             {
                 var context = await listener.GetContextAsync();
-                stopped |= context.Request.Url!.AbsolutePath == "/shutdown";
-                context.Response.StatusCode = context.Request.Url.AbsolutePath == "/shutdown" ? 202 : stopped ? 500 : 200;
+                var shutdown = context.Request.Url!.AbsolutePath == "/shutdown";
+                stopped |= shutdown;
+                context.Response.StatusCode = shutdown ? 202 : stopped ? 500 : 200;
                 if (context.Response.StatusCode == 200)
                     await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(new { generationId = plan.GenerationId, contractVersion = "1", engineVersion = "0.1.1", modelId = plan.Profile.ModelId, active = 0, outbound = 0, processId = 1, engineBuild = "old" }));
                 context.Response.Close();
