@@ -14,7 +14,7 @@ namespace RenteVik.Tests;
 /// <summary>Runs RenteVik.Next.Commands as built, the way its users start it (see README).</summary>
 public class CommandsTests
 {
-    static readonly string Program = AdaptersCodexTests.Repo("009_part", "bin",
+    static readonly string Program = AdaptersCodexTests.Repo("src", "RenteVik.Next.Commands", "bin",
         typeof(CommandsTests).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration, "net10.0",
         "RenteVik.Next.Commands" + (OperatingSystem.IsWindows() ? ".exe" : ""));
     const string Secret = "sk-command-secret-0000000000000";
