@@ -51,7 +51,7 @@ public static partial class ProfileValidator
             Add("MISSING_NAME", "必须提供模型与供应商的显示名称。");
         // The sum is taken in long so large ints cannot overflow; window 128000 with limit 100000
         // and reserve 28000 passes, and reserve 28001 fails.
-        if (p.ContextWindow <= 0 || p.AutoCompactLimit <= 0 || p.OutputReserve <= 0 || (long)p.AutoCompactLimit + (long)p.OutputReserve > p.ContextWindow)
+        if (p.ContextWindow <= 0 || p.AutoCompactLimit <= 0 || p.OutputReserve <= 0 || (long)p.AutoCompactLimit + p.OutputReserve > p.ContextWindow)
             Add("INVALID_CONTEXT_BUDGET", "上下文阈值与输出预留超过窗口或不是正数。");
         // A default (uninitialized) array is treated as empty so the checks below do not throw.
         var efforts = p.Efforts.IsDefault ? ImmutableArray<string>.Empty : p.Efforts;
