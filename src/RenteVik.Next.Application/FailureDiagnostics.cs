@@ -28,10 +28,10 @@ public static class Failures
         // An OperationFailure already carries its details; returning them keeps the code set where
         // it was thrown.
         if (error is OperationFailure failure) return failure.Details;
-        var exception = error.GetType().Name;
+        var exceptionType = error.GetType().Name;
         return new FailureDetails(
-            code ?? (IsCode(error.Message) ? error.Message : exception),
-            component, stage, exception, "0x" + error.HResult.ToString("X8"),
+            code ?? (IsCode(error.Message) ? error.Message : exceptionType),
+            component, stage, exceptionType, "0x" + error.HResult.ToString("X8"),
             SourceId: source);
     }
 }
