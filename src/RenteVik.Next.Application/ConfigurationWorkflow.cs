@@ -41,7 +41,7 @@ public sealed class ConfigurationWorkflow(
                 ?? throw new InvalidOperationException("TOOL_CREDENTIAL_REQUIRED");
         // Deduplicates by reference and revision, so one credential used for both model and tools
         // is bound once.
-        var credentialReferences = new[] { credential, toolCredential }
+        var credentialBindings = new[] { credential, toolCredential }
             .OfType<CredentialPointer>()
             .DistinctBy(c => (c.Reference, c.Revision))
             .Select(c => new CredentialBinding(c.Reference, c.Revision, c.Account,
@@ -77,7 +77,7 @@ public sealed class ConfigurationWorkflow(
             "run-" + Guid.NewGuid().ToString("N"), generation, home, core.Version,
             credential.Account, credential.Revision, profile, choice.Route,
             effort ?? choice.DefaultEffort, RunPurpose.LiveProbe,
-            credentialReferences, toolCredential?.Reference, toolCredential?.Revision));
+            credentialBindings, toolCredential?.Reference, toolCredential?.Revision));
         // Only the first issue code is raised.
         if (!planned.Success) throw new InvalidOperationException(planned.Issues[0].Code);
         var plan = planned.Plan!;
