@@ -51,7 +51,7 @@ public sealed class ProductModels
     public ProductModels()
     {
         // Each GPT entry copies the first tuned profile and only swaps in its own id and name.
-        var optimized = new FirstWaveProfiles().Models;
+        var optimized = new TunedProfiles().Models;
         foreach (var (id, name) in new[] {
             ("gpt-6-astra", "GPT-6-Astra"),
             ("gpt-6.1-sol", "GPT-6.1-Sol"),

@@ -49,7 +49,7 @@ public static class CatalogWriter
         entry["prefer_websockets"] = false; entry["supports_search_tool"] = false; entry["use_responses_lite"] = false;
         entry["visibility"] = "list";
         var catalog = new JsonArray(entry);
-        var profiles = new FirstWaveProfiles().Models;
+        var profiles = new TunedProfiles().Models;
         // Hidden entries are added only when the chosen model is itself a known profile; otherwise
         // the catalog holds one entry.
         if (profiles.Any(choice => choice.Id == model.ModelId))

@@ -27,7 +27,7 @@ public class AdaptersCodexTests
     internal static DeploymentPlan Plan(string model = "gpt-5.6-sol", CompactionPolicy compaction = CompactionPolicy.ClientSummary,
         SummaryPromptPreset? prompt = null, string core = "0.171.0", string credential = "model/gpt", string? tool = null, string generation = "g-1")
     {
-        var choice = new FirstWaveProfiles().Models.Single(m => m.Id == model);
+        var choice = new TunedProfiles().Models.Single(m => m.Id == model);
         var profile = PlanningTests.Profile(compaction) with { Id = model, ModelId = model, CredentialRef = credential, Efforts = choice.Efforts, SummaryPrompt = prompt };
         return new DeploymentPlan("run-1", generation, "/home/client", core, profile, choice.Route, "low", RunPurpose.LiveProbe,
             PlanningTests.Binding(credential), tool is null ? null! : PlanningTests.Binding(tool));
@@ -219,7 +219,7 @@ public class AdaptersCodexTests
         var workspace = new Workspace(home);
         var references = new RenteVik.Next.Adapters.Windows.CredentialReferences(Path.Combine(home, "credentials"));
         var saved = references.SaveMany([new("model/gpt", "account", "group-a", "sk-preview-gpt-000000000000000", true), new("model/domestic", "account", "group-a", "sk-preview-domestic-0000000000", true)])["model/gpt"];
-        var workflow = new ConfigurationWorkflow(new FirstWaveProfiles(), references, new CoreCatalogReader(() => [Core], Path.Combine(home, "inspection")),
+        var workflow = new ConfigurationWorkflow(new TunedProfiles(), references, new CoreCatalogReader(() => [Core], Path.Combine(home, "inspection")),
             workspace, Builder, null!);
         var preview = await workflow.Preview("gpt-5.6-sol", home, false, CancellationToken.None, summaryPrompt: SummaryPromptPreset.LongTaskV2);
         Assert.Equal((CoreVersion, CompactionPolicy.ClientSummary, "low"), (preview.Plan.CoreVersion, preview.Plan.Profile.Compaction, preview.Plan.Effort));

@@ -3,7 +3,7 @@ using RenteVik.Next.Domain;
 
 namespace RenteVik.Next.Application;
 
-public sealed class FirstWaveProfiles : IProfileLibrary
+public sealed class TunedProfiles : IProfileLibrary
 {
     public IReadOnlyList<ModelChoice> Models { get; } =
     [
