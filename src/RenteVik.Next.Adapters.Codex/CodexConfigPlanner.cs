@@ -19,10 +19,10 @@ public static class CodexConfigPlanner{
   throw new InvalidDataException("TOML_MERGE_CONFLICT");
  }
  public static string AliasProviderRoutes(string config,string current,IReadOnlyCollection<string> aliases){
-  var model=(TomlTable)Toml.ToModel(config)["model_providers"]; var source=(TomlTable)model[current]; var doc=Toml.Parse(config);
+  var providers=(TomlTable)Toml.ToModel(config)["model_providers"]; var source=(TomlTable)providers[current]; var doc=Toml.Parse(config);
   string[] fields={"name","base_url","wire_api","supports_websockets","requires_openai_auth","env_key","env_key_instructions","experimental_bearer_token","http_headers","env_http_headers","auth","capabilities"};
   foreach(var id in aliases.Distinct(StringComparer.Ordinal).Where(id=>id!=current)){
-   if(!model.ContainsKey(id))throw new InvalidDataException("PROVIDER_ALIAS_NOT_FOUND"); var target="model_providers."+JsonSerializer.Serialize(id); var t=Table(doc,target); Remove(t,fields);
+   if(!providers.ContainsKey(id))throw new InvalidDataException("PROVIDER_ALIAS_NOT_FOUND"); var target="model_providers."+JsonSerializer.Serialize(id); var targetTable=Table(doc,target); Remove(targetTable,fields);
    foreach(var field in fields){
     var key=Canonical(target+"."+field);
     // Drops every table header for this field and its subtables, such as [..auth] and [..auth.x],
@@ -30,7 +30,7 @@ public static class CodexConfigPlanner{
     for(var i=doc.Tables.ChildrenCount-1;i>=0;--i){var existing=Key(doc.Tables.GetChild(i).Name);if(existing==key||existing.StartsWith(key+'\u001F',StringComparison.Ordinal))doc.Tables.RemoveChildAt(i);}
     // Nested tables are rebuilt key by key under their own header. Arrays are turned into object
     // arrays so the JSON-based Set can serialize them.
-    if(source.TryGetValue(field,out var value)){if(value is TomlTable nested){foreach(var inner in nested){var nestedTable=Table(doc,target+"."+field);var innerValue=inner.Value is TomlArray array?array.ToArray():inner.Value;Set(nestedTable,inner.Key,innerValue);}}else Set(t,field,value);}
+    if(source.TryGetValue(field,out var value)){if(value is TomlTable nested){foreach(var inner in nested){var nestedTable=Table(doc,target+"."+field);var innerValue=inner.Value is TomlArray array?array.ToArray():inner.Value;Set(nestedTable,inner.Key,innerValue);}}else Set(targetTable,field,value);}
    }
   }
   var result=doc.ToString();if(Toml.Parse(result).HasErrors)throw new InvalidDataException("PROVIDER_ALIAS_MERGE_FAILED");return result;
