@@ -71,7 +71,7 @@ public static class CodexConfigPlanner{
   Set(pt,"base_url",route.AbsoluteUri.TrimEnd('/')); Set(pt,"wire_api","responses"); Set(pt,"supports_websockets",false);
   var auth=Table(doc,provider+".auth"); Set(auth,"command",authCommand.Replace('\\','/')); Set(auth,"args",authArgs); Set(auth,"timeout_ms",10000); Set(auth,"refresh_interval_ms",300000);
   Set(Table(doc,"desktop"),"localeOverride","zh-CN"); Set(Table(doc,"features"),"standalone_web_search",false);
-  var text=doc.ToString(); var reparsed=Toml.Parse(text); if(reparsed.HasErrors)throw new InvalidDataException("TOML_MERGE_CONFLICT");
+  var text=doc.ToString(); if(Toml.Parse(text).HasErrors)throw new InvalidDataException("TOML_MERGE_CONFLICT");
   return new ConfigArtifacts(text,CatalogWriter.Build(plan,bundledCatalog,policy));
  }
  private static void SetCompactionCapability(DocumentSyntax document,string providerKey,string providerId,string? policy){
