@@ -153,7 +153,7 @@ public sealed class PackageSources(HttpClient http)
     {
         // The accepted range is 524,288,000 to 3,221,225,472 bytes. Anything outside it cannot be
         // the package.
-        if (value is < 500L * 1024 * 1024 or > 3L * 1024 * 1024 * 1024) { throw new InvalidDataException("PACKAGE_METADATA_SIZE_INVALID"); }
+        if (value is < CodexMsixVerifier.MinimumPackageBytes or > CodexMsixVerifier.MaximumPackageBytes) { throw new InvalidDataException("PACKAGE_METADATA_SIZE_INVALID"); }
     }
 
     private static void ValidateDigest(string value)
