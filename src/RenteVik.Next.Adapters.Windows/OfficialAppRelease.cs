@@ -75,7 +75,7 @@ public sealed class OfficialAppRelease
                 (start is null
                     ? first != Math.Max(0, total - end) || last != total - 1
                     : first != start || last != end) ||
-                total is < 524288000 or > 3221225472 || (size is not null && size != total))
+                total is < CodexMsixVerifier.MinimumPackageBytes or > CodexMsixVerifier.MaximumPackageBytes || (size is not null && size != total))
                 throw new IOException("UPDATE_METADATA_UNAVAILABLE");
             var tag = response.Headers.ETag;
             // A weak tag only promises semantic equivalence, which cannot guarantee that byte
