@@ -27,7 +27,7 @@ public sealed class PackageCache : IVerifiedPackageCache
     private Func<IProgress<OperationProgress>?,CancellationToken,Task<IReadOnlyList<PackageSource>>>? loadSources;
     private PackageTransferLimits? limits;
 
-    public PackageCache(string directory, HttpClient http, IReadOnlyList<Uri> sources, Func<string, CodexPackageIdentity> verify, long minimum = 500L*1024*1024, long maximum = 3L*1024*1024*1024, Func<IProgress<OperationProgress>?,CancellationToken,Task<IReadOnlyList<PackageSource>>>? loadSources = null, PackageTransferLimits? limits = null)
+    public PackageCache(string directory, HttpClient http, IReadOnlyList<Uri> sources, Func<string, CodexPackageIdentity> verify, long minimum = CodexMsixVerifier.MinimumPackageBytes, long maximum = CodexMsixVerifier.MaximumPackageBytes, Func<IProgress<OperationProgress>?,CancellationToken,Task<IReadOnlyList<PackageSource>>>? loadSources = null, PackageTransferLimits? limits = null)
     {
         this.directory = directory;
         this.http = http;
