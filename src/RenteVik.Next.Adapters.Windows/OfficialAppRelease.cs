@@ -96,10 +96,10 @@ public sealed class OfficialAppRelease
         for (int i = end.Length - 22; i >= 0; i--)
             if (U32(end, i) == 101010256 && i + 22 + U16(end, i + 20) == end.Length) { eocd = i; break; }
         if (eocd < 0 || U16(end, eocd + 4) != 0 || U16(end, eocd + 6) != 0) throw new IOException("UPDATE_METADATA_INVALID");
-        long count = U32(end, eocd + 12), directoryAt = U32(end, eocd + 16);
+        long directorySize = U32(end, eocd + 12), directoryAt = U32(end, eocd + 16);
         // Either field at its 32-bit maximum means the real values live in the ZIP64 record, found
         // through the locator just before this record.
-        if (count == uint.MaxValue || directoryAt == uint.MaxValue)
+        if (directorySize == uint.MaxValue || directoryAt == uint.MaxValue)
         {
             // The locator must name disk 0 and a total of 1 disk; spanned archives are rejected
             // just like the disk checks above.
@@ -109,14 +109,14 @@ public sealed class OfficialAppRelease
             if (locatorOffset < 0 || locatorOffset > size - 56) throw new IOException("UPDATE_METADATA_INVALID");
             var locator = await fetch(locatorOffset, locatorOffset + 55);
             if (U32(locator, 0) != 101075792 || U32(locator, 16) != 0 || U32(locator, 20) != 0) throw new IOException("UPDATE_METADATA_INVALID");
-            count = U64(locator, 40);
+            directorySize = U64(locator, 40);
             directoryAt = U64(locator, 48);
         }
-        // Here count holds the central directory's size in bytes, not its entry count; the range
+        // directorySize is the central directory's size in bytes, not its entry count; the range
         // check keeps it, plus the 22-byte end record, inside the file before anything is fetched.
-        if (count is < 1 or > 4194304 || directoryAt < 0 || directoryAt > size - count - 22)
+        if (directorySize is < 1 or > 4194304 || directoryAt < 0 || directoryAt > size - directorySize - 22)
             throw new IOException("UPDATE_METADATA_INVALID");
-        var directory = await fetch(directoryAt, directoryAt + count - 1);
+        var directory = await fetch(directoryAt, directoryAt + directorySize - 1);
         (long offset, int compressed, int uncompressed, int method)? appx = null;
         for (int at = 0; at < directory.Length;)
         {
