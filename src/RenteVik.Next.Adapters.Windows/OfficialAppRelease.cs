@@ -128,7 +128,7 @@ public sealed class OfficialAppRelease
                 // A second manifest entry, or an encrypted one (flag bit 0), is rejected rather
                 // than guessing which copy to trust.
                 if (appx is not null || (U16(directory, at + 8) & 1) != 0) throw new IOException("UPDATE_METADATA_INVALID");
-                long csizeLong = U32(directory, at + 20), usizeLong = U32(directory, at + 24), localLong = U32(directory, at + 42);
+                long compressedSize = U32(directory, at + 20), uncompressedSize = U32(directory, at + 24), localOffset = U32(directory, at + 42);
                 // Walks the extra fields only; the trailing comment is excluded from the range.
                 for (int item = at + 46 + name, last = next - U16(directory, at + 32); item + 4 <= last;)
                 {
@@ -147,16 +147,16 @@ public sealed class OfficialAppRelease
                         // ZIP64 extended data lists only the fields that overflowed, in the fixed
                         // order uncompressed, compressed, local offset, so this order must be
                         // kept.
-                        if (usizeLong == uint.MaxValue) usizeLong = U64At();
-                        if (csizeLong == uint.MaxValue) csizeLong = U64At();
-                        if (localLong == uint.MaxValue) localLong = U64At();
+                        if (uncompressedSize == uint.MaxValue) uncompressedSize = U64At();
+                        if (compressedSize == uint.MaxValue) compressedSize = U64At();
+                        if (localOffset == uint.MaxValue) localOffset = U64At();
                     }
                     item = itemEnd;
                 }
-                if (localLong < 0 || localLong > size - 30) throw new IOException("UPDATE_METADATA_INVALID");
+                if (localOffset < 0 || localOffset > size - 30) throw new IOException("UPDATE_METADATA_INVALID");
                 // checked makes a size above int range throw OverflowException instead of
                 // wrapping.
-                appx = (localLong, checked((int)csizeLong), checked((int)usizeLong), U16(directory, at + 10));
+                appx = (localOffset, checked((int)compressedSize), checked((int)uncompressedSize), U16(directory, at + 10));
             }
             at = next;
         }
