@@ -121,16 +121,16 @@ public sealed class OfficialAppRelease
         for (int at = 0; at < directory.Length;)
         {
             if (at + 46 > directory.Length || U32(directory, at) != 33639248) throw new IOException("UPDATE_METADATA_INVALID");
-            int name = U16(directory, at + 28), next = at + 46 + name + U16(directory, at + 30) + U16(directory, at + 32);
+            int nameLength = U16(directory, at + 28), next = at + 46 + nameLength + U16(directory, at + 30) + U16(directory, at + 32);
             if (next > directory.Length) throw new IOException("UPDATE_METADATA_INVALID");
-            if (Encoding.UTF8.GetString(directory, at + 46, name) == "AppxManifest.xml")
+            if (Encoding.UTF8.GetString(directory, at + 46, nameLength) == "AppxManifest.xml")
             {
                 // A second manifest entry, or an encrypted one (flag bit 0), is rejected rather
                 // than guessing which copy to trust.
                 if (appx is not null || (U16(directory, at + 8) & 1) != 0) throw new IOException("UPDATE_METADATA_INVALID");
                 long compressedSize = U32(directory, at + 20), uncompressedSize = U32(directory, at + 24), localOffset = U32(directory, at + 42);
                 // Walks the extra fields only; the trailing comment is excluded from the range.
-                for (int item = at + 46 + name, last = next - U16(directory, at + 32); item + 4 <= last;)
+                for (int item = at + 46 + nameLength, last = next - U16(directory, at + 32); item + 4 <= last;)
                 {
                     int type = U16(directory, item), length = U16(directory, item + 2), itemEnd = item + 4 + length;
                     if (itemEnd > last) throw new IOException("UPDATE_METADATA_INVALID");
