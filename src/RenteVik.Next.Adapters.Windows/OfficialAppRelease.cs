@@ -168,9 +168,9 @@ public sealed class OfficialAppRelease
         if (U32(local, 0) != 67324752 || U16(local, 8) != appx.Value.method) throw new IOException("UPDATE_METADATA_INVALID");
         // The local header's own name and extra lengths can differ from the central directory's,
         // so the data offset is taken from the local header.
-        long data = appx.Value.offset + 30 + U16(local, 26) + U16(local, 28);
-        if (data + appx.Value.compressed > size) throw new IOException("UPDATE_METADATA_INVALID");
-        var compressed = await fetch(data, data + appx.Value.compressed - 1);
+        long dataAt = appx.Value.offset + 30 + U16(local, 26) + U16(local, 28);
+        if (dataAt + appx.Value.compressed > size) throw new IOException("UPDATE_METADATA_INVALID");
+        var compressed = await fetch(dataAt, dataAt + appx.Value.compressed - 1);
         using var compressedInput = new MemoryStream(compressed);
         using Stream input = appx.Value.method == 8
             ? new DeflateStream(compressedInput, CompressionMode.Decompress)
