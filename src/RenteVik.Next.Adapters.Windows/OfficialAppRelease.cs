@@ -91,21 +91,21 @@ public sealed class OfficialAppRelease
         }
         // A suffix range: the last 65557 bytes are 22 for the end-of-central-directory record plus
         // the largest possible 65535-byte comment, so the record is always inside this read.
-        var end = await fetch(null, 65557);
+        var tail = await fetch(null, 65557);
         int eocd = -1;
-        for (int i = end.Length - 22; i >= 0; i--)
-            if (U32(end, i) == 101010256 && i + 22 + U16(end, i + 20) == end.Length) { eocd = i; break; }
-        if (eocd < 0 || U16(end, eocd + 4) != 0 || U16(end, eocd + 6) != 0) throw new IOException("UPDATE_METADATA_INVALID");
-        long directorySize = U32(end, eocd + 12), directoryAt = U32(end, eocd + 16);
+        for (int i = tail.Length - 22; i >= 0; i--)
+            if (U32(tail, i) == 101010256 && i + 22 + U16(tail, i + 20) == tail.Length) { eocd = i; break; }
+        if (eocd < 0 || U16(tail, eocd + 4) != 0 || U16(tail, eocd + 6) != 0) throw new IOException("UPDATE_METADATA_INVALID");
+        long directorySize = U32(tail, eocd + 12), directoryAt = U32(tail, eocd + 16);
         // Either field at its 32-bit maximum means the real values live in the ZIP64 record, found
         // through the locator just before this record.
         if (directorySize == uint.MaxValue || directoryAt == uint.MaxValue)
         {
             // The locator must name disk 0 and a total of 1 disk; spanned archives are rejected
             // just like the disk checks above.
-            if (eocd < 20 || U32(end, eocd - 20) != 117853008 || U32(end, eocd - 16) != 0 || U32(end, eocd - 4) != 1)
+            if (eocd < 20 || U32(tail, eocd - 20) != 117853008 || U32(tail, eocd - 16) != 0 || U32(tail, eocd - 4) != 1)
                 throw new IOException("UPDATE_METADATA_INVALID");
-            var locatorOffset = U64(end, eocd - 12);
+            var locatorOffset = U64(tail, eocd - 12);
             if (locatorOffset < 0 || locatorOffset > size - 56) throw new IOException("UPDATE_METADATA_INVALID");
             var locator = await fetch(locatorOffset, locatorOffset + 55);
             if (U32(locator, 0) != 101075792 || U32(locator, 16) != 0 || U32(locator, 20) != 0) throw new IOException("UPDATE_METADATA_INVALID");
