@@ -105,12 +105,12 @@ public sealed class OfficialAppRelease
             // just like the disk checks above.
             if (eocd < 20 || U32(tail, eocd - 20) != 117853008 || U32(tail, eocd - 16) != 0 || U32(tail, eocd - 4) != 1)
                 throw new IOException("UPDATE_METADATA_INVALID");
-            var locatorOffset = U64(tail, eocd - 12);
-            if (locatorOffset < 0 || locatorOffset > size - 56) throw new IOException("UPDATE_METADATA_INVALID");
-            var locator = await fetch(locatorOffset, locatorOffset + 55);
-            if (U32(locator, 0) != 101075792 || U32(locator, 16) != 0 || U32(locator, 20) != 0) throw new IOException("UPDATE_METADATA_INVALID");
-            directorySize = U64(locator, 40);
-            directoryAt = U64(locator, 48);
+            var zip64RecordAt = U64(tail, eocd - 12);
+            if (zip64RecordAt < 0 || zip64RecordAt > size - 56) throw new IOException("UPDATE_METADATA_INVALID");
+            var zip64Record = await fetch(zip64RecordAt, zip64RecordAt + 55);
+            if (U32(zip64Record, 0) != 101075792 || U32(zip64Record, 16) != 0 || U32(zip64Record, 20) != 0) throw new IOException("UPDATE_METADATA_INVALID");
+            directorySize = U64(zip64Record, 40);
+            directoryAt = U64(zip64Record, 48);
         }
         // directorySize is the central directory's size in bytes, not its entry count; the range
         // check keeps it, plus the 22-byte end record, inside the file before anything is fetched.
