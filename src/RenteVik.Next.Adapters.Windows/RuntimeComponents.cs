@@ -134,14 +134,14 @@ public sealed class RuntimeComponents
             // The trailing separator stops a sibling such as "destination-x" from passing the
             // prefix test.
             var root = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            var prior = Path.GetFullPath(previous); var next2 = Path.GetFullPath(next);
-            if (!prior.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !next2.StartsWith(Path.GetFullPath(Reserve()) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
+            var prior = Path.GetFullPath(previous); var fullNext = Path.GetFullPath(next);
+            if (!prior.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !fullNext.StartsWith(Path.GetFullPath(Reserve()) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
             ManagedPaths.RejectLinks(prior);
             var relative = Path.GetRelativePath(destination, prior);
             // owner must be positive, so the path has a runtime folder segment followed by a
             // component path.
             var owner = relative.IndexOf(Path.DirectorySeparatorChar); if (owner <= 0 || !relative.StartsWith("runtime-", StringComparison.Ordinal)) return false;
-            var component = relative[(owner + 1)..]; if (component != Path.GetRelativePath(Reserve(), next2)) return false;
+            var component = relative[(owner + 1)..]; if (component != Path.GetRelativePath(Reserve(), fullNext)) return false;
             var manifest = Path.Combine(destination, relative[..owner], "complete.json"); ManagedPaths.RejectLinks(manifest); if (!File.Exists(manifest) || new FileInfo(manifest).Length > 1048576L) return false;
             var value = JsonSerializer.Deserialize<Manifest>(File.ReadAllBytes(manifest));
             return value is not null && value.Version == 1 && File.Exists(prior) && value.Files.Any(e => e.Path == component && e.Size == new FileInfo(prior).Length);
