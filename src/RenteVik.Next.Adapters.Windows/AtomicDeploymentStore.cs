@@ -92,23 +92,23 @@ public sealed class AtomicDeploymentStore(IDeploymentCheckpoint? checkpoint = nu
     public void Commit(ConfigurationChange change)
     {
         var directory = ManagedPaths.Generation(change.Home, change.Generation);
-        Journal j = Load(directory);
-        if (j.Stage != DeploymentStage.Staged || j.Home != ManagedPaths.Home(change.Home) || j.Generation != change.Generation ||
-            j.OriginalExists != change.Original.Exists || !j.Original.AsSpan().SequenceEqual(change.Original.Content.AsSpan()) ||
-            !j.Next.AsSpan().SequenceEqual(change.NextConfig.AsSpan()) || !Matches(change.Home, change.Original))
+        Journal journal = Load(directory);
+        if (journal.Stage != DeploymentStage.Staged || journal.Home != ManagedPaths.Home(change.Home) || journal.Generation != change.Generation ||
+            journal.OriginalExists != change.Original.Exists || !journal.Original.AsSpan().SequenceEqual(change.Original.Content.AsSpan()) ||
+            !journal.Next.AsSpan().SequenceEqual(change.NextConfig.AsSpan()) || !Matches(change.Home, change.Original))
             throw new IOException("COMMIT_OWNERSHIP_MISMATCH");
         // The journal reaches Ready before the live file is touched, so a crash after activation
         // leaves a journal whose Next bytes let recovery find this generation.
-        SaveJournal(directory, j with { Stage = DeploymentStage.Ready }); At("journal-ready");
+        SaveJournal(directory, journal with { Stage = DeploymentStage.Ready }); At("journal-ready");
         // Checked again after the Ready journal is durable, because the file may have changed
         // while the journal was being written.
         if (!Matches(change.Home, change.Original)) throw new IOException("CONFIG_DRIFT_AT_COMMIT");
-        Activate(change.Home, j.Next, j.OriginalExists, Path.Combine(directory, "replaced-config.toml")); At("config-activated");
+        Activate(change.Home, journal.Next, journal.OriginalExists, Path.Combine(directory, "replaced-config.toml")); At("config-activated");
         // File.Replace does not compare what it displaced, so the backup is read back to prove the
         // replaced file was the expected original.
-        if (j.OriginalExists && !File.ReadAllBytes(Path.Combine(directory, "replaced-config.toml")).AsSpan().SequenceEqual(j.Original))
+        if (journal.OriginalExists && !File.ReadAllBytes(Path.Combine(directory, "replaced-config.toml")).AsSpan().SequenceEqual(journal.Original))
             throw new IOException("CONCURRENT_REPLACE_BACKUP_PRESERVED");
-        SaveJournal(directory, j with { Stage = DeploymentStage.Activated }); At("journal-committed");
+        SaveJournal(directory, journal with { Stage = DeploymentStage.Activated }); At("journal-committed");
         WriteReplace(Path.Combine(ManagedPaths.State(change.Home), "active.json"),
             JsonSerializer.SerializeToUtf8Bytes(new { generation = change.Generation })); At("marker-written");
     }
@@ -117,35 +117,35 @@ public sealed class AtomicDeploymentStore(IDeploymentCheckpoint? checkpoint = nu
         var directory = ManagedPaths.Generation(home, generation);
         var journalFile = Path.Combine(directory, "journal.json");
         if (!File.Exists(journalFile)) return new(false, "UNACTIVATED_STAGING_RETAINED");
-        Journal j = Load(directory);
-        if (j.Home != ManagedPaths.Home(home) || j.Generation != generation) throw new IOException("JOURNAL_SCOPE_MISMATCH");
+        Journal journal = Load(directory);
+        if (journal.Home != ManagedPaths.Home(home) || journal.Generation != generation) throw new IOException("JOURNAL_SCOPE_MISMATCH");
         FileSnapshot o = Capture(home);
         // When the live file still equals the journaled original, activation never happened and
         // there is nothing to undo or complete.
-        if (o.Exists == j.OriginalExists && o.Content.AsSpan().SequenceEqual(j.Original))
+        if (o.Exists == journal.OriginalExists && o.Content.AsSpan().SequenceEqual(journal.Original))
             return new(false, "ORIGINAL_CONFIG_INTACT");
         // The file exists but matches neither side of the journal, so it was edited outside this
         // store; recovery leaves it untouched rather than overwrite someone else's change.
-        if (!o.Exists || !o.Content.AsSpan().SequenceEqual(j.Next)) return new(false, "EXTERNAL_EDIT_RECOVERY_BLOCKED");
+        if (!o.Exists || !o.Content.AsSpan().SequenceEqual(journal.Next)) return new(false, "EXTERNAL_EDIT_RECOVERY_BLOCKED");
         var backup = Path.Combine(directory, "replaced-config.toml");
         // File.Replace put the file it displaced into replaced-config.toml; if that backup differs
         // from the journaled original, another writer swapped the file in between, and the backup
         // is kept instead of being acted on.
-        if (j.OriginalExists && File.Exists(backup) && !File.ReadAllBytes(backup).AsSpan().SequenceEqual(j.Original))
+        if (journal.OriginalExists && File.Exists(backup) && !File.ReadAllBytes(backup).AsSpan().SequenceEqual(journal.Original))
             return new(false, "CONCURRENT_REPLACE_BACKUP_PRESERVED");
         if (restore)
         {
             // Restoring keeps the displaced new file in the generation folder under a unique name;
             // when there was no original, the new file is moved aside instead of deleted.
-            if (j.OriginalExists) Activate(home, j.Original, true, Path.Combine(directory, "restored-from-" + Guid.NewGuid().ToString("N") + ".toml"));
+            if (journal.OriginalExists) Activate(home, journal.Original, true, Path.Combine(directory, "restored-from-" + Guid.NewGuid().ToString("N") + ".toml"));
             else { var live = Path.Combine(ManagedPaths.Home(home), "config.toml"); ManagedPaths.RejectLinks(live); File.Move(live, Path.Combine(directory, "removed-new-config-" + Guid.NewGuid().ToString("N") + ".toml")); }
-            SaveJournal(directory, j with { Stage = DeploymentStage.RolledBack });
+            SaveJournal(directory, journal with { Stage = DeploymentStage.RolledBack });
             WriteReplace(Path.Combine(ManagedPaths.State(home), "active.json"), JsonSerializer.SerializeToUtf8Bytes(new { generation = (string?)null, rolledBackFrom = generation }));
             return new(false, "ORIGINAL_CONFIG_RESTORED");
         }
         // The live file already equals Next, so recovery without restore only completes the
         // commit's bookkeeping.
-        SaveJournal(directory, j with { Stage = DeploymentStage.Activated });
+        SaveJournal(directory, journal with { Stage = DeploymentStage.Activated });
         WriteReplace(Path.Combine(ManagedPaths.State(home), "active.json"), JsonSerializer.SerializeToUtf8Bytes(new { generation }));
         return new(true, "COMMIT_RECOVERED_LAUNCH_PENDING");
     }
