@@ -119,14 +119,14 @@ public sealed class AtomicDeploymentStore(IDeploymentCheckpoint? checkpoint = nu
         if (!File.Exists(journalFile)) return new(false, "UNACTIVATED_STAGING_RETAINED");
         Journal journal = Load(directory);
         if (journal.Home != ManagedPaths.Home(home) || journal.Generation != generation) throw new IOException("JOURNAL_SCOPE_MISMATCH");
-        FileSnapshot o = Capture(home);
+        FileSnapshot current = Capture(home);
         // When the live file still equals the journaled original, activation never happened and
         // there is nothing to undo or complete.
-        if (o.Exists == journal.OriginalExists && o.Content.AsSpan().SequenceEqual(journal.Original))
+        if (current.Exists == journal.OriginalExists && current.Content.AsSpan().SequenceEqual(journal.Original))
             return new(false, "ORIGINAL_CONFIG_INTACT");
         // The file exists but matches neither side of the journal, so it was edited outside this
         // store; recovery leaves it untouched rather than overwrite someone else's change.
-        if (!o.Exists || !o.Content.AsSpan().SequenceEqual(journal.Next)) return new(false, "EXTERNAL_EDIT_RECOVERY_BLOCKED");
+        if (!current.Exists || !current.Content.AsSpan().SequenceEqual(journal.Next)) return new(false, "EXTERNAL_EDIT_RECOVERY_BLOCKED");
         var backup = Path.Combine(directory, "replaced-config.toml");
         // File.Replace put the file it displaced into replaced-config.toml; if that backup differs
         // from the journaled original, another writer swapped the file in between, and the backup
