@@ -183,13 +183,13 @@ public sealed class PackageCache : IVerifiedPackageCache
                     if(!string.Equals(Convert.ToHexString(await SHA256.HashDataAsync(file,cancellation)),candidate.Sha256,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("PACKAGE_DIGEST_MISMATCH");
                 }
                 progress?.Report(new OperationProgress("ValidateSignature", null, null));
-                var id = await Task.Run(() => verify(verificationPath), cancellation);
+                var identity = await Task.Run(() => verify(verificationPath), cancellation);
                 cancellation.ThrowIfCancellationRequested();
-                if (candidate.Version is not null && candidate.Version!=id.Version) throw new InvalidDataException("PACKAGE_VERSION_MISMATCH");
+                if (candidate.Version is not null && candidate.Version!=identity.Version) throw new InvalidDataException("PACKAGE_VERSION_MISMATCH");
                 // Versions equal to the cache are accepted; only strictly older ones are refused.
-                if(cached is not null && id.Version<cached.Version) throw new InvalidDataException("PACKAGE_DOWNGRADE_REJECTED");
+                if(cached is not null && identity.Version<cached.Version) throw new InvalidDataException("PACKAGE_DOWNGRADE_REJECTED");
                 Promote(verificationPath, path, stampFile, new(source.AbsoluteUri, etag, new FileInfo(verificationPath).Length));
-                return new(path, id.Version, false);
+                return new(path, identity.Version, false);
             }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
             {
