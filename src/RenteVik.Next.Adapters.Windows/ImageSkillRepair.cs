@@ -57,10 +57,10 @@ public static class ImageSkillRepair
         // recovery knows what to restore and what to discard.
         var journal = new Journal(id, targets.Select(Directory.Exists).ToArray(), File.Exists(receipt));
         if (journal.ReceiptExisted) File.Copy(receipt, Path.Combine(backup, "installed-before.json"));
-        var pathPointer = Path.Combine(UpdateRoot(profile), "configurator-repair.json"); ManagedPaths.RejectLinks(pathPointer);
+        var journalFile = Path.Combine(UpdateRoot(profile), "configurator-repair.json"); ManagedPaths.RejectLinks(journalFile);
         // The journal is written before the first move; if it is missing, no target has been
         // changed.
-        AtomicWrite(pathPointer, JsonSerializer.SerializeToUtf8Bytes(journal));
+        AtomicWrite(journalFile, JsonSerializer.SerializeToUtf8Bytes(journal));
         try
         {
             for (var i = 0; i < targets.Length; i++)
@@ -71,10 +71,10 @@ public static class ImageSkillRepair
             }
             // Deleting the journal marks the install as committed; the finally block archives the
             // staging folder only once the journal is gone.
-            AtomicWrite(receipt, File.ReadAllBytes(pending)); File.Delete(pathPointer); return backup;
+            AtomicWrite(receipt, File.ReadAllBytes(pending)); File.Delete(journalFile); return backup;
         }
         catch { RecoverLocked(profile); throw; }
-        finally { if (!File.Exists(pathPointer)) ArchivePrepared(prepared, backup); }
+        finally { if (!File.Exists(journalFile)) ArchivePrepared(prepared, backup); }
     }
     private sealed record Journal(string Id, bool[] Existed, bool ReceiptExisted);
     private static void RecoverLocked(string profile)
