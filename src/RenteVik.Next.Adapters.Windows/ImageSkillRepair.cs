@@ -79,9 +79,9 @@ public static class ImageSkillRepair
     private sealed record Journal(string Id, bool[] Existed, bool ReceiptExisted);
     private static void RecoverLocked(string profile)
     {
-        var root = UpdateRoot(profile); var pointer = Path.Combine(root, "configurator-repair.json"); ManagedPaths.RejectLinks(pointer); if (!File.Exists(pointer)) return;
-        if (new FileInfo(pointer).Length > 4096) throw new InvalidDataException("IMAGE_SKILL_RECOVERY_INVALID");
-        var journal = JsonSerializer.Deserialize<Journal>(File.ReadAllBytes(pointer)) ?? throw new InvalidDataException("IMAGE_SKILL_RECOVERY_INVALID");
+        var root = UpdateRoot(profile); var journalFile = Path.Combine(root, "configurator-repair.json"); ManagedPaths.RejectLinks(journalFile); if (!File.Exists(journalFile)) return;
+        if (new FileInfo(journalFile).Length > 4096) throw new InvalidDataException("IMAGE_SKILL_RECOVERY_INVALID");
+        var journal = JsonSerializer.Deserialize<Journal>(File.ReadAllBytes(journalFile)) ?? throw new InvalidDataException("IMAGE_SKILL_RECOVERY_INVALID");
         if (!Guid.TryParseExact(journal.Id, "N", out _) || journal.Existed.Length != 2) throw new InvalidDataException("IMAGE_SKILL_RECOVERY_INVALID");
         var backup = BackupRoot(profile, journal.Id); ManagedPaths.RejectLinks(backup);
         var targets = Targets(profile);
@@ -106,7 +106,7 @@ public static class ImageSkillRepair
         // version check does not see it.
         if (journal.ReceiptExisted) AtomicWrite(receipt, File.ReadAllBytes(receiptBackup));
         else if (File.Exists(receipt)) File.Move(receipt, Path.Combine(backup, "incomplete-receipt-" + Guid.NewGuid().ToString("N") + ".json"));
-        File.Delete(pointer); ArchivePrepared(prepared, backup);
+        File.Delete(journalFile); ArchivePrepared(prepared, backup);
     }
     /// <summary>
     /// Failures are swallowed so that archiving the staging folder never masks the original error.
