@@ -33,7 +33,7 @@ public sealed class ThreadInspector
         var output = BoundedRead(process.StandardOutput, limited.Token);
         await Task.WhenAll(process.WaitForExitAsync(limited.Token), output, error);
         if (process.ExitCode != 0) return new ThreadInspection(false, false, "HISTORY_TOOL_RESPONSE_INVALID");
-        using var document = JsonDocument.Parse((await output));
+        using var document = JsonDocument.Parse(await output);
         var results = document.RootElement.GetProperty("results").EnumerateArray();
         JsonElement? found = null;
         try
