@@ -37,7 +37,7 @@ public sealed class RuntimeLayout
             ManagedPaths.RejectLinks(bundleLayout);
             // Limits the manifest to 1 MiB before parsing.
             if (new FileInfo(bundleLayout).Length > 1048576L) throw new InvalidDataException("BUNDLE_MANIFEST_LIMIT");
-            using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(Path.Combine(appDirectory, "bundle-layout.json")));
+            using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(bundleLayout));
             if (document.RootElement.GetProperty("schemaVersion").GetInt32() != 1) throw new InvalidDataException("BUNDLE_MANIFEST_VERSION");
             var values = document.RootElement.GetProperty("files").EnumerateArray().Select(e => e.GetProperty("path").GetString()!).ToList();
             // The layout file itself must also be copied, so it is appended to the list of
