@@ -54,7 +54,7 @@ public static class LegacyMigration
         if (models.Select(m => m.Id).Distinct().Count() != models.Count) throw new InvalidDataException("AMBIGUOUS_LEGACY_MODELS");
         var s = settings.RootElement;
         // A missing imageSkillEnabled counts as enabled; a non-boolean value throws.
-        var preview = new LegacyPreview(Text(s, "model"), Text(s, "claudeModel"), Text(s, "codexProviderId"), Text(s, "searchCredentialGroup", "auto"), !s.TryGetProperty("imageSkillEnabled", out var image) || image.GetBoolean(), models.ToArray(),
+        return new LegacyPreview(Text(s, "model"), Text(s, "claudeModel"), Text(s, "codexProviderId"), Text(s, "searchCredentialGroup", "auto"), !s.TryGetProperty("imageSkillEnabled", out var image) || image.GetBoolean(), models.ToArray(),
         [
             "旧上下文和档位原样列入候选；不覆盖新配置，不自动标记兼容。",
             "旧 aggregate/auto 凭证不会导入或回退；必须明确指定实际单组凭证。",
@@ -63,7 +63,6 @@ public static class LegacyMigration
             "未映射字段仅列出名称，值仍在原文件；候选不会自动加入已验收模型或覆盖自定义配置。"
         ])
         { UnmappedSettings = Unmapped(s, "model", "claudeModel", "codexProviderId", "searchCredentialGroup", "imageSkillEnabled"), UnmappedRegistryFields = Unmapped(registry.RootElement, "models") };
-        return preview;
     }
     public static string SaveDraft(string directory, LegacyPreview preview)
     {
