@@ -54,7 +54,7 @@ public sealed class OfficialAppRelease
         deadline.CancelAfter(TimeSpan.FromSeconds(18));
         string? etag = null;
         long? size = null;
-        async Task<byte[]> fetch(long? start, long end)
+        async Task<byte[]> Fetch(long? start, long end)
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, "https://persistent.oaistatic.com/codex-app-prod/ChatGPT-x64.msix");
             request.Headers.Range = new RangeHeaderValue(start, end);
@@ -91,7 +91,7 @@ public sealed class OfficialAppRelease
         }
         // A suffix range: the last 65557 bytes are 22 for the end-of-central-directory record plus
         // the largest possible 65535-byte comment, so the record is always inside this read.
-        var tail = await fetch(null, 65557);
+        var tail = await Fetch(null, 65557);
         int eocd = -1;
         for (int i = tail.Length - 22; i >= 0; i--)
             if (U32(tail, i) == 101010256 && i + 22 + U16(tail, i + 20) == tail.Length) { eocd = i; break; }
@@ -107,7 +107,7 @@ public sealed class OfficialAppRelease
                 throw new IOException("UPDATE_METADATA_INVALID");
             var zip64RecordAt = U64(tail, eocd - 12);
             if (zip64RecordAt < 0 || zip64RecordAt > size - 56) throw new IOException("UPDATE_METADATA_INVALID");
-            var zip64Record = await fetch(zip64RecordAt, zip64RecordAt + 55);
+            var zip64Record = await Fetch(zip64RecordAt, zip64RecordAt + 55);
             if (U32(zip64Record, 0) != 101075792 || U32(zip64Record, 16) != 0 || U32(zip64Record, 20) != 0) throw new IOException("UPDATE_METADATA_INVALID");
             directorySize = U64(zip64Record, 40);
             directoryAt = U64(zip64Record, 48);
@@ -116,7 +116,7 @@ public sealed class OfficialAppRelease
         // check keeps it, plus the 22-byte end record, inside the file before anything is fetched.
         if (directorySize is < 1 or > 4194304 || directoryAt < 0 || directoryAt > size - directorySize - 22)
             throw new IOException("UPDATE_METADATA_INVALID");
-        var directory = await fetch(directoryAt, directoryAt + directorySize - 1);
+        var directory = await Fetch(directoryAt, directoryAt + directorySize - 1);
         (long offset, int compressed, int uncompressed, int method)? appx = null;
         for (int at = 0; at < directory.Length;)
         {
@@ -164,13 +164,13 @@ public sealed class OfficialAppRelease
         // matching the XML reader's character limit.
         if (appx is not { compressed: > 0 and <= 262144, uncompressed: > 0 and <= 262144, method: 0 or 8 })
             throw new IOException("UPDATE_METADATA_INVALID");
-        var local = await fetch(appx.Value.offset, appx.Value.offset + 29);
+        var local = await Fetch(appx.Value.offset, appx.Value.offset + 29);
         if (U32(local, 0) != 67324752 || U16(local, 8) != appx.Value.method) throw new IOException("UPDATE_METADATA_INVALID");
         // The local header's own name and extra lengths can differ from the central directory's,
         // so the data offset is taken from the local header.
         long dataAt = appx.Value.offset + 30 + U16(local, 26) + U16(local, 28);
         if (dataAt + appx.Value.compressed > size) throw new IOException("UPDATE_METADATA_INVALID");
-        var compressed = await fetch(dataAt, dataAt + appx.Value.compressed - 1);
+        var compressed = await Fetch(dataAt, dataAt + appx.Value.compressed - 1);
         using var compressedInput = new MemoryStream(compressed);
         using Stream input = appx.Value.method == 8
             ? new DeflateStream(compressedInput, CompressionMode.Decompress)
