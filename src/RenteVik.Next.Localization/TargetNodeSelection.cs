@@ -63,7 +63,7 @@ internal static class TargetNodeSelection
                 int nodeIndex = Array.IndexOf(nodes, node);
                 // On failure the cursor advances past this node so the next run starts with the
                 // following one; on success it stays so the working node is tried first.
-                File.WriteAllText(cursorPath, ((ok ? nodeIndex : (nodeIndex + 1) % nodes.Length)).ToString(CultureInfo.InvariantCulture));
+                File.WriteAllText(cursorPath, (ok ? nodeIndex : (nodeIndex + 1) % nodes.Length).ToString(CultureInfo.InvariantCulture));
                 return ok;
             }, () => DateTime.UtcNow < deadline, stage);
         }
