@@ -25,9 +25,9 @@ public sealed partial class ThreadStore
             if (part.Exists && (part.Attributes & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("LINK_HOME_FORBIDDEN");
     }
 
-    private IEnumerable<(string file, bool archived)> Files(bool archived)
+    private IEnumerable<(string file, bool archived)> Files(bool includeArchived)
     {
-        foreach (string group in archived ? new[]{"sessions","archived_sessions"} : new[]{"sessions"})
+        foreach (string group in includeArchived ? new[]{"sessions","archived_sessions"} : new[]{"sessions"})
         {
             string root = Path.Combine(home, group);
             // A session root that is itself a reparse point is skipped; files under it are
