@@ -81,7 +81,7 @@ public sealed partial class ThreadStore
         bounded.Reverse();
         Inspection inspection = Inspect(uuid.ToString());
         truncated |= !inspection.Complete;
-        using HistoryFile message_snapshot = new(file); string? next = truncated ? Encode(Start(message_snapshot, uuid.ToString(), null, "messages", "")) : null;
+        using HistoryFile snapshot = new(file); string? next = truncated ? Encode(Start(snapshot, uuid.ToString(), null, "messages", "")) : null;
         return new History(uuid.ToString(), bounded.ToArray(), truncated || !inspection.Complete, inspection.HasOpaqueCompaction, next, "这是末尾正文与明文摘要的限量预览。截断时用 read_thread_page 从 nextCursor 读取早期内容，或 search_thread 定位；用 read_thread_summaries 单独读摘要。工具输出默认未包含。", inspection.Complete);
     }
 
