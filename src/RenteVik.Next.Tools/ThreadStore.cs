@@ -120,7 +120,7 @@ public sealed partial class ThreadStore
     {
         if (item.ValueKind != JsonValueKind.Object || !item.TryGetProperty("payload", out JsonElement p)) return null;
         // Compacted records surface as a summary only when they carry a plaintext message.
-        if (Text(item, "type") == "compacted") { string snapshot = Text(p, "message"); return snapshot.Length > 0 ? new Message("summary", Redact(snapshot)) : null; }
+        if (Text(item, "type") == "compacted") { string summary = Text(p, "message"); return summary.Length > 0 ? new Message("summary", Redact(summary)) : null; }
         // Analysis-channel messages are never returned.
         if (Text(item, "type") != "response_item" || Text(p, "type") != "message" || Text(p, "channel") == "analysis") return null;
         string role = Text(p, "role");
