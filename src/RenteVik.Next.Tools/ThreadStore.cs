@@ -124,8 +124,8 @@ public sealed partial class ThreadStore
         // Analysis-channel messages are never returned.
         if (Text(item, "type") != "response_item" || Text(p, "type") != "message" || Text(p, "channel") == "analysis") return null;
         string role = Text(p, "role");
-        if ((role != "user" && role != "assistant") || !p.TryGetProperty("content", out JsonElement c) || c.ValueKind != JsonValueKind.Array) return null;
-        string text = string.Join("\n", c.EnumerateArray().Where(c => Text(c, "type") is "input_text" or "output_text" or "text").Select(c => Text(c, "text")));
+        if ((role != "user" && role != "assistant") || !p.TryGetProperty("content", out JsonElement content) || content.ValueKind != JsonValueKind.Array) return null;
+        string text = string.Join("\n", content.EnumerateArray().Where(c => Text(c, "type") is "input_text" or "output_text" or "text").Select(c => Text(c, "text")));
         return text.Length == 0 ? null : new Message(role, Redact(text));
     }
 
