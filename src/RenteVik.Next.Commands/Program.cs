@@ -52,7 +52,7 @@ internal class Program
                 var localData=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"RenteVik/ManagerNext");
                 var events=new OperationJournal(Path.Combine(localData,"operations")).Read()
                     .Concat(CoreDiagnosticCollector.Collect(args[1]))
-                    .Concat(AppDiagnosticCollector.Collect((string?)null))
+                    .Concat(AppDiagnosticCollector.Collect(null))
                     .Concat(AdapterDiagnosticCollector.Collect(Path.Combine(localData,"adapters")))
                     .OrderBy(e=>e.Time).ToArray();
                 var active=ActiveDeploymentReader.Read(args[1]).Plan;
