@@ -25,9 +25,9 @@ internal class Program
             }
             if (args.Length==4 && args[0]=="install-image-skill-stdin")
             {
-                var API=await Console.In.ReadLineAsync()??"";
-                try{await new ImageSkillSupport(args[1],args[2],args[3]).Ensure(API,new Progress<OperationProgress>()); Console.WriteLine("{\"status\":\"ready\",\"credentialVerified\":true,\"paidRequestMade\":false}"); return 0;}
-                finally{API="";}
+                var apiKey=await Console.In.ReadLineAsync()??"";
+                try{await new ImageSkillSupport(args[1],args[2],args[3]).Ensure(apiKey,new Progress<OperationProgress>()); Console.WriteLine("{\"status\":\"ready\",\"credentialVerified\":true,\"paidRequestMade\":false}"); return 0;}
+                finally{apiKey="";}
             }
             if (args is ["draft-reference", _, var vault, var reference, var revision, var owner])
             {
