@@ -107,22 +107,22 @@ public static class VisionMcp
     static async Task<object> Call(HttpClient http, JsonElement parameters, CancellationToken token)
     {
         if (parameters.GetProperty("name").GetString() != "analyze_image") throw new IOException("VISION_UNKNOWN_TOOL");
-        JsonElement a = parameters.GetProperty("arguments"); if (a.ValueKind != JsonValueKind.Object || a.EnumerateObject().Any(p => p.Name is not ("image_path" or "asset_id" or "question" or "crop"))) throw new IOException("VISION_ARGUMENTS_INVALID");
+        JsonElement arguments = parameters.GetProperty("arguments"); if (arguments.ValueKind != JsonValueKind.Object || arguments.EnumerateObject().Any(p => p.Name is not ("image_path" or "asset_id" or "question" or "crop"))) throw new IOException("VISION_ARGUMENTS_INVALID");
         // The 4096 limit is counted in UTF-8 bytes, which is stricter than the schema's character
         // maxLength for non-ASCII text.
-        if (!a.TryGetProperty("question", out JsonElement q) || q.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(q.GetString()) || Encoding.UTF8.GetByteCount(q.GetString()!) > 4096) throw new IOException("VISION_QUESTION_INVALID");
-        bool hasPath = a.TryGetProperty("image_path", out JsonElement p), hasAsset = a.TryGetProperty("asset_id", out JsonElement asset);
+        if (!arguments.TryGetProperty("question", out JsonElement question) || question.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(question.GetString()) || Encoding.UTF8.GetByteCount(question.GetString()!) > 4096) throw new IOException("VISION_QUESTION_INVALID");
+        bool hasPath = arguments.TryGetProperty("image_path", out JsonElement imagePath), hasAsset = arguments.TryGetProperty("asset_id", out JsonElement asset);
         // Both sources or neither are rejected.
         if (hasPath == hasAsset) throw new IOException("VISION_EXACTLY_ONE_IMAGE_SOURCE_REQUIRED");
         // A fresh id per call lets a cancelled call be named to the host.
         string requestId = Guid.NewGuid().ToString("N");
-        JsonObject body = new() { ["request_id"] = requestId, ["question"] = q.GetString() };
-        if (a.TryGetProperty("crop", out JsonElement crop)) body["crop"] = JsonNode.Parse(crop.GetRawText());
+        JsonObject body = new() { ["request_id"] = requestId, ["question"] = question.GetString() };
+        if (arguments.TryGetProperty("crop", out JsonElement crop)) body["crop"] = JsonNode.Parse(crop.GetRawText());
         if (hasAsset) body["asset_id"] = asset.GetString();
         else
         {
             // UNC paths are refused in both slash forms even though they count as fully qualified.
-            string file = p.GetString() ?? ""; if (!Path.IsPathFullyQualified(file) || file.StartsWith("\\\\", StringComparison.Ordinal) || file.StartsWith("//", StringComparison.Ordinal)) throw new IOException("VISION_LOCAL_ABSOLUTE_PATH_REQUIRED");
+            string file = imagePath.GetString() ?? ""; if (!Path.IsPathFullyQualified(file) || file.StartsWith("\\\\", StringComparison.Ordinal) || file.StartsWith("//", StringComparison.Ordinal)) throw new IOException("VISION_LOCAL_ABSOLUTE_PATH_REQUIRED");
             file = Path.GetFullPath(file); ManagedPaths.RejectLinks(file); string extension = Path.GetExtension(file).ToLowerInvariant(); if (extension is not (".png" or ".jpg" or ".jpeg")) throw new IOException("VISION_IMAGE_FORMAT_UNSUPPORTED");
             await using var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 16 * 1024, FileOptions.Asynchronous);
             // Empty files are refused too. The 16 MiB cap also keeps the int cast below safe.
