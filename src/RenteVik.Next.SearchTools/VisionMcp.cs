@@ -69,7 +69,7 @@ public static class VisionMcp
                 // any effect.
                 if (!message.TryGetProperty("id", out _))
                 {
-                    if (message.TryGetProperty("method", out JsonElement method) && method.ValueKind == JsonValueKind.String && method.GetString() == "notifications/cancelled" && message.TryGetProperty("params", out JsonElement p) && p.ValueKind == JsonValueKind.Object && p.TryGetProperty("requestId", out JsonElement requestId) && pending.TryGetValue(requestId.GetRawText(), out CancellationTokenSource? token)) Cancel(token);
+                    if (message.TryGetProperty("method", out JsonElement method) && method.ValueKind == JsonValueKind.String && method.GetString() == "notifications/cancelled" && message.TryGetProperty("params", out JsonElement p) && p.ValueKind == JsonValueKind.Object && p.TryGetProperty("requestId", out JsonElement requestId) && pending.TryGetValue(requestId.GetRawText(), out CancellationTokenSource? source)) Cancel(source);
                     continue;
                 }
                 // When a 17th request arrives while 16 are unfinished, the read loop stops and the
@@ -79,7 +79,7 @@ public static class VisionMcp
                 tasks.Add(Handle(message));
             }
             // On shutdown every pending request is cancelled and awaited before exit code 0.
-            foreach (var token in pending.Values) Cancel(token); await Task.WhenAll(tasks); return 0;
+            foreach (var source in pending.Values) Cancel(source); await Task.WhenAll(tasks); return 0;
         }
         catch { Console.Error.WriteLine("VISION_START_FAILED"); return 1; }
     }
