@@ -50,7 +50,7 @@ public sealed class RemoteSearchClient
         JsonElement reply = await Send(new { jsonrpc = "2.0", id = 1, method = "tools/list" }, cancellation); if (!reply.TryGetProperty("result", out JsonElement result)) throw new IOException("SEARCH_CATALOG_UNAVAILABLE");
         // Only the two allowed tools are exposed. The request_id guidance is appended to each tool
         // description and replaces the request_id parameter description.
-        var tools = result.GetProperty("tools").EnumerateArray().Where(tool => Names.Contains(tool.GetProperty("name").GetString())).Select(v => { var node = JsonNode.Parse(v.GetRawText()); node!["description"] = node["description"]?.GetValue<string>() + "\n" + RequestGuidance; if (node["inputSchema"]?["properties"]?["request_id"] is JsonObject request) request["description"] = RequestGuidance; return node; }).ToArray();
+        var tools = result.GetProperty("tools").EnumerateArray().Where(tool => Names.Contains(tool.GetProperty("name").GetString())).Select(tool => { var node = JsonNode.Parse(tool.GetRawText()); node!["description"] = node["description"]?.GetValue<string>() + "\n" + RequestGuidance; if (node["inputSchema"]?["properties"]?["request_id"] is JsonObject requestId) requestId["description"] = RequestGuidance; return node; }).ToArray();
         // Exactly one entry per allowed name is expected. A missing tool or a duplicated name
         // fails the whole listing.
         if (tools.Length != 2) throw new IOException("SEARCH_CATALOG_MISMATCH");
