@@ -10,14 +10,14 @@ namespace RenteVik.Configurator;
 /// </summary>
 internal static class ClientActivationBroker
 {
-    public static async Task<int> Run(string credential, int roots)
+    public static async Task<int> Run(string userSid, int pacPort)
     {
         using var identity = WindowsIdentity.GetCurrent();
         // Only the account the elevated copy named may activate; any other account is refused.
-        InstallerElevation.CheckAccount(credential, identity.User?.Value ?? "");
+        InstallerElevation.CheckAccount(userSid, identity.User?.Value ?? "");
         // The recovery form is read because recovery launches hand in packages whose health
         // readback is incomplete.
         var installed = await new WindowsAppx().InspectForRecovery(CancellationToken.None);
-        return OfficialClientActivation.Activate(installed, roots == 0 ? null : $"http://127.0.0.1:{roots}/proxy.pac");
+        return OfficialClientActivation.Activate(installed, pacPort == 0 ? null : $"http://127.0.0.1:{pacPort}/proxy.pac");
     }
 }
