@@ -41,11 +41,11 @@ public sealed class ModelDirectoryVerifier(Func<HttpClient>? createClient=null,T
             // The list must be a non-empty "data" array of at most 10000 entries.
             if(document.RootElement.ValueKind!=JsonValueKind.Object||!document.RootElement.TryGetProperty("data",out var data)||data.ValueKind!=JsonValueKind.Array||data.GetArrayLength() is 0 or>10_000) throw Failure(role,"KEY_DIRECTORY_INVALID");
             var ids=new HashSet<string>(StringComparer.Ordinal);
-            foreach(var models in data.EnumerateArray())
+            foreach(var entry in data.EnumerateArray())
             {
                 // Any malformed entry rejects the whole directory; ids are 1 to 200 characters and
                 // duplicates collapse in the set.
-                if(models.ValueKind!=JsonValueKind.Object||!models.TryGetProperty("id",out var id)||id.ValueKind!=JsonValueKind.String||id.GetString() is not {Length:>0 and<=200} model)throw Failure(role,"KEY_DIRECTORY_INVALID");
+                if(entry.ValueKind!=JsonValueKind.Object||!entry.TryGetProperty("id",out var id)||id.ValueKind!=JsonValueKind.String||id.GetString() is not {Length:>0 and<=200} model)throw Failure(role,"KEY_DIRECTORY_INVALID");
                 ids.Add(model);
             }
             var values=ids.ToArray();
