@@ -70,12 +70,12 @@ public sealed class ModelDirectoryVerifier(Func<HttpClient>? createClient=null,T
     }
     private static OperationFailure VisibilityFailure(string role,string code,IReadOnlyCollection<string> ids)
     {
-        var conversation=ids.Count(id=>ProductModels.IsConversation(id)&&ProductModels.FamilyOf(id)=="GPT");
+        var gpt=ids.Count(id=>ProductModels.IsConversation(id)&&ProductModels.FamilyOf(id)=="GPT");
         var other=ids.Count(id=>ProductModels.IsConversation(id)&&ProductModels.FamilyOf(id)!="GPT");
         var image=ids.Count(id=>id is "gpt-image-2"or"gpt-image-2-high"or"gpt-image-2.5");
         var failure=Failure(role,code);
         // Only counts are returned, never the ids, e.g. "visible_gpt_0_other_3_image_1".
-        return new(failure.Details with{SourceId=$"visible_gpt_{conversation}_other_{other}_image_{image}"});
+        return new(failure.Details with{SourceId=$"visible_gpt_{gpt}_other_{other}_image_{image}"});
     }
     /// <summary>
     /// Codes carry the role prefix, e.g. "AUTO_KEY_REJECTED".
