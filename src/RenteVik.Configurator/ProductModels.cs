@@ -114,22 +114,22 @@ public sealed class ProductModels
             if (family == "GPT") continue;
             var online = catalog?.Find(id);
             // Values from the online catalog take precedence over the local lookup tables.
-            var r = online?.Context ?? ModelContextCatalog.Find(id);
-            var rv = online?.Reasoning ?? ModelReasoningCatalog.Find(id);
+            var context = online?.Context ?? ModelContextCatalog.Find(id);
+            var reasoning = online?.Reasoning ?? ModelReasoningCatalog.Find(id);
             var choice = new ModelChoice(
                 id,
                 id,
                 "product/auto",
                 "product-auto",
-                r?.ContextWindow ?? 0,
-                r?.CompactAt ?? 0,
+                context?.ContextWindow ?? 0,
+                context?.CompactAt ?? 0,
                 online is not null
-                    ? $"{r!.Evidence}; {online.Revision}; {r.Source}; {r.Note}"
-                    : r?.Description ?? "context-unverified")
+                    ? $"{context!.Evidence}; {online.Revision}; {context.Source}; {context.Note}"
+                    : context?.Description ?? "context-unverified")
             {
-                Efforts = rv?.Efforts ?? ["low"],
-                DefaultEffort = rv?.DefaultEffort ?? "low",
-                OutputReserve = r?.OutputReserve ?? 0,
+                Efforts = reasoning?.Efforts ?? ["low"],
+                DefaultEffort = reasoning?.DefaultEffort ?? "low",
+                OutputReserve = context?.OutputReserve ?? 0,
                 ImagesTested = false,
                 ImagesDeclared = online?.Images ?? ModelModalityCatalog.Find(id)?.Images ?? false,
                 Route = new(RenteVik.Next.Domain.RouteKind.Adapted, RenteVik.Next.Domain.WireProtocol.ChatCompletions,
