@@ -30,12 +30,12 @@ public sealed class ProductModels
     public void UseCatalog(VerifiedModelCatalog? next)
     {
         catalog = next;
-        var promoted = models
+        var discovered = models
             .Where(m => !m.Native && !m.Optimized)
             .Select(m => m.Id)
             .ToArray();
         models.RemoveAll(m => !m.Native && !m.Optimized);
-        AddDiscovered(promoted);
+        AddDiscovered(discovered);
     }
 
     public void ReplaceDiscovered(IEnumerable<string> ids)
