@@ -12,15 +12,15 @@ public static partial class ProductRecovery
     {
         if (TomlValues.GetValueOrDefault(config, "model_catalog_json") is not string value) return null;
         var retained = Path.GetFullPath(value);
-        var base_ = Path.Combine(ManagedPaths.Home(home), ".rentevik-next", "generations");
-        var relative = Path.GetRelativePath(base_, retained).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var generations = Path.Combine(ManagedPaths.Home(home), ".rentevik-next", "generations");
+        var relative = Path.GetRelativePath(generations, retained).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         // Accepts only generations/g-<32 hex>/catalog.json directly under the managed home; a
         // value that climbs out with .. or nests deeper yields a different shape and is refused.
         if (relative.Length != 2 || !Regex.IsMatch(relative[0], @"\Ag-[0-9a-f]{32}\z") || relative[1] != "catalog.json") return null;
         // Link checks run before any existence or size test, so a reparse point cannot redirect
         // the reads that follow.
         ManagedPaths.RejectLinks(retained);
-        var plan = Path.Combine(base_, relative[0], "plan.json");
+        var plan = Path.Combine(generations, relative[0], "plan.json");
         ManagedPaths.RejectLinks(plan);
         // Caps of 16 MiB for the catalog and 4 MiB for the plan bound what is read into memory.
         if (!File.Exists(retained) || !File.Exists(plan) || new FileInfo(retained).Length > 16 * 1024 * 1024 || new FileInfo(plan).Length > 4 * 1024 * 1024) return null;
