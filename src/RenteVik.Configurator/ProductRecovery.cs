@@ -91,8 +91,8 @@ public static partial class ProductRecovery
             // The configured base URL must equal the adapter endpoint when there is one, else the
             // profile endpoint, with trailing slashes ignored.
             if (TomlValues.GetValueOrDefault(config, "model_providers") is not TomlTable providers ||
-                TomlValues.GetValueOrDefault(providers, plan.Plan.Profile.ProviderId) is not TomlTable provider_ ||
-                TomlValues.GetValueOrDefault(provider_, "base_url") is not string url ||
+                TomlValues.GetValueOrDefault(providers, plan.Plan.Profile.ProviderId) is not TomlTable providerTable ||
+                TomlValues.GetValueOrDefault(providerTable, "base_url") is not string url ||
                 url.TrimEnd('/') != (plan.Adapter?.Endpoint ?? plan.Plan.Profile.Endpoint).ToString().TrimEnd('/')) return null;
             return (path, plan);
         }
