@@ -30,7 +30,7 @@ public static partial class ProductRecovery
         // configured provider, otherwise the catalog is not the active one.
         if (saved is not { Profile: not null } || saved.GenerationId != relative[0] ||
             !Path.GetFullPath(saved.TargetHome).Equals(Path.GetFullPath(home), StringComparison.OrdinalIgnoreCase) ||
-            TomlValues.GetValueOrDefault(config, "model_provider") as string is not { } provider ||
+            TomlValues.GetValueOrDefault(config, "model_provider") is not string provider ||
             provider != saved.Profile.ProviderId) return null;
         return File.ReadAllText(retained);
     }
