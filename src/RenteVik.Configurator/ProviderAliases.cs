@@ -129,7 +129,7 @@ public static class ProviderAliases
                         {
                             return;
                         }
-                        if (local is not null && (args[1] as string is not string vault ||
+                        if (local is not null && (args[1] is not string vault ||
                             !Path.GetFullPath(vault).Equals(
                                 Path.GetFullPath(local.Vault), StringComparison.OrdinalIgnoreCase)))
                         {
