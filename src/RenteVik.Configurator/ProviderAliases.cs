@@ -55,18 +55,18 @@ public static class ProviderAliases
                     ManagedPaths.RejectLinks(directory);
                     string document = Path.Combine(directory, "plan.json");
                     AdapterPlanStore.Verify(document);
-                    object? root = TomlContract.Document(document);
+                    TomlTable root = TomlContract.Document(document);
                     DeploymentPlan plan = TomlContract.DecisionPlan(envelope
-                        ? ((TomlTable)root).GetValueOrDefault("plan") as TomlTable ?? throw new InvalidDataException()
-                        : (TomlTable)root);
+                        ? root.GetValueOrDefault("plan") as TomlTable ?? throw new InvalidDataException()
+                        : root);
                     if (envelope)
                     {
-                        ConversationGeneration.AssertNoNestedReferences(root!);
+                        ConversationGeneration.AssertNoNestedReferences(root);
                     }
                     // Only envelope plans carry a binding; its endpoint and local credential take
                     // precedence over the plan's.
                     AdapterRuntimeBinding? binding = envelope
-                        ? AdapterPlanStore.ReadBinding(((TomlTable)root).GetValueOrDefault("binding")) : null;
+                        ? AdapterPlanStore.ReadBinding(root.GetValueOrDefault("binding")) : null;
                     if (plan?.Profile is null ||
                         string.IsNullOrWhiteSpace(plan.TargetHome) ||
                         !Path.GetFullPath(plan.TargetHome).Equals(
