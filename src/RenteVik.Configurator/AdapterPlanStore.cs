@@ -30,7 +30,7 @@ public static class AdapterPlanStore
 
 public static class TomlContract
 {
-    public static DeploymentPlan DecisionPlan(TomlTable table) =>
+    public static DeploymentPlan Plan(TomlTable table) =>
         Read<DeploymentPlan>(table) ?? throw new InvalidDataException("PLAN_DOCUMENT_INVALID");
 
     internal static T? Read<T>(TomlTable table) => Node(table).Deserialize<T>();

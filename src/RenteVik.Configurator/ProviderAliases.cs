@@ -56,7 +56,7 @@ public static class ProviderAliases
                     string document = Path.Combine(directory, "plan.json");
                     AdapterPlanStore.Verify(document);
                     TomlTable root = TomlContract.Document(document);
-                    DeploymentPlan plan = TomlContract.DecisionPlan(envelope
+                    DeploymentPlan plan = TomlContract.Plan(envelope
                         ? root.GetValueOrDefault("plan") as TomlTable ?? throw new InvalidDataException()
                         : root);
                     if (envelope)
