@@ -62,10 +62,10 @@ public sealed class ConversationContinuation
         receipt=receipt with{Applied=applied.ToArray()};Save(file,receipt);
         try{
             assertExited();preview=await connect(token);
-            try{foreach(var prior in original){var expected=prior;
+            try{foreach(var prior in original){
                 // A fresh connection shows the state as stored, not as cached by the client that
                 // applied it.
-                if(await preview.Resume(expected.Id,null,token)!=Expected(receipt,expected))
+                if(await preview.Resume(prior.Id,null,token)!=Expected(receipt,prior))
                     throw new IOException("THREAD_BINDING_PERSISTENCE_FAILED");}
                 Save(file,receipt with{State="committed"});return receipt.Id;}
             finally{if(preview!=null)await preview.DisposeAsync();}
