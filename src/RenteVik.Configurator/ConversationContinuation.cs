@@ -46,29 +46,29 @@ public sealed class ConversationContinuation
         var receipt=new ContinuationReceipt("switch-"+Guid.NewGuid().ToString("N"),DateTimeOffset.UtcNow,
             target.Model,target.Provider,[],"prepared",null,target.Effort,preserveSelection,null);
         var file=Path.Combine(directory,receipt.Id+".json");var original=new List<ConversationBinding>();
-        var preview=await connect(token);try{foreach(var id in ids){var prior=await preview.Resume(id,null,token);
+        var client=await connect(token);try{foreach(var id in ids){var prior=await client.Resume(id,null,token);
             if(!allowed.Contains(prior.Provider))throw new IOException("THREAD_PROVIDER_NOT_MANAGED");original.Add(prior);}}
-        finally{if(preview!=null)await preview.DisposeAsync();}
+        finally{if(client!=null)await client.DisposeAsync();}
         // The receipt, with the original bindings, is saved before anything changes, so a crash
         // after this point can still be rolled back from disk.
         receipt=receipt with{Previous=original.ToArray()};Save(file,receipt);var applied=new List<ConversationBinding>();
         try{
-            assertExited();preview=await connect(token);
+            assertExited();client=await connect(token);
             try{foreach(var prior in original){token.ThrowIfCancellationRequested();assertExited();
-                var expected=Expected(receipt,prior);var actual=await preview.Resume(prior.Id,expected,token);
+                var expected=Expected(receipt,prior);var actual=await client.Resume(prior.Id,expected,token);
                 if(!Matches(actual,expected))throw new IOException("THREAD_BINDING_READBACK_FAILED");applied.Add(actual);}}
-            finally{if(preview!=null)await preview.DisposeAsync();}
+            finally{if(client!=null)await client.DisposeAsync();}
         }catch{if(File.Exists(file))await Rollback(original,file,receipt);throw;}
         receipt=receipt with{Applied=applied.ToArray()};Save(file,receipt);
         try{
-            assertExited();preview=await connect(token);
+            assertExited();client=await connect(token);
             try{foreach(var prior in original){
                 // A fresh connection shows the state as stored, not as cached by the client that
                 // applied it.
-                if(await preview.Resume(prior.Id,null,token)!=Expected(receipt,prior))
+                if(await client.Resume(prior.Id,null,token)!=Expected(receipt,prior))
                     throw new IOException("THREAD_BINDING_PERSISTENCE_FAILED");}
                 Save(file,receipt with{State="committed"});return receipt.Id;}
-            finally{if(preview!=null)await preview.DisposeAsync();}
+            finally{if(client!=null)await client.DisposeAsync();}
         }catch{await Rollback(original,file,receipt);throw;}
     }
     /// <summary>
