@@ -780,10 +780,10 @@ public sealed partial class ConfiguratorService : IConfiguratorService
     }
     private FileStream AcquireLaunchLease()
     {
-        var serialized = Path.Combine(root, "launch.lock");
+        var lockFile = Path.Combine(root, "launch.lock");
         // Win32 errors 32 and 33 are sharing and lock violations. They mean another launch holds
         // launch.lock.
-        try { return new(serialized, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+        try { return new(lockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
         catch (IOException error) when ((error.HResult & 0xffff) is 32 or 33) { throw new IOException("LAUNCH_ALREADY_IN_PROGRESS"); }
     }
     private bool LaunchRuntimeCompatible()
