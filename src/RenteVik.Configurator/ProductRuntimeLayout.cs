@@ -111,9 +111,9 @@ public sealed class ProductRuntimeLayout
             }
 
             List<string> collected = [];
-            foreach (JsonElement inventory in document.RootElement.GetProperty("files").EnumerateArray())
+            foreach (JsonElement entry in document.RootElement.GetProperty("files").EnumerateArray())
             {
-                string relative = inventory.GetProperty("path").GetString()!;
+                string relative = entry.GetProperty("path").GetString()!;
                 // Rooted paths and empty, "." or ".." segments are rejected before combining, so
                 // no entry can resolve outside the root.
                 if (Path.IsPathRooted(relative) || relative.Split('/', '\\')
@@ -123,7 +123,7 @@ public sealed class ProductRuntimeLayout
                 }
                 string path = Path.Combine(this.root, relative);
                 ManagedPaths.RejectLinks(path);
-                if (!File.Exists(path) || new FileInfo(path).Length != inventory.GetProperty("bytes").GetInt64())
+                if (!File.Exists(path) || new FileInfo(path).Length != entry.GetProperty("bytes").GetInt64())
                 {
                     throw new IOException("RUNTIME_COMPONENT_MISSING");
                 }
