@@ -92,7 +92,7 @@ public static class ProductConfiguration
         var rendered = new ConfigArtifactBuilder(Path.Combine(runtime, paths.Auth), Path.Combine(runtime, paths.Tools), Path.Combine(runtime, paths.Search), owns)
             .Build(protectedSource, plan, core, credential, catalogPath, tools, adapter);
         var rendererAst = Tomlyn.Toml.Parse(rendered.Config);
-        var m = Toml.ToModel(prepared);
+        var preparedModel = Toml.ToModel(prepared);
         // A newline is appended so a moved last line still ends with one when it joins the
         // rendered document.
         var originalAst = Tomlyn.Toml.Parse(prepared.EndsWith('\n') ? prepared : prepared + '\n');
@@ -107,7 +107,7 @@ public static class ProductConfiguration
             // empty. A missing policy gives null, which still passes this check. The effort must
             // also be a string the profile accepts.
             if ((plan.ModelPolicy?.Values ?? ModelReasoningCatalog.Find(plan.Profile.ModelId)?.Values)?.Length != 0
-                && m.TryGetValue(key, out var value) && value is string effort && plan.Profile.Efforts.Contains(effort))
+                && preparedModel.TryGetValue(key, out var value) && value is string effort && plan.Profile.Efforts.Contains(effort))
             {
                 // The user's original node is moved rather than re-created, so its formatting and
                 // trailing comment survive. Single requires the key to appear exactly once in the
@@ -119,8 +119,8 @@ public static class ProductConfiguration
         }
         var catalog = JsonNode.Parse(rendered.Catalog)!.AsObject();
         var models = catalog["models"]!.AsArray();
-        var core0 = JsonNode.Parse(core.Json);
-        var coreModels = (core0 as JsonArray) ?? core0?["models"] as JsonArray;
+        var coreDocument = JsonNode.Parse(core.Json);
+        var coreModels = (coreDocument as JsonArray) ?? coreDocument?["models"] as JsonArray;
         // The selected gpt- model is swapped for a clone of its core entry, then forced to listed
         // with the plan's display name. Single throws if the slug is missing from either catalog
         // or appears twice.
@@ -155,9 +155,9 @@ public static class ProductConfiguration
                 }
                 continue;
             }
-            var hidden1 = candidate.DeepClone()!.AsObject();
-            hidden1["visibility"] = "hide";
-            models.Add(hidden1);
+            var appended = candidate.DeepClone()!.AsObject();
+            appended["visibility"] = "hide";
+            models.Add(appended);
         }
         // Other gpt- models become selectable only with no adapter host and only when an
         // availability list is given. A null list lists none of them. Each must be a conversation
