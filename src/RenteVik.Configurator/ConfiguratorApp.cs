@@ -240,7 +240,7 @@ public sealed class OnlineModelCatalog
             ManagedPaths.RejectLinks(Cache);
             if (!File.Exists(Cache)) return;
             // 2_097_152 bytes is 2 MiB, the same cap the download enforces.
-            if (new FileInfo(Cache).Length > 2_097_152L) throw new InvalidDataException("MODEL_CATALOG_INVALID");
+            if (new FileInfo(Cache).Length > ModelCatalogTrust.MaximumBytes) throw new InvalidDataException("MODEL_CATALOG_INVALID");
             Current = Verify(File.ReadAllBytes(Cache), download: false);
             // An expired cache is still loaded into Current; only the notice changes.
             if (Current.Release.ExpiresAt <= Now) Notice = "模型资料已过期，正在尝试更新；现有配置保持可用。";
@@ -272,13 +272,13 @@ public sealed class OnlineModelCatalog
         response.EnsureSuccessStatusCode();
         // The declared length is rejected early. The streamed count below still enforces the cap
         // when the header is absent or understated.
-        if (response.Content.Headers.ContentLength is > 2_097_152L) throw new InvalidDataException("MODEL_CATALOG_INVALID");
+        if (response.Content.Headers.ContentLength is > ModelCatalogTrust.MaximumBytes) throw new InvalidDataException("MODEL_CATALOG_INVALID");
         using var buffer = new MemoryStream();
         await using var input = await response.Content.ReadAsStreamAsync(deadline.Token);
         var chunk = new byte[16 * 1024]; int read;
         while ((read = await input.ReadAsync(chunk, deadline.Token)) > 0)
         {
-            if (buffer.Length + read > 2_097_152L) throw new InvalidDataException("MODEL_CATALOG_INVALID");
+            if (buffer.Length + read > ModelCatalogTrust.MaximumBytes) throw new InvalidDataException("MODEL_CATALOG_INVALID");
             buffer.Write(chunk, 0, read);
         }
         var verified = Verify(buffer.ToArray(), download: true);
