@@ -46,7 +46,7 @@ public static class PreservedConversationHistory
     /// Ready needs the rentevik provider and either the saved preserve flag or a legacy receipt.
     /// </summary>
     public static bool Ready(SavedPlan saved, Func<bool> legacyReceiptExists)
-        => saved.Plan.Profile.ProviderId == "rentevik"
+        => saved.Plan.Profile.ProviderId == ProviderIdentity.Id
            && (saved.PreserveConversationBindings || legacyReceiptExists());
 
     public static bool RequiresApply(SavedPlan saved) => !saved.PreserveConversationBindings;
