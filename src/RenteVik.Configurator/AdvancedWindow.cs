@@ -64,7 +64,7 @@ public sealed class AdvancedWindow:Window
         automatic.Checked+=(_,_)=>Sync();client.Checked+=(_,_)=>Sync();enhanced.Checked+=(_,_)=>client.IsChecked=true;longTask.Checked+=(_,_)=>client.IsChecked=true;
         // Reset restores the defaults; vision is set to the default model id, which displays as
         // selected only if it exists among the choices.
-        reset.Click+=(_,_)=>{automatic.IsChecked=true;native.IsChecked=true;vision.SelectedItem="qwen3.8-flash";nativeSearch.IsChecked=true;};
+        reset.Click+=(_,_)=>{automatic.IsChecked=true;native.IsChecked=true;vision.SelectedItem=VisionModels.Default;nativeSearch.IsChecked=true;};
         // A prompt preset that is still unchecked falls back to Native; the vision model may be
         // null when nothing is selected.
         save.Click+=(_,_)=>{Options=new AdvancedOptions(client.IsChecked==true,enhanced.IsChecked==true?SummaryPromptPreset.EnhancedV1:longTask.IsChecked==true?SummaryPromptPreset.LongTaskV2:SummaryPromptPreset.Native,(string?)vision.SelectedItem,zaldaraSearch.IsChecked==true?SearchMode.ZaldaraOnly:SearchMode.NativeForGpt);DialogResult=true;};
