@@ -18,11 +18,11 @@ public static class DesktopEntries
         {
             var shortcut = Path.Combine(desktop, "ChatGPT.lnk");
             ManagedPaths.RejectLinks(shortcut);
-            dynamic s = shell.CreateShortcut(shortcut);
+            dynamic link = shell.CreateShortcut(shortcut);
             try
             {
-                var target = (string)s.TargetPath;
-                var args = (string)s.Arguments;
+                var target = (string)link.TargetPath;
+                var args = (string)link.Arguments;
                 // An existing shortcut with empty target and arguments points at a packaged app
                 // rather than a file, so its real target is read from the shell property instead.
                 var registered = File.Exists(shortcut) && target.Length == 0 && args.Length == 0
@@ -32,28 +32,28 @@ public static class DesktopEntries
                 if (File.Exists(shortcut) && !MayReplace(target, args, officialExecutable, owns, registered))
                     return "模型已配置；桌面已有其他 ChatGPT 快捷方式，请从配置器打开 Codex。";
                 var icon = DesktopIcon.Extract(iconDirectory);
-                s.TargetPath = launcher;
-                s.Arguments = "--launch";
-                s.WorkingDirectory = runtime;
-                s.IconLocation = icon + ",0";
-                s.Description = "打开 ChatGPT（Codex）";
-                s.Save();
+                link.TargetPath = launcher;
+                link.Arguments = "--launch";
+                link.WorkingDirectory = runtime;
+                link.IconLocation = icon + ",0";
+                link.Description = "打开 ChatGPT（Codex）";
+                link.Save();
                 DesktopIcon.RefreshShortcut(shortcut);
             }
-            finally { Marshal.FinalReleaseComObject(s); }
+            finally { Marshal.FinalReleaseComObject(link); }
             var official = Path.Combine(desktop, "elrinia Codex.lnk");
             ManagedPaths.RejectLinks(official);
             if (File.Exists(official))
             {
-                dynamic o = shell.CreateShortcut(official);
+                dynamic officialLink = shell.CreateShortcut(official);
                 bool stale;
                 try
                 {
                     // The old branded shortcut is deleted only when it runs this launcher with
                     // "--launch", so a user's own shortcut with that name survives.
-                    stale = owns((string)o.TargetPath) && ((string)o.Arguments).Trim() == "--launch";
+                    stale = owns((string)officialLink.TargetPath) && ((string)officialLink.Arguments).Trim() == "--launch";
                 }
-                finally { Marshal.FinalReleaseComObject(o); }
+                finally { Marshal.FinalReleaseComObject(officialLink); }
                 if (stale) File.Delete(official);
             }
             var config = Path.Combine(desktop, "elrinia Codex 配置器.lnk");
@@ -62,13 +62,13 @@ public static class DesktopEntries
             // user made to it.
             if (!File.Exists(config))
             {
-                dynamic c = shell.CreateShortcut(config);
+                dynamic configLink = shell.CreateShortcut(config);
                 try
                 {
-                    c.TargetPath = launcher; c.WorkingDirectory = runtime;
-                    c.Description = "elrinia Codex 配置器"; c.Save();
+                    configLink.TargetPath = launcher; configLink.WorkingDirectory = runtime;
+                    configLink.Description = "elrinia Codex 配置器"; configLink.Save();
                 }
-                finally { Marshal.FinalReleaseComObject(c); }
+                finally { Marshal.FinalReleaseComObject(configLink); }
             }
             // Null means success; a non-null result is a message for the user.
             return null;
