@@ -630,7 +630,7 @@ public partial class MainWindow : Window
             // The configuration notice and the launch notice are joined with a newline, skipping
             // blank ones. For example, ("Saved", null) gives "Saved".
             var notice=string.Join("\n",new[]{configurationNotice,opened.Notice}.Where(
-                notice=>!string.IsNullOrWhiteSpace(notice)));
+                part=>!string.IsNullOrWhiteSpace(part)));
             if(windowConfirmed)
             {
                 status=status with{Running=true};
