@@ -132,7 +132,7 @@ public sealed class UpdateDownload(HttpClient http)
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeout.CancelAfter(TimeSpan.FromSeconds(15));
         using var response = await Open(UpdateTrust.Feed, timeout.Token);
-        if (response.Content.Headers.ContentLength is > 128 * 1024)
+        if (response.Content.Headers.ContentLength is > UpdateTrust.MaximumManifestBytes)
             throw new InvalidDataException("UPDATE_MANIFEST_INVALID");
 
         using var buffer = new MemoryStream();
@@ -142,7 +142,7 @@ public sealed class UpdateDownload(HttpClient http)
         // false Content-Length cannot be relied on to cap the body.
         while (await input.ReadAsync(chunk, timeout.Token) is > 0 and var read)
         {
-            if (buffer.Length + read > 128 * 1024) throw new InvalidDataException("UPDATE_MANIFEST_INVALID");
+            if (buffer.Length + read > UpdateTrust.MaximumManifestBytes) throw new InvalidDataException("UPDATE_MANIFEST_INVALID");
             buffer.Write(chunk, 0, read);
         }
         return UpdateTrust.Verify(buffer.ToArray(), publicKey);
@@ -292,7 +292,7 @@ public static class UpdateFiles
         var location = ReadInstallValue(marker, "Location");
         // The marker must name this product and point back at the same folder, so a registry value
         // copied to another directory does not validate.
-        if (product != "RenteVik.Codex.Configurator" || !Path.IsPathFullyQualified(location) ||
+        if (product != UpdateTrust.Product || !Path.IsPathFullyQualified(location) ||
             !Path.GetFullPath(location).TrimEnd('\\', '/').Equals(Path.GetFullPath(root).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
             throw new IOException("UPDATE_INSTALLATION_INVALID");
     }
