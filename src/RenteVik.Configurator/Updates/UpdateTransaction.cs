@@ -267,9 +267,9 @@ public static class UpdateProviderBindings
   /// null on either side gives false.
   /// </summary>
   public static bool NeedsMigration(string? current, string? target) =>
-    current != target && ((current == "rentevik" &&
+    current != target && ((current == ProviderIdentity.Id &&
       Legacy(target)) ||
-      (target == "rentevik" && Legacy(current)));
+      (target == ProviderIdentity.Id && Legacy(current)));
 
   static bool Legacy(string? id) =>
     id is not null && Regex.IsMatch(id, @"\ARenteVik-g-[0-9a-f]{32}\z");
