@@ -276,21 +276,21 @@ public static class UpdateProviderBindings
   public static async Task Restore(string checkpoint, string root, string home,
     Action assertExited)
   {
-    var config = UpdateConfigurationCheckpoint.Validate(checkpoint, root, home);
+    var saved = UpdateConfigurationCheckpoint.Validate(checkpoint, root, home);
     // With no saved or no current config.toml there is nothing to compare, so the checkpoint is
     // restored as is.
-    if (!config.Config.Existed || !File.Exists(Path.Combine(home, "config.toml")))
+    if (!saved.Config.Existed || !File.Exists(Path.Combine(home, "config.toml")))
     {
       UpdateConfigurationCheckpoint.Restore(checkpoint, root, home);
       return;
     }
-    var text = Encoding.UTF8.GetString(config.Config.Content).TrimStart('\uFEFF');
-    var sourceModel = Tomlyn.Toml.ToModel(text);
+    var text = Encoding.UTF8.GetString(saved.Config.Content).TrimStart('\uFEFF');
+    var savedModel = Tomlyn.Toml.ToModel(text);
     var current = Tomlyn.Toml.ToModel(File.ReadAllText(Path.Combine(home, "config.toml")));
     // Named from the rollback's point of view: the id in the live config is what bindings move
     // away from, and the checkpoint's id is what they move to.
     var sourceId = TomlValues.GetValueOrDefault(current, "model_provider") as string;
-    var targetId = TomlValues.GetValueOrDefault(sourceModel, "model_provider") as string;
+    var targetId = TomlValues.GetValueOrDefault(savedModel, "model_provider") as string;
     // Only a switch between "rentevik" and a legacy generated id needs bindings moved; same or
     // unrelated ids restore directly.
     if (!NeedsMigration(sourceId, targetId))
@@ -300,7 +300,7 @@ public static class UpdateProviderBindings
     }
     var plans = Path.Combine(root, "plans");
     var sourcePlan = ProductRecovery.FindActive(plans, home, current)?.Item2;
-    var targetPlan = ProductRecovery.FindActive(plans, home, sourceModel)?.Item2;
+    var targetPlan = ProductRecovery.FindActive(plans, home, savedModel)?.Item2;
     if (sourcePlan is null || targetPlan is null)
       throw new IOException("UPDATE_PROVIDER_SCOPE_CHANGED");
     // The client must have exited before the home lease is taken and bindings change under it.
@@ -324,7 +324,7 @@ public static class UpdateProviderBindings
       throw new IOException("THREAD_CORE_START_FAILED");
     // targetId cannot be null here, because NeedsMigration returned true only with a non-null
     // target.
-    var targetProvider = ((Tomlyn.Model.TomlTable)sourceModel["model_providers"])[targetId!];
+    var targetProvider = ((Tomlyn.Model.TomlTable)savedModel["model_providers"])[targetId!];
     var overrides = new System.Text.Json.Nodes.JsonObject
     {
       ["model_providers." + targetId!] =
