@@ -23,7 +23,7 @@ public class AdaptersCodexTests
     internal static string Core => Repo("core", "node_modules", ".bin", "codex");
     static string CoreVersion => JsonNode.Parse(File.ReadAllText(Repo("core", "package.json")))!["dependencies"]!["@openai/codex"]!.GetValue<string>();
 
-    /// <summary>A plan for one of the first-wave models, on that model's own route.</summary>
+    /// <summary>A plan for one of the tuned models, on that model's own route.</summary>
     internal static DeploymentPlan Plan(string model = "gpt-5.6-sol", CompactionPolicy compaction = CompactionPolicy.ClientSummary,
         SummaryPromptPreset? prompt = null, string core = "0.171.0", string credential = "model/gpt", string? tool = null, string generation = "g-1")
     {
@@ -213,7 +213,7 @@ public class AdaptersCodexTests
     }
 
     [Fact]
-    public async Task Workflow_Preview_RendersFirstWaveModelThroughRealCoreAndBuilder()
+    public async Task Workflow_Preview_RendersTunedModelThroughRealCoreAndBuilder()
     {
         var home = Directory.CreateTempSubdirectory("preview-").FullName;
         var workspace = new Workspace(home);
