@@ -185,7 +185,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         if (!File.Exists(config)) return [];
         var model = Tomlyn.Toml.ToModel(File.ReadAllText(config));
         var owned = ProviderAliases.Find(Plans, home, model)
-            .Where(id => id != "rentevik").ToHashSet(StringComparer.Ordinal);
+            .Where(id => id != ProviderIdentity.Id).ToHashSet(StringComparer.Ordinal);
         if (owned.Count == 0) return [];
         // Listing threads starts the current Core, which EnsureCurrentCore refreshes first if the
         // package version changed.
@@ -627,7 +627,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
         var gpt = Pointer(model.KeyRole)!;
         var auto = Pointer("auto")!;
         var generation = "g-" + Guid.NewGuid().ToString("N");
-        var provider = "rentevik";
+        var provider = ProviderIdentity.Id;
         // Gateway-side compaction applies only to native models when the client summary is off.
         var compact = model.Native && !options.ClientSummary ? CompactionPolicy.Remote : CompactionPolicy.ClientSummary;
         var gptBinding = new CredentialBinding(gpt.Reference, gpt.Revision, gpt.Account, gpt.Group, true, true, false, []);

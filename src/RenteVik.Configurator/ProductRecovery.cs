@@ -46,7 +46,7 @@ public static partial class ProductRecovery
         if (TomlValues.GetValueOrDefault(config, "model_provider") is not string provider) return null;
         var match = ProviderId().Match(provider);
         string id;
-        if (provider == "rentevik")
+        if (provider == ProviderIdentity.Id)
         {
             if (TomlValues.GetValueOrDefault(config, "model_catalog_json") is not string retained) return null;
             var retainedParts = Path.GetRelativePath(Path.Combine(ManagedPaths.Home(home), ".rentevik-next", "generations"), Path.GetFullPath(retained))
