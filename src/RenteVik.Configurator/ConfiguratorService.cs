@@ -299,7 +299,7 @@ public sealed partial class ConfiguratorService : IConfiguratorService
     /// <summary>
     /// These defaults apply until an Apply stores options.
     /// </summary>
-    public AdvancedOptions ReadOptions() => state.Options ?? new(false, default, "qwen3.8-flash", SearchMode.NativeForGpt);
+    public AdvancedOptions ReadOptions() => state.Options ?? new(false, default, VisionModels.Default, SearchMode.NativeForGpt);
     public async Task<ProductStatus> Inspect()
     {
         installed = await appx.Inspect(CancellationToken.None);

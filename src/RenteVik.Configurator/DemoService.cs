@@ -12,7 +12,7 @@ public sealed class DemoService : IConfiguratorService
     private bool configured;
     private string? model;
     private AdvancedOptions options;
-    public DemoService(string scenario = "fresh") { this.scenario = scenario; Models = new(); options = new(false, default(SummaryPromptPreset), "qwen3.8-flash", SearchMode.NativeForGpt); }
+    public DemoService(string scenario = "fresh") { this.scenario = scenario; Models = new(); options = new(false, default(SummaryPromptPreset), VisionModels.Default, SearchMode.NativeForGpt); }
     public ProductModels Models { get; }
     public bool Demonstration => true;
     /// <summary>
