@@ -12,13 +12,13 @@ internal static class Program
     {
         // Headless command forms are handled before any WPF setup and return an exit code instead
         // of showing UI.
-        if (args is ["--activate-client", var credential, var roots] &&
-            int.TryParse(roots, out int activationFileRoots))
+        if (args is ["--activate-client", var userSid, var pacPortText] &&
+            int.TryParse(pacPortText, out int pacPort))
         {
             try
             {
                 Environment.ExitCode = ClientActivationBroker
-                    .Run(credential, activationFileRoots).GetAwaiter().GetResult();
+                    .Run(userSid, pacPort).GetAwaiter().GetResult();
             }
             catch
             {
